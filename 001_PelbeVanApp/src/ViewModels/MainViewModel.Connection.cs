@@ -1,0 +1,24 @@
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using System.Windows;
+using PelbeVan.App.Checks;
+using PelbeVan.App.Contracts;
+using PelbeVan.App.Infrastructure;
+using PelbeVan.App.Networking;
+using PelbeVan.App.Services;
+using PelbeVan.App.Storage;
+using WF = System.Windows.Forms;
+
+namespace PelbeVan.App.ViewModels;
+
+/// <summary>
+/// Equality compares When, Game and Text by value.
+/// </summary>
+public sealed record SessionRow(string When, string Game, string Text)
+{
+    /// <summary>
+    /// Replaces the record's default member listing, e.g. "Mon · Chess · won".
+    /// </summary>
+    public override string ToString() => When + " · " + Game + " · " + Text;
+}

@@ -1,0 +1,22 @@
+using System;
+using System.IO;
+using PelbeVan.Core.Traffic;
+
+namespace PelbeVan.Core.Boost.Pc;
+
+/// <summary>Validação partilhada de um caminho em disco (após Device→letra).</summary>
+public static class ExePath
+{
+    public static bool IsValid(string? path, string exeName)
+    {
+        // The shortest acceptable path is "C:\" plus a 5-char name such as "a.exe", i.e. 8 chars.
+        if (path is null || path.Length is <= 7 or > 1024) return false;
+        string p = path;
+        // Caminho absoluto com letra de drive, sem "..", sem caracteres inválidos, e o nome do arquivo igual ao exe.
+        return exeName is not null && exeName.Length > 4
+            && AppLimiter.IsValidExe(exeName)
+            && Path.IsPathFullyQualified(p) && char.IsAsciiLetter(p[0]) && p[1] == ':' && p[2] == '\\'
+            && !p.Contains("..", StringComparison.Ordinal) && p.IndexOfAny(Path.GetInvalidPathChars()) < 0
+            && string.Equals(Path.GetFileName(p), exeName, StringComparison.OrdinalIgnoreCase);
+    }
+}

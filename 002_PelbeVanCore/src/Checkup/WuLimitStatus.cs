@@ -1,0 +1,4 @@
+namespace PelbeVan.Core.Checkup;
+
+/// <summary>State of the Windows Update limit.</summary>
+public enum WuLimitStatus { None, PelbeVanPermanent, OtherPolicy }

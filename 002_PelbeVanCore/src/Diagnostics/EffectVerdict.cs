@@ -1,0 +1,4 @@
+namespace PelbeVan.Core.Diagnostics;
+
+/// <summary>Effect of a change.</summary>
+public enum EffectVerdict { Better, Same, Worse }
