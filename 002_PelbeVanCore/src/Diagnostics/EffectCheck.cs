@@ -1,7 +1,5 @@
 namespace PelbeVan.Core.Diagnostics;
 
-public enum EffectVerdict { Better, Same, Worse }
-
 /// <summary>One compared metric: value before the change, after it, and whether that is good.</summary>
 public sealed record EffectLine(string Metric, double Before, double After, bool Percent, EffectVerdict Verdict);
 

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using PelbeVan.Core.Telemetry;
 
 namespace PelbeVan.Core.Frames;
 

@@ -1,4 +1,3 @@
-using PelbeVan.Core.Telemetry;
 
 namespace PelbeVan.Core.Frames;
 

@@ -50,27 +50,6 @@ public sealed record LiveTick(DateTime TimeUtc, IReadOnlyList<ProbeResult> Resul
     public bool IsNoNetwork => Flags.HasFlag(TickFlags.NoNetwork);
 }
 
-/// <summary>Pings an address. Returns null on timeout and on any ping exception.</summary>
-public interface IPinger
-{
-    Task<double?> PingAsync(IPAddress address, int timeoutMs, CancellationToken ct);
-}
-
-/// <summary>Physical network state; <see cref="Changed"/> is raised when addresses or
-/// availability change.</summary>
-public interface INetworkState
-{
-    event Action? Changed;
-    bool IsConnected();
-    string? DefaultGateway();
-}
-
-public enum EventPhase { Started, Ended }
-
-public enum LiveEventKind { PacketLoss, LatencySpike, PublicOutage, GatewayLoss, LinkDown }
-
-public enum OutageScope { Local, Public }
-
 /// <summary>A single record of an episode.</summary>
 public sealed record LiveEvent
 {

@@ -11,6 +11,7 @@ public interface INetworkState
 }
 
 /// <summary>Pings an address; <c>null</c> if no answer came.</summary>
+/// <remarks>Returns null on timeout and on any ping exception.</remarks>
 public interface IPinger
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace PelbeVan.Core.Phone
 {

@@ -3,7 +3,6 @@ using PelbeVan.Core.Games;
 using PelbeVan.Core.Localization;
 using PelbeVan.Core.Models;
 using PelbeVan.Core.Pc;
-using PelbeVan.Core.Pc.Registry;
 using PelbeVan.Core.Traffic;
 
 namespace PelbeVan.Core.Boost.Net;
