@@ -138,7 +138,8 @@ public sealed class EtwFrameSource : IFrameSource
 
     private static readonly Guid Dxgi = new("CA11C036-0102-4A2D-A6AD-F03CFED5D3C9");
     private const ulong InvalidTrace = ulong.MaxValue;
-    private static readonly double TicksToMs = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+    /// <summary>Without PROCESS_TRACE_MODE_RAW_TIMESTAMP the event time arrives as system time, in 100-ns units.</summary>
+    private const double TicksToMs = 1 / 10_000.0;
 
     // ---------- ETW yapıları (evntrace.h, x64) ----------
 

@@ -99,12 +99,12 @@ public sealed class GameStatsStore
             // leave it as it is.
             r.Unmeasured++;
             Save();
-            return new GameVerdict(Verdict.NotMeasured, null, Baseline(r).Count(), null, null, MinMarginPct, networkTrouble ? GameLimit.Network : GameLimit.Unknown, false);
+            return new GameVerdict(Verdict.NotMeasured, null, Baseline(r).Count(), null, null, MinMarginPct, networkTrouble ? GameLimit.Connection : GameLimit.Unknown, false);
         }
         var session = new FrameSession(startUtc, stats.Minutes, levers, Math.Round(stats.AvgFps, 1), Math.Round(stats.Low1Fps, 1), Math.Round(stats.AvgFrameMs, 2), gpuLoad,
             stats.Spread is { IsValid: true } sp ? sp : null);
         // Any GPU reading under 90% is taken as CPU-bound.
-        var limit = networkTrouble ? GameLimit.Network : gpuLoad is >= 90 ? GameLimit.Gpu : gpuLoad is not null ? GameLimit.Cpu : GameLimit.Unknown;
+        var limit = networkTrouble ? GameLimit.Connection : gpuLoad is >= 90 ? GameLimit.Gpu : gpuLoad is not null ? GameLimit.CpuOrGame : GameLimit.Unknown;
 
         // Too short/clamped: it happened, so it's not black box — but not saved.
         if (session.Minutes < MinMinutes) return new GameVerdict(Verdict.TooShort, session, Baseline(r).Count(), null, null, MinMarginPct, limit, false);
@@ -141,7 +141,7 @@ public sealed class GameStatsStore
 
         // Asymmetric: Worse needs a drop beyond max(10%, 2×margin), which is 12.9% in the example
         // above. A single Worse session switches levers off immediately.
-        var cls = deltaLow > margin ? Verdict.Better : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
+        var cls = deltaLow > margin ? Verdict.Gain : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
         var autoOff = false;
 
         if (cls == Verdict.Worse) { r.LeversOff = true; r.LeversOffReason = "worse"; autoOff = true; }
@@ -194,7 +194,7 @@ public sealed class GameStatsStore
             // The ordinal among stored lever sessions, counting this one; 0 for a baseline
             // session.
             var n = s.Levers ? r.Sessions.Take(idx).Count(x => x.Levers) + 1 : 0;
-            var limit = (networkTrouble, s.GpuLoad) switch { (true, _) => GameLimit.Network, (_, >= 90) => GameLimit.Gpu, (_, not null) => GameLimit.Cpu, _ => GameLimit.Unknown };
+            var limit = (networkTrouble, s.GpuLoad) switch { (true, _) => GameLimit.Connection, (_, >= 90) => GameLimit.Gpu, (_, not null) => GameLimit.CpuOrGame, _ => GameLimit.Unknown };
             if (!s.Levers || baseline.Count == 0)
             {
                 // Documented sequence: start game → start monitor (baseline) → enable levers → session 1…N.
@@ -208,7 +208,7 @@ public sealed class GameStatsStore
             var scatter = baseline.Count > 1 ? Math.Sqrt(baseline.Sum(b => Math.Pow(b.Low1Fps - bLow, 2)) / (baseline.Count - 1)) : 0;
             var margin = Math.Max(MinMarginPct, 2 * scatter / bLow * 100);
             var deltaLow = (s.Low1Fps - bLow) / bLow * 100;
-            var cls = deltaLow > margin ? Verdict.Better : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
+            var cls = deltaLow > margin ? Verdict.Gain : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
             // A report never switches levers off, so LeversJustTurnedOff is always false here.
             return new FrameReport(s, bAvg, bLow, baseline.Average(b => b.AvgFrameMs), n,
                 new GameVerdict(cls, s, baseline.Count, Math.Round((s.AvgFps - bAvg) / bAvg * 100, 1), Math.Round(deltaLow, 1), Math.Round(margin, 1), limit, false));

@@ -3,7 +3,7 @@ namespace PelbeVan.Core.Frames;
 /// <summary>CPU performance sampler.</summary>
 public interface ICpuPerf : IDisposable
 {
-    CpuPerfSample Sample();
+    CpuPerfSample? Sample();
 }
 
 /// <summary>GPU load of the given processes; <c>null</c> if unknown.</summary>

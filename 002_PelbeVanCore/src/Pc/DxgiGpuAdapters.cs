@@ -140,7 +140,7 @@ public sealed class DxgiGpuAdapters : IGpuAdapters
     private static extern int CreateDXGIFactory1(ref Guid riid, out IntPtr factory);
 
     /// <summary>A native method through a COM object's vtable slot.</summary>
-    private static T Method<T>(IntPtr obj, int slot) where T : Delegate
+    internal static T Method<T>(IntPtr obj, int slot) where T : Delegate
     {
         IntPtr vtable = Marshal.ReadIntPtr(obj);
         // The first pointer in a COM object is its vtable; slot 12 in a 64-bit process sits 96

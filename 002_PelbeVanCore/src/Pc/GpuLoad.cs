@@ -10,7 +10,7 @@ public interface IGpuOutputs
     /// <summary>
     /// Each entry groups one adapter with its display outputs.
     /// </summary>
-    IReadOnlyList<GpuOutputs> List();
+    IReadOnlyList<GpuOutputs>? List();
 }
 
 /// <summary>

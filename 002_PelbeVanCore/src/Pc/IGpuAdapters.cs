@@ -8,5 +8,5 @@ public interface IGpuAdapters
     /// <summary>
     /// May list several adapters, e.g. integrated plus dedicated graphics.
     /// </summary>
-    IReadOnlyList<GpuAdapter> List();
+    IReadOnlyList<GpuAdapter>? List();
 }

@@ -8,5 +8,5 @@ namespace PelbeVan.Core.Pc;
 public interface IStartupSource
 {
     /// <summary>All startup entries.</summary>
-    IReadOnlyList<StartupEntry> List();
+    IReadOnlyList<StartupEntry>? List();
 }

@@ -57,7 +57,7 @@ namespace PelbeVan.Core.Pc
         {
             var value = _reg.Get(RegHive.CurrentUser,
                 @"Software\Microsoft\Windows\CurrentVersion\GameDVR", "HistoricalCaptureEnabled");
-            if (value == null || value.Kind != RegKind.Dword) return null;
+            if (value == null || value.Kind != RegKind.DWord) return null;
             // A conversion failure is caught by TryBool and reads as absent.
             return Convert.ToUInt32(value.Data) != 0;
         }
