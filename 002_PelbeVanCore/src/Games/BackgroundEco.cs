@@ -25,9 +25,13 @@ public interface IProcessEco
     /// <summary>Puts the priority back on the (PID, path, start time) target.</summary>
     bool Restore(RunningApp app, int priority);
 
-    /// <summary>Reads the current priority and throttle bits.
+    /// <summary>Reads the current priority and throttle bits; null when the process cannot be read.
     /// Default for a fake that cannot read it.</summary>
-    EcoOrigin ReadOrigin(RunningApp app) => new(32, 0, 0);
+    EcoOrigin? ReadOrigin(RunningApp app) => new(32, 0, 0);
+
+    /// <summary>Puts EcoQoS (and a lower priority) on the process, starting from its origin.
+    /// Default for a fake that only knows <see cref="SetEco"/>.</summary>
+    bool ApplyEco(RunningApp app, EcoOrigin origin) => SetEco(app) is not null;
 
     /// <summary>The three-way restore. Default for a fake that cannot read it.</summary>
     EcoRestore RestoreOrigin(RunningApp app, EcoOrigin origin)

@@ -194,7 +194,7 @@ public sealed class GameConfigAdvice
                 bool bad = check.Bad.Contains(current, StringComparer.OrdinalIgnoreCase);
                 bool good = !bad && check.Good.Contains(current, StringComparer.OrdinalIgnoreCase);
                 if (!bad && !good) continue;
-                items.Add(new CheckupItem("game." + check.Id, CheckupArea.GameTuning, check.Impact, bad ? CheckupState.Action : CheckupState.Ok,
+                items.Add(new CheckupItem("game." + check.Id, CheckupArea.Game, check.Impact, bad ? CheckupState.ToDo : CheckupState.Ok,
                     Text.Of(check.TextKey + ".Title"), Text.Of(check.TextKey + (bad ? ".Detail" : ".Ok")),
                     bad ? Enumerable.Range(1, check.Steps).Select(n => Text.Of(check.TextKey + ".Step" + n)).ToList() : [],
                     check.Link, check.Source));
