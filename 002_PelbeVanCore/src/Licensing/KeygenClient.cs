@@ -236,7 +236,7 @@ public sealed class KeygenClient
                 Code: meta?["code"]?.GetValue<string>() ?? "UNKNOWN",
                 Detail: meta?["detail"]?.GetValue<string>(),
                 LicenseId: data?["id"]?.GetValue<string>(),
-                Expiry: ParseDate(data?["attributes"]?["expiry"]),
+                LicenseExpiry: ParseDate(data?["attributes"]?["expiry"]),
                 Signed: r.Signed,
                 Nonce: nonce,
                 Kind: (data?["attributes"]?["metadata"]?["kind"] as JsonValue)?.TryGetValue<string>(out string? k) == true ? k : null);
@@ -311,11 +311,15 @@ public sealed class KeygenClient
     {
         if (string.IsNullOrEmpty(r.SignatureHeader) || string.IsNullOrEmpty(r.Date))
             return false;
-        // Parameter names match case-insensitively. A name repeated in the header makes
-        // ToDictionary throw ArgumentException instead of returning false.
-        ImmutableDictionary<string, string> parts = SigParam.Matches(r.SignatureHeader)
-            .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value, StringComparer.OrdinalIgnoreCase)
-            .ToImmutableDictionary(StringComparer.OrdinalIgnoreCase);
+        // Parameter names match case-insensitively. A name repeated in the header is refused.
+        ImmutableDictionary<string, string> parts;
+        try
+        {
+            parts = SigParam.Matches(r.SignatureHeader)
+                .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value, StringComparer.OrdinalIgnoreCase)
+                .ToImmutableDictionary(StringComparer.OrdinalIgnoreCase);
+        }
+        catch (ArgumentException) { return false; }
         if (!parts.TryGetValue("algorithm", out string? alg) || !string.Equals(alg, "ed25519", StringComparison.OrdinalIgnoreCase))
             return false;
         if (!parts.TryGetValue("signature", out string? sigB64))

@@ -58,7 +58,7 @@ public sealed class LicenseService : IOptimizationGate
     /// <param name="licenseKey">Key to activate. Empty signs in with the account's own licence: the first key on
     /// the account (or the one already active here) is used, and if there are several the free one is taken.</param>
     public async Task<SignInResult> SignInAsync(string email, string password, string? otp,
-        string licenseKey, CancellationToken ct = default)
+        string licenseKey = "", CancellationToken ct = default)
     {
         // Null is tolerated here although the parameters are non-nullable. Both fields are trimmed
         // before the emptiness checks.
@@ -82,7 +82,7 @@ public sealed class LicenseService : IOptimizationGate
             catch (KeygenException ex) when (ex.Kind == KeygenErrorKind.OtpRequired)
             {
                 // Status stays unchanged. The caller asks for the one-time code and calls again.
-                return new SignInResult(false, ex.Text!, NeedsOtp: true, Status);
+                return new SignInResult(false, ex.Text!, OtpRequired: true, Status);
             }
             catch (KeygenException ex) when (ex.Kind is KeygenErrorKind.InvalidCredentials
                 or KeygenErrorKind.LoginDisabled or KeygenErrorKind.LockedOut)

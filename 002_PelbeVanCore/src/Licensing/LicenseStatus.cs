@@ -24,7 +24,7 @@ public sealed record LicenseStatus(
     public DateTimeOffset? NextResetUtc { get; init; }
 
     // Vrai seulement pour une licence valide ou en grâce hors-ligne.
-    public bool AllowsOptimizations => State is LicenseState.Valid or LicenseState.ValidOffline;
+    public bool AllowsOptimizations => State is LicenseState.ValidOnline or LicenseState.ValidOffline;
 
     /// <summary>Personne n'est connecté.</summary>
     public static LicenseStatus SignedOut(Text? message = null) => new(LicenseState.NotSignedIn, message ?? Text.Of("Lic.SignInToActivate"));

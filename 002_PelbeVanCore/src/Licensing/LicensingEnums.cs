@@ -22,6 +22,8 @@ public enum KeygenErrorKind
     /// Other is the catch-all for errors not listed above.
     /// </summary>
     Other,
+    LoginDisabled,
+    LockedOut,
 }
 
 /// <summary>State of the license.</summary>
@@ -39,4 +41,6 @@ public enum LicenseState
     Suspended,
     Revoked,
     Invalid,
+    ClockRolledBack,
+    ProofInvalid,
 }

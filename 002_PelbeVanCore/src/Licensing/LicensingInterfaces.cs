@@ -11,7 +11,7 @@ public interface IHardwareProbe
 /// <summary>Gate in front of optimizations.</summary>
 public interface IOptimizationGate
 {
-    Text BlockReason { get; }
+    Text? BlockReason { get; }
 }
 
 /// <summary>Protects and unprotects secret data.</summary>

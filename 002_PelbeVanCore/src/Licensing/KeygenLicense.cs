@@ -1,0 +1,4 @@
+namespace PelbeVan.Core.Licensing;
+
+/// <summary>One licence of the signed-in user.</summary>
+public sealed record KeygenLicense(string Id, string Key);
