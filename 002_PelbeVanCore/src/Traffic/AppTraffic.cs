@@ -15,3 +15,10 @@ public enum AppKind
 
 /// <summary>Unit for displaying rates.</summary>
 public enum RateUnit { Kbps, Mbps }
+
+/// <summary>One app's traffic: rates in bit/s over the smoothing window, session totals in bytes.</summary>
+public sealed record AppTraffic(AppIdentity App, double SendBps, double RecvBps, long SessionSent, long SessionReceived, bool Exited)
+{
+    public double TotalBps => SendBps + RecvBps;
+    public long SessionTotal => SessionSent + SessionReceived;
+}

@@ -6,7 +6,7 @@ namespace PelbeVan.Core.Wifi;
 public interface IWifiReader
 {
     /// <summary>
-    /// Current Wi-Fi connection state.
+    /// Current Wi-Fi connection state; <c>null</c> when not on Wi-Fi.
     /// </summary>
-    WifiSnapshot Read();
+    WifiSnapshot? Read();
 }
