@@ -51,6 +51,6 @@ public sealed class ConnectionReportStore
         catch { return null; }
     }
 
-    private sealed record Model(DateTimeOffset AtUtc, bool WiFi, PingResult Router,
-        PingResult Internet, DnsCheck Dns, LoadCheck Load, MtuCheck Mtu, LoadCheck LoadUp);
+    private sealed record Model(DateTimeOffset AtUtc, bool WiFi, PingResult? Router,
+        PingResult Internet, DnsCheck? Dns, LoadCheck? Load, MtuCheck? Mtu, LoadCheck? LoadUp);
 }

@@ -46,8 +46,8 @@ namespace PelbeVan.Core.Diagnostics
 
     public sealed record ConnectionReport(
         DateTimeOffset AtUtc, bool WiFi,
-        PingResult Router, PingResult Internet,
-        DnsCheck Dns, LoadCheck? Load, MtuCheck? Mtu,
+        PingResult? Router, PingResult Internet,
+        DnsCheck? Dns, LoadCheck? Load, MtuCheck? Mtu,
         Localization.Text? LoadSkippedReason,
         IReadOnlyList<Finding> Findings,
         LoadCheck? LoadUp = null,
