@@ -24,7 +24,7 @@ public sealed record UploadInput(
   /// </summary>
   public static UploadInput From(TrafficSnapshot snap) =>
     new(snap.TimeUtc,
-      snap.Apps.Where(a => !a.Exited && a.App.Kind == TrafficKind.App &&
+      snap.Apps.Where(a => !a.Exited && a.App.Kind == AppKind.Program &&
         a.App.ExeName is { } n && AppLimiter.IsValidExe(n))
         .GroupBy(a => a.App.ExeName!, StringComparer.OrdinalIgnoreCase)
         .Select(g => new AppRate(g.Key, g.Sum(x => x.SendBps))).ToList(),
