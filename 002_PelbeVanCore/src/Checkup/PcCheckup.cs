@@ -212,7 +212,7 @@ public static class PcCheckup
             var disk_level = SystemDisk.Evaluate(disk);
             // Values are floored, so 12.9 GB free shows as 12.
             var diskArgs = Args((int)Math.Floor(disk.FreeGb), (int)Math.Floor(disk.FreePercent));
-            if (disk_level == DiskLevel.Plenty)
+            if (disk_level == DiskLevel.Ok)
                 Add(DiskId, CheckupArea.Pc, CheckupImpact.Low, CheckupState.Ok, "DiskSpace", "Ok", diskArgs, source: Measured);
             else
                 Add(DiskId, CheckupArea.Pc, disk_level == DiskLevel.VeryLow ? CheckupImpact.High : CheckupImpact.Medium,
@@ -265,7 +265,7 @@ public static class PcCheckup
             string? link = null, string? source = null) =>
             items.Add(new CheckupItem(id, area, impact, state,
                 Title: Key(stem, "Title"),
-                Body: Key(stem, part, args),
+                Detail: Key(stem, part, args),
                 Steps: state is CheckupState.ToDo or CheckupState.Info ? steps ?? [] : [],
                 Link: link, Source: source));
 

@@ -63,7 +63,7 @@ public sealed class FrameHistogram
     }
 
     /// <summary>Kovaları 16 çubuğa toplar; her çubuk binde kaç karenin oraya düştüğünü verir,
-    /// BadBin en yavaş %1'in başladığı çubuktur.</summary>
+    /// SlowFrom en yavaş %1'in başladığı çubuktur.</summary>
     private FrameSpread Spread()
     {
         var floor = Math.Floor(Quantile(0.005) * 10) / 10;                                   // en hızlı binde beş → alt sınır
