@@ -13,10 +13,8 @@ public sealed record DiskSpace(string Root, long FreeBytes, long TotalBytes)
 /// <summary>The drive Windows runs from.</summary>
 public static class SystemDisk
 {
-    /// <summary>Below either figure the space is very low.</summary>
-    public const double VeryLowGb = 10, VeryLowPercent = 5;
-    /// <summary>Below either figure the space is low.</summary>
-    public const double LowGb = 25, LowPercent = 10;
+    /// <summary>Free space below which updates and game patches start to fail.</summary>
+    public const double VeryLowGb = 10, LowGb = 25;
 
     /// <summary>The system drive's space; null when it cannot be read.</summary>
     public static DiskSpace? Read()
@@ -32,7 +30,5 @@ public static class SystemDisk
     }
 
     public static DiskLevel Evaluate(DiskSpace disk) =>
-        disk.FreeGb < VeryLowGb || disk.FreePercent < VeryLowPercent ? DiskLevel.VeryLow
-        : disk.FreeGb < LowGb || disk.FreePercent < LowPercent ? DiskLevel.Low
-        : DiskLevel.Ok;
+        disk.FreeGb < VeryLowGb ? DiskLevel.VeryLow : disk.FreeGb < LowGb ? DiskLevel.Low : DiskLevel.Ok;
 }
