@@ -35,7 +35,7 @@ public sealed record TweakStatus(TweakInfo Info, bool Supported, bool Applied, b
 
 /// <summary>Result of a user-initiated operation: success flag, status messages, and
 /// whether a reboot is recommended.</summary>
-public sealed record OperationResult(bool Success, IReadOnlyList<Text> Messages, bool RebootRecommended)
+public sealed record OperationResult(bool Success, IReadOnlyList<Text> Messages, bool RebootRecommended = false)
 {
     /// <summary>
     /// A single-message failure with no reboot recommendation. A result that needs several messages

@@ -114,7 +114,7 @@ public static class UndoPolicy
                 }
                 // A value that did not exist (undo deletes it) only needs its name checked. A
                 // value that existed must also carry approved binary data.
-                if (hive is RegHive.HKLM or RegHive.HKCU &&
+                if (hive is RegHive.LocalMachine or RegHive.CurrentUser &&
                     PelbeVan.Core.Pc.StartupControl.ApprovedPaths.Contains(r.Path, StringComparer.OrdinalIgnoreCase))
                 {
                     // The recorded data must be a state the applier writes:
@@ -126,7 +126,7 @@ public static class UndoPolicy
                 }
                 // Only the value kind is checked here; the recorded number itself is restored as
                 // it is.
-                if (hive == RegHive.HKLM &&
+                if (hive == RegHive.LocalMachine &&
                     string.Equals(r.Path, @"SOFTWARE\Policies\Microsoft\Windows\DeliveryOptimization",
                         StringComparison.OrdinalIgnoreCase) &&
                     (string.Equals(r.Name, "DOMaxBackgroundDownloadBandwidth", StringComparison.OrdinalIgnoreCase) ||
@@ -137,7 +137,7 @@ public static class UndoPolicy
                 }
                 // Last resort: anything not matched above must be a Nagle value directly under one
                 // interface key.
-                if (hive != RegHive.HKLM ||
+                if (hive != RegHive.LocalMachine ||
                     !r.Path.StartsWith(InterfacesKey, StringComparison.OrdinalIgnoreCase) ||
                     !IsBracedGuid(r.Path[InterfacesKey.Length..]))
                 {

@@ -7,7 +7,7 @@ namespace PelbeVan.Core.Tweaks;
 public sealed record RegSet(RegHive Hive, string Path, string Name, RegValue Value);
 
 /// <summary>What we put back when an ON tweak is turned back OFF (its "rollback"). Not every tweak has one.</summary>
-public sealed record RegOff(RegHive Hive, string Path, string Name, RegValue? Value);
+public sealed record RegOff(RegHive Hive, string Path, string Name, RegValue? Value = null);
 
 /// <summary>A tweak that is nothing but registry values.</summary>
 public sealed class RegistryTweak : Tweak

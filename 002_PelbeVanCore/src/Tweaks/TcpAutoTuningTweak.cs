@@ -89,7 +89,7 @@ public sealed class TcpAutoTuningTweak : Tweak
         // Only the memo is read here, never the shell; with no memo yet the all-clear is shown.
         var s = ctx.Memo.TryGetValue(MemoKey, out var v) ? v as TcpStackTweak.TcpState : null;
         return s is not { } cur || IsNormal(cur)
-            ? new TweakAdvice(Show: true, Text.Of("Advice.AutoTuning.Ok"))
-            : new TweakAdvice(Show: true, Text.Of("Advice.AutoTuning.Repair", cur.AutoTuning));
+            ? new TweakAdvice(Recommended: true, Text.Of("Advice.AutoTuning.Ok"))
+            : new TweakAdvice(Recommended: true, Text.Of("Advice.AutoTuning.Repair", cur.AutoTuning));
     }
 }

@@ -27,7 +27,7 @@ public sealed class TcpStackTweak : Tweak
     /// <summary>RETIRED. An instance marked as retired.</summary>
     public static TcpStackTweak Retired() => new(new TweakInfo(
         "net.tcpstack", TweakCategory.Network, Effect.Low, Risk.Low,
-        SupportsOff: false, Retired: true, MinBuild: 0, RequiresOnline: false, RequiresReboot: false));
+        NeedsReboot: false, Recommended: false));
 
     public TcpStackTweak(TweakInfo info) : base(info) { }
 

@@ -56,15 +56,15 @@ public static class TweakCatalog
         },
         new TcpOptionsTweak(Adv("adv.tcpopts", Risk.Low)),
         new NagleTweak(new TweakInfo("net.nagle", TweakCategory.Network, Effect.ToMeasure,
-            Risk.Low, RequiresReboot: false, VerifyAfterReboot: true))
+            Risk.Low, NeedsReboot: false, Recommended: true))
         {
             Advisor = NetAdvice.Nagle,
         },
         new TcpAutoTuningTweak(new TweakInfo("net.autotuning", TweakCategory.Network,
-            Effect.ToMeasure, Risk.None, RequiresReboot: false, VerifyAfterReboot: true,
+            Effect.ToMeasure, Risk.None, NeedsReboot: false, Recommended: true,
             MinBuild: 0, true)),
         new RegistryTweak(new TweakInfo("net.throttle", TweakCategory.Network, Effect.Low,
-            Risk.None, RequiresReboot: true, VerifyAfterReboot: true),
+            Risk.None, NeedsReboot: true, Recommended: true),
             new RegSet(HKLM, MmcssProfile, "NetworkThrottlingIndex", RegValue.DWord(0xFFFFFFFF)))
         {
             // 0xFFFFFFFF is 4294967295, the largest DWORD. Undo writes the explicit value 10 and
@@ -77,9 +77,9 @@ public static class TweakCatalog
         NicSettings[2], // Selective Suspend
         NicSettings[3], // RSS
         new PowerPlanTweak(new TweakInfo("sys.powerplan", TweakCategory.System, Effect.ToMeasure,
-            Risk.Moderate, RequiresReboot: false, VerifyAfterReboot: true)),
+            Risk.Moderate, NeedsReboot: false, Recommended: true)),
         new RegistryTweak(new TweakInfo("sys.gamedvr", TweakCategory.System, Effect.Low,
-            Risk.Low, RequiresReboot: false, VerifyAfterReboot: true),
+            Risk.Low, NeedsReboot: false, Recommended: true),
             new RegSet(HKCU, @"Software\Microsoft\Windows\CurrentVersion\GameDVR",
                 "HistoricalCaptureEnabled", RegValue.DWord(0)))
         {
@@ -89,7 +89,7 @@ public static class TweakCatalog
                 "HistoricalCaptureEnabled")],
         },
         new RegistryTweak(new TweakInfo("sys.gamemode", TweakCategory.System, Effect.Low,
-            Risk.None, RequiresReboot: false, VerifyAfterReboot: true),
+            Risk.None, NeedsReboot: false, Recommended: true),
             new RegSet(HKCU, @"Software\Microsoft\GameBar", "AutoGameModeEnabled", RegValue.DWord(1)),
             new RegSet(HKCU, @"Software\Microsoft\GameBar", "AllowAutoGameMode", RegValue.DWord(1)))
         {
@@ -104,7 +104,7 @@ public static class TweakCatalog
             ],
         },
         new RegistryTweak(new TweakInfo("sys.mmcss", TweakCategory.System, Effect.Unknown,
-            Risk.Low, RequiresReboot: false, VerifyAfterReboot: true),
+            Risk.Low, NeedsReboot: false, Recommended: true),
             new RegSet(HKLM, MmcssProfile, "SystemResponsiveness", RegValue.DWord(10)),
             new RegSet(HKLM, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile\Tasks\Games",
                 "GPU Priority", RegValue.DWord(8)),
@@ -132,7 +132,7 @@ public static class TweakCatalog
             ],
         },
         new RegistryTweak(new TweakInfo("sys.prioritysep", TweakCategory.System,
-            Effect.Low, Risk.None, RequiresReboot: true, VerifyAfterReboot: true),
+            Effect.Low, Risk.None, NeedsReboot: true, Recommended: true),
             new RegSet(HKLM, @"SYSTEM\CurrentControlSet\Control\PriorityControl",
                 "Win32PrioritySeparation", RegValue.DWord(38)))
         {
@@ -142,7 +142,7 @@ public static class TweakCatalog
         },
         // HAGS: legalább 19041-es build kell, újraindítás szükséges.
         new RegistryTweak(new TweakInfo("sys.hags", TweakCategory.System, Effect.Unknown,
-            Risk.Moderate, RequiresReboot: true, VerifyAfterReboot: false,
+            Risk.Moderate, NeedsReboot: true, Recommended: false,
             MinBuild: 19041),
             new RegSet(HKLM, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers",
                 "HwSchMode", RegValue.DWord(2)))
@@ -153,7 +153,7 @@ public static class TweakCatalog
         },
         // Globális timer-felbontás kérések (Windows 11).
         new RegistryTweak(new TweakInfo("sys.timer", TweakCategory.System, Effect.Unknown,
-            Risk.Low, RequiresReboot: true, VerifyAfterReboot: false,
+            Risk.Low, NeedsReboot: true, Recommended: false,
             MinBuild: 22000),
             new RegSet(HKLM, @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel",
                 "GlobalTimerResolutionRequests", RegValue.DWord(1)))
@@ -168,7 +168,7 @@ public static class TweakCatalog
     public static IReadOnlyList<NicTweak> NicSettings =>
     [
         new NicTweak(new TweakInfo("nic.eee", TweakCategory.Network, Effect.Low, Risk.None,
-            RequiresReboot: false, VerifyAfterReboot: true),
+            NeedsReboot: false, Recommended: true),
             Medium: NicMedium.Wired, Baseline: false,
             // EEE / Green Ethernet kikapcsolása.
             [("*EEE", "0"), ("EEELinkAdvertisement", "0"), ("AdvancedEEE", "0"),
@@ -176,19 +176,19 @@ public static class TweakCatalog
             NicAdvice.Eee,
             "1"),
         new NicTweak(new TweakInfo("nic.intmod", TweakCategory.Network, Effect.Low, Risk.Low,
-            RequiresReboot: false, VerifyAfterReboot: false),
+            NeedsReboot: false, Recommended: false),
             Medium: NicMedium.Any, Baseline: false,
             // Interrupt Moderation kikapcsolása.
             [("*InterruptModeration", "0")],
             NicAdvice.InterruptModeration,
             "1"),
         new NicTweak(new TweakInfo("nic.suspend", TweakCategory.Network, Effect.ToMeasure, Risk.None,
-            RequiresReboot: false, VerifyAfterReboot: true),
+            NeedsReboot: false, Recommended: true),
             Medium: NicMedium.Any, Baseline: true,
             // Selective Suspend kikapcsolása.
             [("*SelectiveSuspend", "0")], NicAdvice.SelectiveSuspend, "1"),
         new NicTweak(new TweakInfo("nic.rss", TweakCategory.Network, Effect.Low, Risk.None,
-            RequiresReboot: false, VerifyAfterReboot: true, MinBuild: 0, true),
+            NeedsReboot: false, Recommended: true, MinBuild: 0, true),
             Medium: NicMedium.Any, Baseline: false,
             // Receive-Side Scaling bekapcsolása.
             [("*RSS", "1")], NicAdvice.Rss, "1"),
@@ -201,7 +201,7 @@ public static class TweakCatalog
     /// </summary>
     private static TweakInfo Adv(string id, Risk risk, bool reboot = false) =>
         new(id, TweakCategory.Network, Effect.Unknown, risk,
-            RequiresReboot: reboot, VerifyAfterReboot: false, Advanced: true);
+            NeedsReboot: reboot, Recommended: false, Advanced: true);
 
     /// <summary>Haladó NIC-beállítások: RSC, LSO, Flow Control, Receive Buffers.</summary>
     public static IReadOnlyList<NicTweak> AdvancedNicSettings =>
