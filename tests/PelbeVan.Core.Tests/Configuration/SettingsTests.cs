@@ -31,7 +31,7 @@ public class SettingsTests
         var s = Load(dir.Path);
 
         Assert.False(s.CheckUpdatesAtStartup);
-        Assert.Equal(["mirror.test"], s.UpdateHosts);
+        Assert.Equal(["mirror.test"], s.UpdateHosts!);
         Assert.NotNull(PelbeVanSettings.HttpsOrNull(s.UpdateFeedUrl));   // still the default
         Assert.Equal("/fr/signup", s.SignupUriFor("fr")!.AbsolutePath);
     }
