@@ -23,11 +23,13 @@ public static class NicAdvice
             ? new TweakAdvice(true, Text.Of("Advice.IntMod.Cores", pc.LogicalCores))
             : new TweakAdvice(false, Text.Of("Advice.IntMod.FewCores", pc.LogicalCores));
 
-    /// <summary>Suspend pauses matter most on a USB adapter.</summary>
+    /// <summary>Suspend pauses matter most on a USB adapter; a laptop keeps them for its battery.</summary>
     public static TweakAdvice? SelectiveSuspend(PcNetContext pc, TweakContext ctx) =>
         ctx.Memo.TryGetValue(NicReader.MemoKey, out var o) && o is IReadOnlyList<NicState> states && states.Any(s => s.Usb)
             ? new TweakAdvice(true, Text.Of("Advice.Suspend.Usb"))
-            : new TweakAdvice(pc.IsLaptop != true, Text.Of("Advice.Suspend"));
+            : pc.IsLaptop == true
+                ? new TweakAdvice(false, Text.Of("Advice.Suspend.Laptop"))
+                : new TweakAdvice(true, Text.Of("Advice.Suspend"));
 
     public static TweakAdvice? Rss(PcNetContext pc, TweakContext _) =>
         pc.LogicalCores >= ManyCores
