@@ -134,7 +134,7 @@ public sealed class TrafficMeter : IDisposable
                 // Only Process apps can be marked dead: silent for over 30 seconds and no live pid
                 // resolves to the key. Dead states stay in _apps and are still reported, with the
                 // flag set.
-                var dead = s.App.Kind == AppKind.Process && now - s.LastSeen > TimeSpan.FromSeconds(30)
+                var dead = s.App.Kind == AppKind.Program && now - s.LastSeen > TimeSpan.FromSeconds(30)
                            && !live.Contains(s.App.Key);
                 // An app that has just started reads low until the window fills. One second of
                 // 300,000 bytes still divides by 3.
