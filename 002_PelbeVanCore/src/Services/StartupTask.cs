@@ -1,0 +1,89 @@
+using System.IO;
+using System.Security;
+using System.Text;
+using PelbeVan.Core.Abstractions;
+using PelbeVan.Core.Localization;
+using PelbeVan.Core.Models;
+
+namespace PelbeVan.Core.Services;
+
+/// <summary>
+/// "Start with Windows": a scheduled task that starts the app in the tray at logon. Created
+/// through schtasks and journaled (kind <c>schtask</c>), so Backups can undo it; the task name
+/// is the one UndoEngine and UndoPolicy accept.
+/// </summary>
+public sealed class StartupTask
+{
+    public const string TaskName = @"\PelbeVan\PelbeVan Live";
+    public const string JournalId = "live.startup";
+    /// <summary>The command-line switch the task starts the app with.</summary>
+    public const string TrayArgument = "--tray";
+
+    private readonly IShell _shell;
+    private readonly ChangeJournal _journal;
+    private readonly string _tmpDir;
+
+    public StartupTask(IShell shell, ChangeJournal journal, string tmpDir)
+    { _shell = shell; _journal = journal; _tmpDir = tmpDir; }
+
+    /// <summary>Whether the task exists.</summary>
+    public async Task<bool> IsEnabledAsync(CancellationToken ct = default) =>
+        (await _shell.RunAsync("schtasks", $"/Query /TN \"{TaskName}\"", ct).ConfigureAwait(false)).Ok;
+
+    /// <summary>Task Scheduler XML: at this user's logon, with the highest rights the user has, no time limit.</summary>
+    public static string TaskXml(string exePath, string userId) => $"""
+        <?xml version="1.0" encoding="UTF-16"?>
+        <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
+          <Triggers><LogonTrigger><Enabled>true</Enabled><UserId>{SecurityElement.Escape(userId)}</UserId></LogonTrigger></Triggers>
+          <Principals><Principal id="Author"><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>
+          <Settings>
+            <MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy>
+            <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>
+            <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>
+            <ExecutionTimeLimit>PT0S</ExecutionTimeLimit>
+          </Settings>
+          <Actions Context="Author"><Exec><Command>{SecurityElement.Escape(exePath)}</Command><Arguments>{TrayArgument}</Arguments></Exec></Actions>
+        </Task>
+        """;
+
+    /// <summary>Creates (or replaces) the task. Throws a LocalizedException when schtasks fails.</summary>
+    public async Task EnableAsync(string exePath, CancellationToken ct = default)
+    {
+        await _journal.OperationLock.WaitAsync(ct).ConfigureAwait(false);
+        var xml = Path.Combine(_tmpDir, "pelbevan-live-task.xml");
+        try
+        {
+            var existed = _journal.Contains(JournalId);
+            // Journal first: a task that gets created is always recorded.
+            _journal.Replace(JournalId, "Start with Windows",
+                new UndoRecord { Kind = "schtask", Target = TaskName, Existed = false }, TaskName);
+            Directory.CreateDirectory(_tmpDir);
+            File.WriteAllText(xml, TaskXml(exePath, Environment.UserDomainName + "\\" + Environment.UserName), Encoding.Unicode);
+            var r = await _shell.RunAsync("schtasks", $"/Create /TN \"{TaskName}\" /XML \"{xml}\" /F", ct).ConfigureAwait(false);
+            if (!r.Ok)
+            {
+                if (!existed) _journal.Remove(JournalId);
+                throw new LocalizedException(Text.Of("Startup.CreateFailed", r.ErrorSummary));
+            }
+        }
+        finally
+        {
+            try { File.Delete(xml); } catch { }
+            _journal.OperationLock.Release();
+        }
+    }
+
+    /// <summary>Deletes the task; a task already gone counts as deleted. Then forgets the journal entry.</summary>
+    public async Task DisableAsync(CancellationToken ct = default)
+    {
+        await _journal.OperationLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var del = await _shell.RunAsync("schtasks", $"/Delete /TN \"{TaskName}\" /F", ct).ConfigureAwait(false);
+            if (!del.Ok && (await _shell.RunAsync("schtasks", $"/Query /TN \"{TaskName}\"", ct).ConfigureAwait(false)).Ok)
+                throw new LocalizedException(Text.Of("Startup.RemoveFailed", del.ErrorSummary));
+            _journal.Remove(JournalId);
+        }
+        finally { _journal.OperationLock.Release(); }
+    }
+}
