@@ -97,7 +97,7 @@ public sealed class GameLevers
             Save(pending.Concat(fresh).ToList());
             try
             {
-                await _tweaks.ApplyAsync(fresh, silent: true, ct: ct).ConfigureAwait(false);
+                await _tweaks.ApplyAsync(fresh, gameConsent: true, ct: ct).ConfigureAwait(false);
             }
             finally
             {
@@ -179,7 +179,7 @@ public sealed class GameLevers
         OperationResult result;
         try
         {
-            result = await _tweaks.ApplyAsync([tweakId], silent: true, ct: ct)
+            result = await _tweaks.ApplyAsync([tweakId], gameConsent: true, ct: ct)
                 .ConfigureAwait(false);
         }
         finally

@@ -84,7 +84,7 @@ public sealed class GpuPreferenceLever(IRegistry registry, ISessionAccount accou
         return LeverResult.Fail(Id, Text.Of("Lever.Reason.WriteFailed"));
     }
 
-    public Task<LeverResult> DisarmAsync(string? gameId, CancellationToken ct = default)
+    public Task<LeverResult> DisarmAsync(string? gameId = null, CancellationToken ct = default)
     {
         lock (_gate)
         {
@@ -162,10 +162,11 @@ public sealed class GpuPreferenceLever(IRegistry registry, ISessionAccount accou
     private static bool Same(RegValue? v, string? text) => text is null ? v is null : RegValue.Str(text).SameAs(v);
     private static bool SamePath(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     /// <summary>
-    /// Allows 1 to 100 chars of letters, digits, '-', '.' and '_'. char.IsLetterOrDigit also
+    /// Allows 1 to 110 chars of letters, digits, '-', '.', '_', ':' and the other characters an exe name
+    /// may hold (a user-added game is "user:" plus its exe). char.IsLetterOrDigit also
     /// accepts non-ASCII letters.
     /// </summary>
-    private static bool ValidId(string? id) => id is { Length: > 0 and <= 100 } && id.All(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_');
+    private static bool ValidId(string? id) => id is { Length: > 0 and <= 110 } && id.All(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_' or ':' or ' ' or '(' or ')' or '+');
 
     private List<Entry> Load()
     {
@@ -202,4 +203,4 @@ public sealed class GpuPreferenceLever(IRegistry registry, ISessionAccount accou
 /// <summary>
 ///     Jogo armado por uma alça por app: id do jogo, nome do executável e caminho completo dele em disco.
 /// </summary>
-public sealed record ArmedGame(string GameId, string Exe, string ExePath);
+public sealed record ArmedGame(string GameId, string Exe, string? ExePath);
