@@ -284,7 +284,7 @@ public sealed class AboutViewModel : ObservableObject
             License: _s.License.Status.State.ToString(),
             ConsentGranted: _s.SpeedConsentRemembered,
             ActiveProvider: _s.Speed.Name,
-            DailyBytesUsed: _s.SpeedUsage.UsedToday,
+            DailyTestsUsed: _s.SpeedUsage.UsedToday,
             Adapters: adapters,
             JournalTail: journal,
             ErrorLogTail: errorFiles), DateTimeOffset.Now);

@@ -580,7 +580,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         OnPropertyChanged(nameof(TestsLeftText));
         if (start == SpeedTestStart.Allowed) return true;
 
-        var message = start == SpeedTestStart.QuotaReached
+        var message = start == SpeedTestStart.DailyLimitReached
             ? Text.Of("MLab.DailyLimit", 40)
             : Text.Of("Dash.TestCancelled");
         SetSpeedError(message);
@@ -637,8 +637,8 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     private static string VerdictKey(Verdict v) => v switch
     {
         Verdict.Good => "Good",
-        Verdict.Warn => "Warn",
-        Verdict.Bad => "Bad",
+        Verdict.Watch => "Warn",
+        Verdict.Fix => "Bad",
         _ => "Muted",
     };
 

@@ -9,4 +9,6 @@ public enum HintTarget
     Optimize,
     GameMode,
     Box,
+    /// <summary>A hint with nowhere to go; last, so the others keep their values.</summary>
+    None,
 }
