@@ -96,7 +96,7 @@ public sealed class CheckupHistory
             {
                 if (!CheckupFixable.Is(id)) continue;
                 if (!_m.Last.TryGetValue(id, out var before) || before != CheckupState.ToDo) continue;
-                if (state is CheckupState.Ok or CheckupState.Fixed)
+                if (state is CheckupState.Ok)
                     fixes.Add(new(id, nowUtc, _m.LastToDo.TryGetValue(id, out var t) ? t : null));
             }
 

@@ -1,4 +1,4 @@
 namespace PelbeVan.Core.Checkup;
 
 /// <summary>Outcome of a fix, judged from measurements.</summary>
-public enum FixVerdict { TooFew, Same, Better, Worse }
+public enum FixVerdict { TooFewData, Neutral, Improved, Regressed }
