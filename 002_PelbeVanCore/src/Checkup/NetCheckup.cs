@@ -85,6 +85,33 @@ namespace PelbeVan.Core.Checkup
         };
 
         /// <summary>
+        /// The network half of the checkup, one card per point, recommendations first. A report
+        /// counts only while fresh and taken on the link in use now; the speed test only while
+        /// fresh.
+        /// </summary>
+        public static IReadOnlyList<CheckupItem> Build(NetCheckupInput input)
+        {
+            var usable = input.Report is { } report && Fresh(report.AtUtc, input.NowUtc, MaxReportAge)
+                && (input.OnWifi is null || report.WiFi == input.OnWifi);
+            var r = usable ? input.Report : null;
+            var test = input.SpeedTests.Where(t => Fresh(t.AtUtc, input.NowUtc, MaxSpeedTestAge))
+                .OrderByDescending(t => t.AtUtc).FirstOrDefault();
+            var down = LoadFrom(r?.Load, r?.AtUtc, test, false);
+            var up = LoadFrom(r?.LoadUp, r?.AtUtc, test, true);
+            var uplinkKnown = UploadRules.UplinkFrom(input.SpeedTests, input.NowUtc) is not null;
+
+            var items = new[]
+            {
+                CheckItem(input, usable), LinkItem(input, r), RouterItem(r), InternetItem(r),
+                QueueItem(down, false), QueueItem(up, true), GuardItem(up, input.NetLevers, uplinkKnown),
+                SpeedTestItem(input, uplinkKnown), DnsItem(r), MtuItem(r), UpdatesItem(input, down), DscpItem(input),
+                RegionItem(input.Region),
+            };
+            // OrderBy is stable, so cards of equal rank and impact keep the order above.
+            return items.OfType<CheckupItem>().OrderBy(i => StateRank(i.State)).ThenBy(i => i.Impact).ToList();
+        }
+
+        /// <summary>
         /// usable implies input.Report is set; Report! relies on it. When unusable, a report taken
         /// on the other link type wins over its age, and only when the current link is known.
         /// </summary>

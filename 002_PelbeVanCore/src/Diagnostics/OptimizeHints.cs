@@ -57,7 +57,7 @@ public static class OptimizeHints
 
         // Recommended-but-off tweaks - advanced/diagnostic entries don't generate a hint.
         var offCount = statuses.Count(s => s.Supported && !s.Applied && !s.Info.Advanced
-            && s.Info.Category == TweakCategory.Optimization
+            && s.Info.Category == TweakCategory.Network
             && (s.Advice?.Recommended ?? s.Info.Recommended)
             && turnedOff?.Contains(s.Info.Id) != true);
         // Per-tweak advice overrides the static Recommended flag, and persisted opt-outs are never

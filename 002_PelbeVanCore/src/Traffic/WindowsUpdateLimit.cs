@@ -32,6 +32,15 @@ public sealed class WindowsUpdateLimit
     /// </summary>
     public bool IsSetByPelbeVan => _journal.Contains(JournalId);
 
+    /// <summary>
+    /// For the checkup's updates card: PelbeVan's own lasting cap, a cap some other policy set,
+    /// or none.
+    /// </summary>
+    public Checkup.WuLimitStatus Status =>
+        IsSetByPelbeVan ? Checkup.WuLimitStatus.PelbeVanPermanent
+        : Current() is (null, null) ? Checkup.WuLimitStatus.None
+        : Checkup.WuLimitStatus.OtherPolicy;
+
     public async Task<OperationResult> SetAsync(uint kilobytesPerSecond, CancellationToken ct = default)
     {
         // 32 KB/s is 256 kbps and 1,250,000 KB/s is 10 Gbps (1000-byte KB), the same bounds
