@@ -5,7 +5,7 @@ using PelbeVan.Core.Pc;
 namespace PelbeVan.Core.Checkup;
 
 /// <summary>
-/// Pacote de entradas para <see cref="PcCheckupEngine.EvaluateAsync"/>.
+/// Pacote de entradas para <see cref="PcCheckup.Build"/>.
 /// </summary>
 public sealed record PcCheckupInputs
 {
