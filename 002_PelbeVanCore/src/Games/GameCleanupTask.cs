@@ -41,7 +41,7 @@ public sealed class GameCleanupTask
     /// Already armed for the same program and account: nothing to do.</summary>
     public async Task ArmAsync(string? exePath, string userSid, CancellationToken ct = default)
     {
-        if (exePath is null || !Path.IsPathFullyQualified(exePath) || !SidPattern.IsMatch(userSid ?? "")) return;
+        if (string.IsNullOrWhiteSpace(exePath) || !SidPattern.IsMatch(userSid ?? "")) return;
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
