@@ -102,6 +102,12 @@ public class PcLeverTests
         Assert.Equal(60, screen.Cur.Hz);
         Assert.False(after.Pending);
 
+        // A rate the user picked meanwhile is theirs: the record goes, the rate stays.
+        Assert.Equal(LeverStatus.Applied, after.RaiseFor(Game).Status);
+        screen.SetFrequency(144);
+        Assert.Equal(LeverStatus.Removed, after.Restore().Status);
+        Assert.Equal((144, false), (screen.Cur.Hz, after.Pending));
+
         Assert.Equal("Lever.Reason.DisplayMax", new DisplayRefresh(new FakeDisplayModes(Qhd60), dir.Path).RaiseFor(Game).Reason?.Key);
         screen.Desk = Qhd60 with { Hz = 165 };
         screen.Cur = new DisplayMode(1920, 1080, 240);
