@@ -83,7 +83,7 @@ public sealed class HistoryStore : IDisposable
 
     // ---------------------------------------------------------------- schema
 
-    /// <summary>Migrations, index = resulting schema version. Applied in order, each recorded in a
+    /// <summary>Migrations, index = starting schema version (Migrations[v] goes v → v+1). Applied in order, each recorded in a
     /// single transaction. Migrations are append-only.</summary>
     private static readonly string[] Migrations =
     {
