@@ -16,8 +16,6 @@ public sealed class StartupTask
 {
     public const string TaskName = @"\PelbeVan\PelbeVan Live";
     public const string JournalId = "live.startup";
-    /// <summary>The command-line switch the task starts the app with.</summary>
-    public const string TrayArgument = "--tray";
 
     private readonly IShell _shell;
     private readonly ChangeJournal _journal;
@@ -42,7 +40,7 @@ public sealed class StartupTask
             <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>
             <ExecutionTimeLimit>PT0S</ExecutionTimeLimit>
           </Settings>
-          <Actions Context="Author"><Exec><Command>{SecurityElement.Escape(exePath)}</Command><Arguments>{TrayArgument}</Arguments></Exec></Actions>
+          <Actions Context="Author"><Exec><Command>{SecurityElement.Escape(exePath)}</Command></Exec></Actions>
         </Task>
         """;
 
