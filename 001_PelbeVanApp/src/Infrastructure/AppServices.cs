@@ -178,10 +178,10 @@ public sealed class AppServices : IDisposable
         // prompt was never asked about is undone; once a game has been played (or skipped)
         // both go ahead.
         bool armedToo = includeArmed || !GameSettings.ProfileEnabled || !GameSettings.PcLevers;
-        try { if (armedToo && Nvidia.Pending) await Nvidia.DisarmAsync(); }
+        try { if (armedToo && Nvidia.Pending) await Nvidia.DisarmAsync(null); }
         catch (Exception ex) { App.LogError(ex); }
 
-        try { if (armedToo && GpuPref.Pending) await GpuPref.DisarmAsync(); }
+        try { if (armedToo && GpuPref.Pending) await GpuPref.DisarmAsync(null); }
         catch (Exception ex) { App.LogError(ex); }
 
         try { if (Levers.Pending().Count > 0) await Levers.RevertAsync(); }
@@ -389,7 +389,7 @@ public sealed class AppServices : IDisposable
         License = new LicenseService(
             new KeygenClient(_licenseHttp, cfg),
             new LicenseStore(
-                licensePath ?? Path.Combine(DataDirectory, "license.dat"),
+                licensePath ?? Path.Combine(_dataDir, "license.dat"),
                 new DpapiProtector()),
             new WindowsHardwareProbe(registry, shell),
             cfg);
@@ -558,10 +558,14 @@ public sealed class AppServices : IDisposable
 
     /// <summary>
     /// Settings Defaults() call this (safe off-UI) so the document opens in
-    /// the right language instead of flashing English then switching.
+    /// the right language instead of flashing English then switching. It runs
+    /// before <see cref="Create"/>, so it migrates first: an upgrade keeps its language.
     /// </summary>
     public static string ReadSavedLanguage()
-        => LoadSettings(DataDirectory).Language;
+    {
+        DataMigration.Migrate(LegacyDataDirectory, DataDirectory);
+        return LoadSettings(DataDirectory).Language;
+    }
 
     /// <summary>
     /// The embedded defaults merged with the data folder's <c>settings.json</c> -

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using PelbeVan.App.Settings;
 using PelbeVan.Core.Boost.Net;
 using PelbeVan.Core.Boost.Pc;
 using PelbeVan.Core.Diagnostics;
@@ -17,6 +16,7 @@ using DisplayOutcome = PelbeVan.Core.Pc.DisplayRefresh.Outcome;
 using NvidiaOutcome = PelbeVan.Core.Gpu.NvidiaLevers.Outcome;
 using GameLimit = PelbeVan.Core.Games.GameLimit;
 using FrameLimit = PelbeVan.Core.Frames.GameLimit;
+using Verdict = PelbeVan.Core.Frames.Verdict;
 
 namespace PelbeVan.App.Infrastructure;
 
@@ -81,7 +81,7 @@ public sealed class GameHost : IDisposable
 
     /// Whether the game profile is on and licensed - the one question "are the levers live?".
     public bool Enabled => _s.GameSettings.ProfileEnabled
-        && _s.Features.Allows(Feature.GameMode);
+        && _s.Features.Allows(Feature.GameProfile);
 
     public static GameHost? Instance { get; private set; }
 
@@ -116,9 +116,9 @@ public sealed class GameHost : IDisposable
         if (!_s.Nvidia.Pending && !_s.GpuPref.Pending) return;
         _ = Task.Run(async () =>
         {
-            try { if (_s.Nvidia.Pending) await _s.Nvidia.DisarmAsync(); }
+            try { if (_s.Nvidia.Pending) await _s.Nvidia.DisarmAsync(null); }
             catch (Exception ex) { App.LogError(ex); }
-            try { if (_s.GpuPref.Pending) await _s.GpuPref.DisarmAsync(); }
+            try { if (_s.GpuPref.Pending) await _s.GpuPref.DisarmAsync(null); }
             catch (Exception ex) { App.LogError(ex); }
         });
     }
@@ -223,7 +223,7 @@ public sealed class GameHost : IDisposable
         // Limit during game: uploaded once per session. Admin-only like the filter it needs.
         List<GameLimit> limits = gs.LimitDuringGame.Where(l => l.Enabled).ToList();
         if (limits.Count > 0 && _s.Facts.IsAdministrator
-            && _s.Features.Allows(Feature.GameBandwidth))
+            && _s.Features.Allows(Feature.AppLimiter))
         {
             // Read on the UI thread before the task starts, so this task waits for the previous
             // game's teardown.
@@ -553,14 +553,14 @@ public sealed class GameHost : IDisposable
         LeverResult nv = Armed(plan, "pc.nvidia")
             ? await _s.Nvidia.ArmAsync(armed)
             : await DisarmedAs(_s.Nvidia, game.Id, Unplanned(plan, "pc.nvidia"));
-        // Unlike the display, AlreadyApplied also counts as switched here.
-        LastNvidiaOutcome = nv.Status is LeverStatus.Applied or LeverStatus.AlreadyApplied
-            ? NvidiaOutcome.Switched
+        // Unlike the display, AlreadyInPlace also counts as applied here.
+        LastNvidiaOutcome = nv.Status is LeverStatus.Applied or LeverStatus.AlreadyInPlace
+            ? NvidiaOutcome.Applied
             : nv.Reason?.Key switch
             {
-                "Lever.Reason.NoNvidia" => NvidiaOutcome.NoNvidia,
+                "Lever.Reason.NoNvidia" => NvidiaOutcome.NoDriver,
                 "Lever.Reason.NoNvidiaProfile" => NvidiaOutcome.NoProfile,
-                _ => NvidiaOutcome.NotApplied,
+                _ => NvidiaOutcome.Failed,
             };
         results.Add(nv);
         results.Add(Armed(plan, "pc.gpupref")
@@ -674,14 +674,14 @@ public sealed class GameHost : IDisposable
         LeversTask = Task.Run(async () =>
         {
             try { await previous; } catch { /* a faulted previous round must not wedge this one */ }
-            try { if (_s.Nvidia.Pending) await _s.Nvidia.DisarmAsync(); }
+            try { if (_s.Nvidia.Pending) await _s.Nvidia.DisarmAsync(null); }
             catch (Exception ex) { App.LogError(ex); }
-            try { if (_s.GpuPref.Pending) await _s.GpuPref.DisarmAsync(); }
+            try { if (_s.GpuPref.Pending) await _s.GpuPref.DisarmAsync(null); }
             catch (Exception ex) { App.LogError(ex); }
         });
     }
 
-    private static LeverResult UserOff(string id) => new(id, LeverStatus.NotApplied,
+    private static LeverResult UserOff(string id) => new(id, LeverStatus.NotApplicable,
         Text.Of("Lever.Reason.UserOff"));
 
     private async Task<IReadOnlyList<LeverResult>> ApplyNetAsync(GameMatch game,
@@ -920,7 +920,7 @@ public sealed class GameHost : IDisposable
                 if (line.Top.Count > 0) lineLoad = line.Text;
                 // The Wi-Fi advice reads the default route; without one no statement is made.
                 TargetStats? route = _s.History.GetTargetStats(m.StartUtc, endUtc)
-                    .FirstOrDefault(t => t.Role == TargetRole.DefaultRoute);
+                    .FirstOrDefault(t => t.Role == TargetRole.Gateway);
                 if (route is not null)
                     wifiAdvice = WifiGameAdvice.Evaluate(_s.WifiLever.OnWifi(),
                         route.Sent, route.Lost, route.MedianMs, route.P95Ms, route.JitterMs);
@@ -970,11 +970,11 @@ public sealed class GameHost : IDisposable
         {
             Verdict.NotMeasured => Loc.T("Frames.NotMeasured"),
             Verdict.TooShort => Loc.T("Frames.TooShort"),
-            Verdict.BaselineStored => Loc.F("Frames.Baseline", N(a.AvgFps), N(a.Low1Fps),
+            Verdict.Baseline => Loc.F("Frames.Baseline", N(a.AvgFps), N(a.Low1Fps),
                 v.BaselineCount, 3),
-            Verdict.Improved => Loc.F("Frames.Gain", N(a.AvgFps), N(a.Low1Fps),
+            Verdict.Gain => Loc.F("Frames.Gain", N(a.AvgFps), N(a.Low1Fps),
                 P(v.DeltaLow1Pct.GetValueOrDefault()), v.MarginPct.ToString("0.#", Loc.Culture)),
-            Verdict.Regressed => Loc.F("Frames.Worse", N(a.AvgFps), N(a.Low1Fps),
+            Verdict.Worse => Loc.F("Frames.Worse", N(a.AvgFps), N(a.Low1Fps),
                 P(v.DeltaLow1Pct.GetValueOrDefault())),
             _ => v.DeltaLow1Pct is null
                 ? Loc.F("Frames.Measured", N(a.AvgFps), N(a.Low1Fps))
@@ -982,22 +982,22 @@ public sealed class GameHost : IDisposable
         };
         // Load is context, never a second lever; on the baseline it is the load that figure
         // was taken under.
-        if (v.Outcome is Verdict.BaselineStored or Verdict.NoChange or Verdict.NotMeasured)
+        if (v.Outcome is Verdict.Baseline or Verdict.NoChange or Verdict.NotMeasured)
         {
             // A dash stands in when the session has no GPU load.
             string load = a?.GpuLoad is { } g ? g.ToString("0", Loc.Culture) : "—";
             string bottleneck = v.Limit switch
             {
                 FrameLimit.Gpu => Loc.F("Frames.LimitGpu", load),
-                FrameLimit.Cpu => Loc.F("Frames.LimitCpu", load),
-                FrameLimit.Net => Loc.T("Frames.LimitNet"),
+                FrameLimit.CpuOrGame => Loc.F("Frames.LimitCpu", load),
+                FrameLimit.Connection => Loc.T("Frames.LimitNet"),
                 _ => "",
             };
             if (bottleneck.Length > 0) verdict += " " + bottleneck;
         }
         // Says so when the levers had just been switched off.
         if (v.LeversJustTurnedOff)
-            verdict += " " + Loc.T(v.Outcome == Verdict.Regressed ? "Frames.OffWorse" : "Frames.OffNoGain");
+            verdict += " " + Loc.T(v.Outcome == Verdict.Worse ? "Frames.OffWorse" : "Frames.OffNoGain");
         return verdict;
     }
 

@@ -94,7 +94,7 @@ public sealed class LiveHost : IDisposable
     {
         // ApplyLicense runs on every license change; the flag makes the traffic source start at
         // most once.
-        if (_trafficStarted || _disposed || !_s.Features.Allows(Core.Licensing.Feature.DataAwareness)) return;
+        if (_trafficStarted || _disposed || !_s.Features.Allows(Core.Licensing.Feature.AppTraffic)) return;
         _trafficStarted = true;
         Task.Run(() =>
         {
@@ -114,7 +114,7 @@ public sealed class LiveHost : IDisposable
     {
         try
         {
-            if (_s.Features.Allows(Core.Licensing.Feature.WifiAnalysis))
+            if (_s.Features.Allows(Core.Licensing.Feature.Wifi))
             {
                 var snap = _s.Wifi.Read();
                 // A null snapshot or one with limited access records nothing.
@@ -123,10 +123,10 @@ public sealed class LiveHost : IDisposable
                     _s.History.RecordWifi(DateTime.UtcNow, snap.RssiDbm, snap.SignalQuality, snap.Channel, snap.BandGhz);
                 }
             }
-            if (!_s.Features.Allows(Core.Licensing.Feature.DataCounters)) return;
+            if (!_s.Features.Allows(Core.Licensing.Feature.DataUsage)) return;
             _s.DataUsage.Sample();
             var st = _s.MonitorSettings;
-            if (st.DataQuotaGb <= 0 || !_s.Features.Allows(Core.Licensing.Feature.RedAlerts)) return;  // data is a red alert
+            if (st.DataQuotaGb <= 0 || !_s.Features.Allows(Core.Licensing.Feature.LiveAlerts)) return;  // data is a red alert
             var sum = _s.DataUsage.Summarize(st.DataResetDay);
             var period = sum.PeriodStart.ToString("yyyy-MM-dd");
             // A new period starts from level 0, so each billing period can warn again.
@@ -185,7 +185,7 @@ public sealed class LiveHost : IDisposable
             // Without admin rights neither the removal nor the reapply runs.
             if (!_s.Facts.IsAdministrator) return;
             await _s.Limiter.RemoveSessionLimitsAsync();
-            if (!_s.Features.Allows(Core.Licensing.Feature.BandwidthLimits)) return;
+            if (!_s.Features.Allows(Core.Licensing.Feature.AppLimiter)) return;
             await _s.Limiter.ReapplyAsync();
         }
         catch (Exception ex) { App.LogError(ex); }
@@ -197,7 +197,7 @@ public sealed class LiveHost : IDisposable
         Games?.Apply();
         // Same feature check as Describe, so losing the license both pauses monitoring and shows
         // Locked.
-        _s.Monitor.SetPaused(PauseReason.NoLicense, !_s.Features.Allows(Core.Licensing.Feature.LiveMonitoring));
+        _s.Monitor.SetPaused(PauseReason.Locked, !_s.Features.Allows(Core.Licensing.Feature.LiveMonitoring));
         var status = _s.License.Status;
         // Once per day, not on every status change.
         if (status.GraceEndingSoon)
@@ -318,12 +318,12 @@ public sealed class LiveHost : IDisposable
     {
         // Cheap filter first, so Decide only sees alert-worthy changes when red alerts are
         // licensed.
-        if (AlertPolicy.AlertKind(change) is null || !_s.Features.Allows(Core.Licensing.Feature.RedAlerts)) return;
+        if (AlertPolicy.AlertKind(change) is null || !_s.Features.Allows(Core.Licensing.Feature.LiveAlerts)) return;
         var alert = _s.Alerts.Decide(change, _s.MonitorSettings, NotificationState.AcceptsNotifications());
         if (alert is null) return;
 
         // Posted because this may run off the UI thread.
-        Ui.Post(() => _tray?.Notify(alert.Title.ToString(), alert.Body.ToString(), alert.Kind == LiveEventKind.Bad));
+        Ui.Post(() => _tray?.Notify(alert.Title.ToString(), alert.Body.ToString(), alert.Kind == LiveEventKind.Outage));
     }
 
     public void Dispose()

@@ -150,13 +150,13 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     public void OnHidden() => _visible = false;
 
     /// <summary>
-    /// Locked checks the Planner feature while CanModify checks Games; the two are independent of
+    /// Locked checks the AppTraffic feature while CanModify checks AppLimiter; the two are independent of
     /// each other.
     /// </summary>
-    public bool Locked => !_s.Features.Allows(Feature.Planner);
+    public bool Locked => !_s.Features.Allows(Feature.AppTraffic);
     public string LockText => Loc.F("Live.Locked", _s.License.Status.Message);
 
-    private bool CanModify => _s.Facts.IsAdministrator && _s.Features.Allows(Feature.Games);
+    private bool CanModify => _s.Facts.IsAdministrator && _s.Features.Allows(Feature.AppLimiter);
 
     /// <summary>
     /// Checks run in priority order: lock first, then a refused trace, then an engine that is not
@@ -558,7 +558,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     public string DataPeriodText { get => _dataPeriod; private set => Set(ref _dataPeriod, value); }
     public string DataPeriodLabel { get => _dataPeriodLabel; private set => Set(ref _dataPeriodLabel, value); }
     public string MeteredText { get => _meteredText; private set => Set(ref _meteredText, value); }
-    public bool DataLocked => !_s.Features.Allows(Feature.Alerts);
+    public bool DataLocked => !_s.Features.Allows(Feature.DataUsage);
     private string _quotaText = "", _resetDayText = "1", _quotaError = "";
     public string QuotaText { get => _quotaText; set => Set(ref _quotaText, value); }
     public string ResetDayText { get => _resetDayText; set => Set(ref _resetDayText, value); }

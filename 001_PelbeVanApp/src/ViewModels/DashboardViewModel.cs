@@ -7,7 +7,6 @@ using PelbeVan.Core.Localization;
 using PelbeVan.Core.Abstractions;
 using PelbeVan.Core.Models;
 using PelbeVan.Core.Services;
-using PelbeVan.Core.Services.System;
 using PelbeVan.Core.Traffic;
 
 namespace PelbeVan.App.ViewModels;

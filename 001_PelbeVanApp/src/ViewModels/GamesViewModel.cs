@@ -44,7 +44,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
         Editor = new LimitEditor(LimitRate.GamePresets, 256 * 1_000UL, 1_000_000_000UL, AddLimitAsync);
         ToggleProfileCommand = new RelayCommand(ToggleProfile, () => !Locked);
         MeasureRegionsCommand = new AsyncRelayCommand(MeasureAsync,
-            () => !_measuring && _s.Features.Allows(Feature.GameRegionProbe));
+            () => !_measuring && _s.Features.Allows(Feature.Regions));
         AddGameCommand = new RelayCommand(AddGame);
         BrowseGameCommand = new RelayCommand(BrowseGame);
         RemoveGameCommand = new RelayCommand(p => { if (p is GameRow g) RemoveGame(g); });
@@ -348,7 +348,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
 
     // ---- From a phone -------------------------------------------------------------------------
 
-    public bool PhoneLocked => !_s.Features.Allows(Feature.MobileDashboard);
+    public bool PhoneLocked => !_s.Features.Allows(Feature.PhonePage);
     public bool PhoneEnabled => _s.GameSettings.PhoneEnabled;
     public string PhoneButtonText => Loc.T(PhoneEnabled ? "Phone.Disable" : "Phone.Enable");
     public string PhoneStatusText { get; private set; } = "";
@@ -490,7 +490,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
         {
             // A limit is applied at once only with the profile on, administrator rights and the
             // feature allowed; turning off lifts it with no such conditions.
-            if (turnOn && _s.GameSettings.ProfileEnabled && _s.Facts.IsAdministrator && _s.Features.Allows(Feature.GameBoostTraffic))
+            if (turnOn && _s.GameSettings.ProfileEnabled && _s.Facts.IsAdministrator && _s.Features.Allows(Feature.AppLimiter))
                 await Task.Run(() => _s.Limiter.SetSessionAsync(row.Exe, row.Bps));
             else if (!turnOn)
                 await Task.Run(() => _s.Limiter.RemoveSessionLimitAsync(row.Exe));

@@ -84,9 +84,9 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     /// <summary>Headline state.</summary>
     public string StateText => Loc.T(St.State switch
     {
-        LicenseState.Valid => "LicState.Valid",
+        LicenseState.ValidOnline => "LicState.Valid",
         LicenseState.ValidOffline => "LicState.ValidOffline",
-        LicenseState.GraceExpired => "LicState.GraceExpired",
+        LicenseState.OfflineGraceExpired => "LicState.GraceExpired",
         LicenseState.Expired => "LicState.Expired",
         LicenseState.OtherMachine => "LicState.OtherMachine",
         LicenseState.Suspended => "LicState.Suspended",
@@ -96,14 +96,14 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     });
 
     /// <summary>
-    /// Idle gets its own key, while every state not listed, including GraceExpired and Expired,
+    /// NotSignedIn gets the Idle key, while every state not listed, including GraceExpired and Expired,
     /// falls to "Bad".
     /// </summary>
     public string StateKey => St.State switch
     {
-        LicenseState.Valid => "Good",
+        LicenseState.ValidOnline => "Good",
         LicenseState.ValidOffline => "Warn",
-        LicenseState.Idle => "Idle",
+        LicenseState.NotSignedIn => "Idle",
         _ => "Bad",
     };
 

@@ -2,12 +2,7 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Windows;
-using PelbeVan.App.Checks;
-using PelbeVan.App.Contracts;
 using PelbeVan.App.Infrastructure;
-using PelbeVan.App.Networking;
-using PelbeVan.App.Services;
-using PelbeVan.App.Storage;
 using WF = System.Windows.Forms;
 
 namespace PelbeVan.App.ViewModels;

@@ -681,7 +681,7 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
 
         // Priority order: a locked feature, then a monitoring pause, then offline, and only then
         // the live quality verdict.
-        if (!_s.Features.Allows(Feature.GameMode))
+        if (!_s.Features.Allows(Feature.GameProfile))
         {
             Headline = Loc.T("Play.Locked");
             HeadlineKey = "Idle";

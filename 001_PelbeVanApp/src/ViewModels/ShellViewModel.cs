@@ -221,13 +221,13 @@ public sealed class ShellViewModel : ObservableObject
     /// <summary>"Good"/"Warn"/"Bad" para o CaptionBar.</summary>
     public string LicenseKey => _services.License.Status.State switch
     {
-        Core.Licensing.LicenseState.Active => "Good",
-        Core.Licensing.LicenseState.Offline => "Warn",
+        Core.Licensing.LicenseState.ValidOnline => "Good",
+        Core.Licensing.LicenseState.ValidOffline => "Warn",
         _ => "Bad",
     };
 
     /// <summary>
-    /// Offline also counts as an issue, along with every state other than Active.
+    /// Offline also counts as an issue, along with every state other than ValidOnline.
     /// </summary>
     public bool LicenseIssue => LicenseKey != "Good";
 
@@ -236,9 +236,9 @@ public sealed class ShellViewModel : ObservableObject
     /// <summary>Texto do rótulo ao lado do ponto na CaptionBar.</summary>
     public string LicenseText => Loc.T(_services.License.Status.State switch
     {
-        Core.Licensing.LicenseState.Active => "Shell.LicenseActive",
-        Core.Licensing.LicenseState.Offline => "Shell.LicenseOffline",
-        Core.Licensing.LicenseState.NotActivated => "Shell.NotSignedIn",
+        Core.Licensing.LicenseState.ValidOnline => "Shell.LicenseActive",
+        Core.Licensing.LicenseState.ValidOffline => "Shell.LicenseOffline",
+        Core.Licensing.LicenseState.NotSignedIn => "Shell.NotSignedIn",
         _ => "Shell.LicenseInactive",
     });
 

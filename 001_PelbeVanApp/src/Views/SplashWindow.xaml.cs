@@ -30,7 +30,7 @@ public partial class SplashWindow : Window
             return;
         }
         // Start delays of 0, 150 and 280 ms stagger the logo, wordmark and tagline.
-        Animate(Logo,        Image.OpacityProperty,      0,   1,    0, 300);
+        Animate(Logo,        UIElement.OpacityProperty,     0,   1,    0, 300);
         Animate(LogoScale,   ScaleTransform.ScaleXProperty, 0.9, 1,  0, 300);
         Animate(LogoScale,   ScaleTransform.ScaleYProperty, 0.9, 1,  0, 300);
         Animate(Wordmark,    OpacityProperty,            0,   1,   150, 300);
