@@ -86,7 +86,11 @@ public sealed class AboutViewModel : ObservableObject
     {
         // The language goes into the address at click time, so a language switch after
         // construction is still honoured.
-        bool opened = WebLink.TryOpen(PelbeVanSettings.WithLanguage(url, Loc.Language), uri =>
+        bool opened;
+        // WebLink lets a launch failure through; here it counts as "browser failed".
+        try
+        {
+        opened = WebLink.TryOpen(PelbeVanSettings.WithLanguage(url, Loc.Language), uri =>
         {
             // In tests the hook gets the final absolute address and no browser starts.
             if (LaunchOverride is { } hook) { hook(uri.AbsoluteUri); return; }
@@ -94,6 +98,8 @@ public sealed class AboutViewModel : ObservableObject
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + uri.AbsoluteUri + "\"")
             { UseShellExecute = false });
         });
+        }
+        catch (Exception ex) { App.LogError(ex); opened = false; }
         _shell?.Status(Text.Of(opened ? "About.LinkOpened" : "Link.BrowserFailed"));
     }
 

@@ -347,7 +347,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     /// picked.
     /// </summary>
     private IEnumerable<AppChoice> DetectedApps() => _rows.Values.Select(r => r.App)
-        .Where(a => a.ExeName is not null && a.Kind == AppKind.Standard).Select(a => new AppChoice(a.ExeName!, a.DisplayName, a.ImagePath));
+        .Where(a => a.ExeName is not null && a.Kind == AppKind.Program).Select(a => new AppChoice(a.ExeName!, a.DisplayName, a.ImagePath));
 
     private bool _busy;
     /// <summary>
@@ -377,7 +377,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
         [new RecapSection(Loc.T("Limit.ConfirmHeader"),
             [Loc.F("Limit.Line1", exe, LimitRate.Of(bps)), Loc.T("Limit.Line2"),
              Loc.T("Limit.Line3"), Loc.T("Limit.Line4")])],
-        Loc.T("Limit.ConfirmNote"), Apply: Loc.T("Limit.Apply")));
+        Loc.T("Limit.ConfirmNote"), ConfirmText: Loc.T("Limit.Apply")));
 
     /// <summary>
     /// Switching a row off removes its cap with no confirmation and no CanModify check. Switching
@@ -542,7 +542,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
                     Loc.F("WuLimit.ConfirmTitle", LimitRate.Of(bps)), Loc.T("WuLimit.ConfirmIntro"),
                     [new RecapSection(Loc.T("Limit.ConfirmHeader"),
                         [Loc.F("WuLimit.Line1", kb, LimitRate.Of(bps)), Loc.T("WuLimit.Line2"), Loc.T("WuLimit.Line3")])],
-                    Loc.T("WuLimit.ConfirmNote"), Apply: Loc.T("Limit.Apply"))))
+                    Loc.T("WuLimit.ConfirmNote"), ConfirmText: Loc.T("Limit.Apply"))))
             {
                 _shell.Status(Text.Of("Limit.Cancelled")); return;
             }

@@ -115,6 +115,9 @@ public sealed class RatePicker : ObservableObject
         Changed?.Invoke();
     }
 
+    /// <summary>A rate is chosen (a chip or a valid custom value).</summary>
+    public bool HasSelection => _selected is not null;
+
     /// <summary>
     /// Clicking the selected chip clears the limit; any other chip replaces the selection.
     /// </summary>

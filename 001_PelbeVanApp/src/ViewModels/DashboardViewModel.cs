@@ -254,7 +254,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
             try
             {
                 var statuses = await Task.Run(() => _s.Tweaks.GetStatusAsync(ct: default,
-                    select: i => i.Category == TweakCategory.Network && !i.Advanced));
+                    filter: i => i.Category == TweakCategory.Network && !i.Advanced));
                 // Journal ids of the form "off.x" are reduced to "x", giving the set of tweaks the
                 // user switched off.
                 var disabled = _s.Journal.Entries
@@ -579,7 +579,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         OnPropertyChanged(nameof(TestsLeftText));
         if (start == SpeedTestStart.Allowed) return true;
 
-        var message = start == SpeedTestStart.QuotaReached
+        var message = start == SpeedTestStart.DailyLimitReached
             ? Text.Of("MLab.DailyLimit", 40)
             : Text.Of("Dash.TestCancelled");
         SetSpeedError(message);
@@ -636,8 +636,8 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     private static string VerdictKey(Verdict v) => v switch
     {
         Verdict.Good => "Good",
-        Verdict.Warn => "Warn",
-        Verdict.Bad => "Bad",
+        Verdict.Watch => "Warn",
+        Verdict.Fix => "Bad",
         _ => "Muted",
     };
 

@@ -4,6 +4,7 @@ using PelbeVan.Core.Frames;
 using PelbeVan.Core.Games;
 using PelbeVan.Core.Live;
 using PelbeVan.Core.Localization;
+using FrameLimit = PelbeVan.Core.Frames.GameLimit;
 
 namespace PelbeVan.App.ViewModels;
 
@@ -146,7 +147,7 @@ public sealed class GameReportViewModel : ObservableObject
                 ? Pct(Math.Round((s.Low1Fps - rLow) / rLow * 100, 1))
                 : "";
             // This follows the verdict outcome, not the sign of Low1Delta.
-            Low1Up = rep.Verdict.Outcome == Verdict.Better;
+            Low1Up = rep.Verdict.Outcome == Verdict.Gain;
             FrameDelta = rep.RefFrameMs is { } rMs && s.Levers
                 ? Pct(Math.Round((s.AvgFrameMs - rMs) / rMs * 100, 1))
                 : "";
@@ -185,9 +186,9 @@ public sealed class GameReportViewModel : ObservableObject
             var gpu = s.GpuLoad is { } gl ? gl.ToString("0", Loc.Culture) : "—";
             (HasLimit, LimitTitle, LimitText) = bound switch
             {
-                GameLimit.GpuBound => (true, Loc.T("Report.LimitGpu"), Loc.F("Report.LimitGpuText", gpu)),
-                GameLimit.CpuBound => (true, Loc.T("Report.LimitCpu"), Loc.F("Report.LimitCpuText", gpu)),
-                GameLimit.Network => (true, Loc.T("Report.LimitNet"), Loc.T("Report.LimitNetText")),
+                FrameLimit.Gpu => (true, Loc.T("Report.LimitGpu"), Loc.F("Report.LimitGpuText", gpu)),
+                FrameLimit.CpuOrGame => (true, Loc.T("Report.LimitCpu"), Loc.F("Report.LimitCpuText", gpu)),
+                FrameLimit.Connection => (true, Loc.T("Report.LimitNet"), Loc.T("Report.LimitNetText")),
                 _ => (false, "", ""),
             };
         }
@@ -221,11 +222,11 @@ public sealed class GameReportViewModel : ObservableObject
         var v = rep.Verdict;
         return v.Outcome switch
         {
-            Verdict.Better => (true, Pct(v.DeltaLow1Pct ?? 0), Loc.T("Report.Gain"), Loc.F("Report.GainSub", v.BaselineCount), "Good"),
+            Verdict.Gain => (true, Pct(v.DeltaLow1Pct ?? 0), Loc.T("Report.Gain"), Loc.F("Report.GainSub", v.BaselineCount), "Good"),
             Verdict.Worse => (true, Pct(v.DeltaLow1Pct ?? 0), Loc.T("Report.Worse"), Loc.F("Report.GainSub", v.BaselineCount), "Bad"),
             Verdict.NoChange when v.DeltaLow1Pct is { } d => (true, Pct(d), Loc.T("Report.NoChange"),
                 Loc.F("Report.NoChangeSub", v.MarginPct.ToString("0.#", Loc.Culture)), "Text"),
-            Verdict.NoBaseline => (true,
+            Verdict.Baseline => (true,
                 $"{Math.Min(v.BaselineCount, 3)}/3",
                 Loc.T("Report.Baseline"), Loc.T("Report.BaselineSub"), "Accent"),
             _ => (true, N(rep.Session.AvgFps), Loc.T("Report.Measured"), Loc.T("Report.MeasuredSub"), "Text"),

@@ -463,7 +463,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
     }
 
     private IEnumerable<AppChoice> DetectedApps() => (_s.Traffic.Last?.Apps ?? [])
-        .Select(a => a.App).Where(a => a.ExeName is not null && a.Kind == AppKind.Executable)
+        .Select(a => a.App).Where(a => a.ExeName is not null && a.Kind == AppKind.Program)
         .Select(a => new AppChoice(a.ExeName!, a.DisplayName, a.ImagePath));
 
     /// <summary>The confirmation of a game limit, with the cap spelled out.</summary>

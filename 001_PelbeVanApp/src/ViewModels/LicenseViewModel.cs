@@ -228,7 +228,7 @@ public sealed class LicenseViewModel : ObservableObject, IPage
             await _shell.RunBusyAsync(Text.Of("Lic.SigningIn"), async () =>
             {
                 // The code is only sent once the server has asked for it.
-                var r = await Task.Run(() => _s.License.SignInAsync(Email, password, OtpVisible ? Otp : null));
+                var r = await Task.Run(() => _s.License.SignInAsync(Email, password, OtpVisible ? Otp : null, ""));
                 password = "";
 
                 // The password box is left filled so the user can resubmit with the code.

@@ -43,7 +43,7 @@ public NetworkViewModel(AppServices services, ShellViewModel shell)
         _s = services;
         _shell = shell;
 
-        Group = new TweakGroup(services, TweakCategory.Network, parametersOnly: true,
+        Group = new TweakGroup(services, TweakCategory.Network, hideUnsupported: true,
             filter: i => !i.Advanced);
         Group.PendingChanged += () =>
         {
@@ -52,7 +52,7 @@ public NetworkViewModel(AppServices services, ShellViewModel shell)
             CommandManager.InvalidateRequerySuggested();
         };
 
-        Advanced = new TweakGroup(services, TweakCategory.Network, parametersOnly: true,
+        Advanced = new TweakGroup(services, TweakCategory.Network, hideUnsupported: true,
             filter: i => i.Advanced);
         Advanced.PendingChanged += () =>
         {

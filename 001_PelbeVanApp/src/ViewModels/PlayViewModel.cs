@@ -189,20 +189,20 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
         var gauges = new List<GaugeRow>
         {
             new(Loc.T("Stat.Ping"), Ping, Loc.T("Unit.Ms"),
-               fill: answered > 0 ? st.AvgMs / 150 : 0, key: pingKey, verdict: Verdict(pingKey), sub: PingCaption),
+               Fill: answered > 0 ? st.AvgMs / 150 : 0, StateKey: pingKey, Verdict: Verdict(pingKey), Sub: PingCaption),
             new(Loc.T("Stat.Jitter"), Jitter, Loc.T("Unit.Ms"),
-               fill: answered > 1 ? st.JitterMs / 37.5 : 0, key: jitterKey, verdict: Verdict(jitterKey), sub: JitterCaption),
+               Fill: answered > 1 ? st.JitterMs / 37.5 : 0, StateKey: jitterKey, Verdict: Verdict(jitterKey), Sub: JitterCaption),
             new(Loc.T("Stat.Loss"), Loss, "%",
-               fill: st.Sent > 0 ? st.LossPercent / 4.5 : 0, key: lossKey, verdict: Verdict(lossKey), sub: LossCaption),
+               Fill: st.Sent > 0 ? st.LossPercent / 4.5 : 0, StateKey: lossKey, Verdict: Verdict(lossKey), Sub: LossCaption),
         };
         var fpsValue = HasLastGame && LastAvg.Length > 0;
         // The FPS value is parsed back from the culture-formatted LastAvg, with 360 fps as a full
         // bar, so 144 fps gives 0.4. LastAvg comes from LoadLastGame, not from the live ticks.
         gauges.Add(new GaugeRow(Loc.T("Gauge.Fps"), fpsValue ? LastAvg : "—", "",
-            fill: fpsValue && double.TryParse(LastAvg, System.Globalization.NumberStyles.Number, Loc.Culture, out var fps) ? fps / 360 : 0,
-            key: fpsValue ? "Text" : "Idle",
-            verdict: fpsValue ? Loc.F("Gauge.Low1", LastLow1) : Loc.T("Gauge.Waiting"),
-            sub: Loc.T(fpsValue ? "Gauge.FpsSub" : "Gauge.FpsNone")));
+            Fill: fpsValue && double.TryParse(LastAvg, System.Globalization.NumberStyles.Number, Loc.Culture, out var fps) ? fps / 360 : 0,
+            StateKey: fpsValue ? "Text" : "Idle",
+            Verdict: fpsValue ? Loc.F("Gauge.Low1", LastLow1) : Loc.T("Gauge.Waiting"),
+            Sub: Loc.T(fpsValue ? "Gauge.FpsSub" : "Gauge.FpsNone")));
 
         Gauges = gauges;
     }
@@ -471,7 +471,7 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
                 rows.Add(new LeverRow("",
                     Loc.T($"Lever.{r.Id}.Title"),
                     r.Reason?.ToString() is { Length: > 0 } reason ? reason : Loc.T($"Lever.{r.Id}.Desc"),
-                    r.Status is Core.Games.LeverStatus.On or Core.Games.LeverStatus.Placed));
+                    r.Status is Core.Games.LeverStatus.Applied or Core.Games.LeverStatus.AlreadyInPlace));
             }
             // Rows from the frame-stats check or the host's lever results win. The pending items
             // below are listed only when there are none.
@@ -691,7 +691,7 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
             Headline = Loc.T("Play.Paused");
             HeadlineKey = "Idle";
         }
-        else if (_s.Monitor.State == MonitorState.Offline)
+        else if (_s.Monitor.State == MonitorState.NoNetwork)
         {
             Headline = Loc.T("Play.NoNetwork");
             HeadlineKey = "Bad";

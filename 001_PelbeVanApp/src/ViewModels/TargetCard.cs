@@ -50,7 +50,7 @@ public sealed class TargetCard : ObservableObject
 	/// <summary>
 	/// Judul kartu: router diberi label, target lain cukup alamatnya.
 	/// </summary>
-	public string Name => Role != TargetRole.Router
+	public string Name => Role != TargetRole.Gateway
 		? Address
 		: Loc.F("Live.RouterTarget", Address);
 

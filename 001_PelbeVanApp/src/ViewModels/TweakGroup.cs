@@ -43,16 +43,16 @@ public sealed class TweakItemViewModel : ObservableObject
 
     public bool NeedsReboot => Info.NeedsReboot;
 
-    public bool ShowEffect => Info.Effect == Effect.NotVisible;
+    public bool ShowEffect => Info.Effect == Effect.Low;
     public string EffectText => Loc.T(Info.EffectKey);
     public string EffectTip => Loc.T(Info.EffectKey + ".Tip");
 
     public string RiskText => Loc.T(Info.RiskKey);
     public string RiskTip => Loc.T(Info.RiskKey + ".Tip");
     /// <summary>
-    /// Any risk other than Safe or May gets the muted colour.
+    /// Any risk other than None or Low gets the muted colour.
     /// </summary>
-    public string RiskColorKey => Info.Risk switch { Risk.Safe => "Good", Risk.May => "Warn", _ => "Muted" };
+    public string RiskColorKey => Info.Risk switch { Risk.None => "Good", Risk.Low => "Warn", _ => "Muted" };
 
     // tweak enabled outside + toggling is not available - show badge instead
     public bool IsExternal => Supported && Applied && !InJournal && !_canTurnOff;

@@ -9,4 +9,6 @@ public enum HintTarget
     Optimize,
     GameMode,
     Box,
+    /// <summary>A hint with nowhere to go: it shows no button.</summary>
+    None,
 }
