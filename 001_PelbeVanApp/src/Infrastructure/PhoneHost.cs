@@ -213,7 +213,8 @@ function f(v,u){return v===null||v===undefined?'—':v+u}
 async function tick(){try{const r=await fetch('data',{cache:'no-store'});const d=await r.json();
 document.getElementById('q').textContent=d.offline?off:d.quality;
 document.getElementById('p').textContent=f(d.ping,' ms');document.getElementById('j').textContent=f(d.jitter,' ms');
-document.getElementById('s').textContent=f(d.loss,' %');}catch(e){document.getElementById('q').textContent=off}}
+document.getElementById('s').textContent=f(d.loss,' %');}catch(e){document.getElementById('q').textContent=off}
+}
 tick();setInterval(tick,2000);
 </script></body></html>
 """;
