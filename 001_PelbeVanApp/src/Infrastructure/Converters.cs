@@ -17,8 +17,17 @@ public sealed class StateBrushConverter : IValueConverter
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         var key = value as string is { Length: > 0 } k ? k : "Idle";
-        // "Live" has no brush of its own: it is the accent.
-        if (key == "Live") key = "Accent";
+        // Keys with no brush of their own: "Live" is the accent, the target-card health keys map
+        // onto the four states.
+        key = key switch
+        {
+            "Live" => "Accent",
+            "Healthy" => "Good",
+            "Degraded" or "Host" => "Warn",
+            "Down" or "NoNetwork" => "Bad",
+            "Settling" => "Idle",
+            _ => key,
+        };
         var name = key + (Soft ? "SoftBrush" : "Brush");
         return Application.Current?.TryFindResource(name) as Brush
                ?? Application.Current?.TryFindResource(Soft ? "IdleSoftBrush" : "IdleBrush") as Brush
