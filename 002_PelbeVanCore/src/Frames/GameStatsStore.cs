@@ -49,8 +49,8 @@ public sealed class GameStatsStore
                     .Select(s => s.Spread is { IsValid: false } ? s with { Spread = null } : s).ToList();
             }
             foreach (var r in d.Values) Trim(r);
-            // Game ids that are empty or over 40 characters are discarded.
-            return d.Where(kv => kv.Key.Length is > 0 and <= 40).ToDictionary(kv => kv.Key, kv => kv.Value);
+            // Game ids that are empty or over 110 characters ("user:" plus an exe name) are discarded.
+            return d.Where(kv => kv.Key.Length is > 0 and <= 110).ToDictionary(kv => kv.Key, kv => kv.Value);
         }
         catch { return new(); }
     }

@@ -10,7 +10,7 @@ public sealed class GameLimit
     public string Exe { get; set; } = "";
     public bool Enabled { get; set; } = true;
 
-    /// <summary>The during-game ceiling in ABSOLUTE BYTES per second. 0 = uncapped.</summary>
+    /// <summary>The during-game ceiling in bits per second. 0 = uncapped.</summary>
     public ulong Bps { get; set; }
 
     /// <summary>Legacy Mbit/s field (older settings files): read as migrate-on-load @ 1000000.

@@ -15,7 +15,7 @@ public sealed record GameSummary(
     int Outages,
     int Spikes,
     int LossPeriods,
-    string TopApp,
+    string? TopApp,
     long TopAppBytes,
     int Samples)
 {
@@ -50,7 +50,7 @@ public sealed record GameSummary(
             events.Count(e => e.Kind == LiveEventKind.Outage),
             events.Count(e => e.Kind == LiveEventKind.Spike),
             events.Count(e => e.Kind == LiveEventKind.Loss),
-            top.Process!,
+            top.Process,
             top.Down + top.Up,
             stats.Sum(s => s.Sent));
     }

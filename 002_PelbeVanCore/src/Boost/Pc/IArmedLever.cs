@@ -16,5 +16,5 @@ public interface IArmedLever
     /// Several games can hold the switch at once; disarming one is keyed only by its game ID.
     /// </summary>
     Task<LeverResult> ArmAsync(ArmedGame game, CancellationToken ct = default);
-    Task<LeverResult> DisarmAsync(string gameId, CancellationToken ct = default);
+    Task<LeverResult> DisarmAsync(string? gameId = null, CancellationToken ct = default);
 }
