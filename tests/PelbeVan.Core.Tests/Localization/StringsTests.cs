@@ -1,8 +1,10 @@
 using System.Collections;
 using System.Globalization;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using PelbeVan.Core.Boost.Pc;
+using PelbeVan.Core.Checkup;
 using PelbeVan.Core.Live;
 using PelbeVan.Core.Localization;
 using PelbeVan.Core.Models;
@@ -13,6 +15,7 @@ public class StringsTests
 {
     static readonly Regex KeyShape = new(@"^[A-Z][A-Za-z0-9]*(\.[A-Za-z0-9_]+)+$");
     static readonly Regex Call = new(@"\b(Text\.Of|Loc\.T|Loc\.F|Loc\.Get)\s*\(");
+    static readonly Regex BuiltPrefix = new(@"\$?""([A-Z][\w.]*\.)(?:""\s*\+|\{)");
     static readonly Regex Placeholder = new(@"(?<!\{)\{(\d+)(?:[,:][^}]*)?\}");
 
     /// <summary>
@@ -28,7 +31,10 @@ public class StringsTests
             .Cast<DictionaryEntry>().ToDictionary(e => (string)e.Key, e => (string)e.Value!);
         var prefixes = bundle.Keys.Select(k => k[..k.IndexOf('.')]).ToHashSet();
         var used = new Dictionary<string, int>();
-        void Use(string key, int args) => used[key] = Math.Max(args, used.GetValueOrDefault(key));
+        void Use(string key, int args = 0) => used[key] = Math.Max(args, used.GetValueOrDefault(key));
+        var built = new HashSet<string>();
+        var family = new HashSet<string>();
+        void Fam(string key, int args = 0) { family.Add(key); Use(key, args); }
 
         var root = Root();
         string Src(string path) => File.ReadAllText(Path.Combine(root, "002_PelbeVanCore/src", path));
@@ -39,7 +45,7 @@ public class StringsTests
         {
             if (file.EndsWith(".xaml"))
                 foreach (Match m in Regex.Matches(File.ReadAllText(file), @"Key=([A-Za-z0-9_.]+)"))
-                    if (KeyShape.IsMatch(m.Groups[1].Value)) Use(m.Groups[1].Value, 0);
+                    if (KeyShape.IsMatch(m.Groups[1].Value)) Use(m.Groups[1].Value);
             if (!file.EndsWith(".cs")) continue;
             var code = StripComments(File.ReadAllText(file));
             foreach (Match m in Call.Matches(code))
@@ -47,36 +53,61 @@ public class StringsTests
                 var args = Arguments(code, m.Index + m.Length);
                 var count = m.Groups[1].Value is "Text.Of" or "Loc.F" ? args.Count - 1 : 0;
                 foreach (var key in LiteralKeys(args[0])) Use(key, count);
+                foreach (Match p in BuiltPrefix.Matches(args[0])) built.Add(p.Groups[1].Value);
             }
             foreach (var key in LiteralKeys(code).Where(k => prefixes.Contains(k[..k.IndexOf('.')])))
-                Use(key, 0);
+                Use(key);
         }
 
-        foreach (var n in Enum.GetNames<Effect>()) { Use("Effect." + n, 0); Use("Effect." + n + ".Tip", 0); }
-        foreach (var n in Enum.GetNames<Risk>()) { Use("Risk." + n, 0); Use("Risk." + n + ".Tip", 0); }
-        foreach (var n in Enum.GetNames<PelbeVan.Core.Diagnostics.Verdict>()) Use("Verdict." + n, 0);
-        foreach (var n in Enum.GetNames<OutageScope>()) Use("Scope." + n, 0);
-        foreach (var n in Enum.GetNames<LiveEventKind>()) Use("Alert.Title." + n, 0);
+        foreach (var n in Enum.GetNames<Effect>()) { Fam("Effect." + n); Fam("Effect." + n + ".Tip"); }
+        foreach (var n in Enum.GetNames<Risk>()) { Fam("Risk." + n); Fam("Risk." + n + ".Tip"); }
+        foreach (var n in Enum.GetNames<PelbeVan.Core.Diagnostics.Verdict>()) Fam("Verdict." + n);
+        foreach (var n in Enum.GetNames<OutageScope>()) { Fam("Scope." + n); Fam("Live.Scope." + n); }
+        foreach (var n in Enum.GetNames<LiveEventKind>()) { Fam("Alert.Title." + n); Fam("Live.Kind." + n); }
+        foreach (var n in Enum.GetNames<CheckupImpact>()) Fam("Pc.Impact." + n);
+        foreach (var n in Enum.GetNames<CheckupArea>()) Fam("Pc.Area." + n);
+        foreach (var n in Enum.GetNames<FixVerdict>()) Fam("Pc.Fix." + n, 2);
         foreach (Match m in Regex.Matches(Src("Diagnostics/ConnectionAnalysis.cs"), @"new Finding\(""(\w+)"""))
-            Use("Check.Area." + m.Groups[1].Value, 0);
+            Fam("Check.Area." + m.Groups[1].Value);
         foreach (Match m in Regex.Matches(Src("Tweaks/TweakCatalog.cs"), @"(?:Adv|TweakInfo)\(""([a-z]+\.[a-z0-9]+)"""))
-        { Use("Tweak." + m.Groups[1].Value + ".Title", 0); Use("Tweak." + m.Groups[1].Value + ".Desc", 0); }
+        { Fam("Tweak." + m.Groups[1].Value + ".Title"); Fam("Tweak." + m.Groups[1].Value + ".Desc"); }
         var netLevers = Directory.EnumerateFiles(Path.Combine(root, "002_PelbeVanCore/src/Boost/Net"), "*.cs")
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"LeverId = ""(net\.\w+)""").Select(m => m.Groups[1].Value));
         foreach (var id in PcLevers.All.Concat(netLevers))
-        { Use($"Lever.{id}.Title", 0); Use($"Lever.{id}.Desc", 0); }
-        foreach (var id in PcLevers.All.Concat(["net.upload", "net.updates", "net.dscp"])) Use($"Lever.{id}.What", 0);
+        { Fam($"Lever.{id}.Title"); Fam($"Lever.{id}.Desc"); }
+        foreach (var id in PcLevers.All.Concat(["net.upload", "net.updates", "net.dscp"])) Fam($"Lever.{id}.What");
         foreach (Match m in Regex.Matches(Src("Checkup/PcCheckup.cs"), @"\[""(\w+)""\] = \[([^\]]*)\]"))
             foreach (Match part in Regex.Matches(m.Groups[2].Value, @"""(\w+)"""))
-                Use($"Checkup.Pc.{m.Groups[1].Value}.{part.Groups[1].Value}", 0);
-        foreach (var k in new[] { "Lic.OtherPc", "Lic.HardwareChanged" }) { Use(k + "ResetOn", 1); Use(k + "ResetNow", 0); }
+                Fam($"Checkup.Pc.{m.Groups[1].Value}.{part.Groups[1].Value}");
+        foreach (var k in new[] { "Lic.OtherPc", "Lic.HardwareChanged" }) { Fam(k + "ResetOn", 1); Fam(k + "ResetNow"); }
+
+        // Data files: a game-config check's texts, a PC rule's title and detail.
+        var advice = Path.Combine(root, "002_PelbeVanCore/src/Games/game-config-advice.json");
+        if (File.Exists(advice))
+            foreach (var check in JsonNode.Parse(File.ReadAllText(advice))!["files"]!.AsArray()
+                         .SelectMany(f => f!["checks"]!.AsArray()))
+            {
+                var key = "Checkup.Game." + (string)check!["id"]!;
+                foreach (var part in new[] { "Title", "Detail", "Ok" }
+                             .Concat(Enumerable.Range(1, (int)check["steps"]!).Select(n => "Step" + n)))
+                    Fam(key + "." + part);
+            }
+        var rules = Path.Combine(root, "002_PelbeVanCore/src/Pc/pc-rules.json");
+        if (File.Exists(rules))
+            foreach (var rule in JsonNode.Parse(File.ReadAllText(rules))!["rules"]!.AsArray())
+            {
+                Fam("PcRule." + (string)rule!["id"]! + ".Title");
+                Fam("PcRule." + (string)rule["id"]! + ".Detail", rule["args"]?.AsArray().Count ?? 0);
+            }
 
         var missing = used.Keys.Where(k => !bundle.ContainsKey(k)).Order().ToList();
         var short_ = used.Where(u => bundle.TryGetValue(u.Key, out var v) && u.Value > 0
                 && Placeholder.Matches(v).Select(p => p.Groups[1].Value).Distinct().Count() < u.Value)
             .Select(u => $"{u.Key} ({u.Value} values)").Order().ToList();
+        var unbuilt = built.Where(p => !family.Any(k => k.StartsWith(p, StringComparison.Ordinal))).Order().ToList();
         Assert.True(used.Count > 1000, $"only {used.Count} keys found: the source walk is broken");
         Assert.True(missing.Count == 0, "missing from Strings.resx: " + string.Join(", ", missing));
+        Assert.True(unbuilt.Count == 0, "keys built at run time from a prefix this test does not enumerate: " + string.Join(", ", unbuilt));
         Assert.True(short_.Count == 0, "fewer placeholders than values passed: " + string.Join(", ", short_));
     }
 
