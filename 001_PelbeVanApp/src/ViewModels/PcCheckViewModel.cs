@@ -114,12 +114,8 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         IReadOnlyList<CheckupItem> net = [];
         try
         {
-            var (c, d) = _s.WuLimit.Current();
-            var wu = _s.WuLimit.IsSetByPelbeVan ? WuLimitStatus.PelbeVanPermanent
-                : c is not null || d is not null ? WuLimitStatus.OtherPolicy
-                : WuLimitStatus.None;
-            net = NetCheckup.Build(new NetCheckupInput(now, _s.LastConnectionReport!, _s.SpeedHistory.Items,
-                _s.WifiLever.OnWifi(), _s.Wifi.Read(), games.NetLevers, games.NetDscp, wu));
+            net = NetCheckup.Build(new NetCheckupInput(now, _s.LastConnectionReport, _s.SpeedHistory.Items,
+                _s.WifiLever.OnWifi(), _s.Wifi.Read(), games.NetLevers, games.NetDscp, _s.WuLimit.Status));
         }
         catch (Exception ex) { App.LogError(ex); }
 
