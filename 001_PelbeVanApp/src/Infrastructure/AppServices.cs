@@ -241,8 +241,8 @@ public sealed class AppServices : IDisposable
         catch { return null; }   // name denied - run unguarded rather than not at all
     }
 
-    /// <summary>The record a game evidence prompt reads, kept beside the game
-    /// evidence store.</summary>
+    /// <summary>The run-once entry that relaunches the app to undo a game session
+    /// a crash left behind; armed before a lever writes, disarmed once nothing is pending.</summary>
     public GameCleanupTask GameCleanup { get; }
 
     /// <summary>The most recent Network diagnostics report - scored, and recorded
@@ -318,14 +318,14 @@ public sealed class AppServices : IDisposable
         GameSettingsChanged?.Invoke();
     }
 
-    /// <summary>Raised when game settings are saved, so suspended pieces (the
-    /// Phone Link owner-only lock paused while Play was open) re-apply now
-    /// instead of at the next restore. App wires this.</summary>
+    /// <summary>Raised when game settings are saved, so dependent pieces (the
+    /// phone dashboard, which PhoneHost starts or stops from it) re-apply now
+    /// instead of at the next restore.</summary>
     public event Action? GameSettingsChanged;
 
     /// <summary>
-    /// Disables Phone Link blocking and reports whether it was on - the caller
-    /// may need to relaunch a playing Phone Link so the change takes effect.
+    /// Turns the phone dashboard off and reports whether it was on, so a restore
+    /// that removed its firewall rule does not leave the option claiming it runs.
     /// </summary>
     public bool TurnPhoneOffAfterRestore()
     {
@@ -568,7 +568,7 @@ public sealed class AppServices : IDisposable
     }
 
     /// <summary>
-    /// The embedded defaults merged with the data folder's <c>settings.json</c> -
+    /// The embedded defaults merged with the data folder's <c>pelbevan.settings.json</c> -
     /// the defaults alone when there is none or it will not read.
     /// </summary>
     private static PelbeVanSettings LoadSettings(string dataDir)

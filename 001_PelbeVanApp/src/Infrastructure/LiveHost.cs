@@ -53,7 +53,7 @@ public sealed class LiveHost : IDisposable
         _s.Monitor.StateChanged += () => Ui.Post(() => UpdateTray(true));
         _s.Monitor.EventChanged += OnEvent;
         _s.License.StatusChanged += (_, _) => Ui.Post(ApplyLicense);
-        Loc.LanguageChanged += () => UpdateTray(true);
+        Loc.LanguageChanged += OnLanguageChanged;
 
         _power = new PowerWatcher();
         _power.SleepChanged += sleeping => _s.Monitor.SetPaused(PauseReason.Sleep, sleeping);
@@ -87,6 +87,8 @@ public sealed class LiveHost : IDisposable
         _licenseTimer.Start();
         _ = RefreshLicenseAsync();
     }
+
+    void OnLanguageChanged() => UpdateTray(true);
 
     public void ApplyBattery() => _s.Monitor.SetPaused(PauseReason.Battery, PowerWatcher.OnBattery() && _s.MonitorSettings.PauseOnBattery);
 
@@ -337,6 +339,8 @@ public sealed class LiveHost : IDisposable
         Phone?.Dispose();
         _power?.Dispose();
         _tray?.Dispose();
+        // The event is static: left subscribed, it would keep this host alive.
+        Loc.LanguageChanged -= OnLanguageChanged;
     }
 
     internal static readonly TimeSpan GameTrayInterval = TimeSpan.FromSeconds(15);

@@ -92,7 +92,7 @@ public sealed class PhoneHost : IDisposable
             else if (!Wanted && Running) await StopListenerAsync(removeRule: !_disposed && !_s.GameSettings.PhoneEnabled);
             else if (!_s.GameSettings.PhoneEnabled) Error = null;
         }
-        catch (Exception ex) { App.LogError(ex); }
+        catch (Exception ex) { App.LogError(ex); Error = ex.Message; }
         Changed?.Invoke();
     }
 

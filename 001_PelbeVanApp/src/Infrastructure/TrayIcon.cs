@@ -88,9 +88,8 @@ public sealed class TrayIcon : IDisposable
             using var b = new Drawing.SolidBrush(color);
             g.FillEllipse(b, 3, 3, 26, 26);
         }
-        var h = bmp.GetHicon();
-        icon = (Drawing.Icon)Drawing.Icon.FromHandle(h).Clone();
-        DestroyIcon(h);
+        // The icon owns no copy of the handle; Dispose destroys it.
+        icon = Drawing.Icon.FromHandle(bmp.GetHicon());
         _images[state] = icon;
         return icon;
     }
@@ -102,7 +101,7 @@ public sealed class TrayIcon : IDisposable
     {
         _icon.Visible = false;
         _icon.Dispose();
-        foreach (var i in _images.Values) i.Dispose();
+        foreach (var i in _images.Values) { DestroyIcon(i.Handle); i.Dispose(); }
         _images.Clear();
         _focusWindow?.Dispose();
     }

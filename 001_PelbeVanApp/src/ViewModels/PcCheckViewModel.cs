@@ -34,7 +34,6 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         ActionCommand = new AsyncRelayCommand(p => ActAsync(p as PcFindingRow), p => p is PcFindingRow { HasAction: true } && !_busy);
         DisableStartupCommand = new AsyncRelayCommand(p => DisableStartupAsync(p as StartupRow),
             p => p is StartupRow && _s.Facts.IsAdministrator && !_busy);
-        _shell.StateChanged += () => { if (!_busy) _ = RefreshAsync(); };
     }
 
     public AsyncRelayCommand RefreshCommand { get; }
