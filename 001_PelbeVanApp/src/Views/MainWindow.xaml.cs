@@ -23,6 +23,17 @@ public partial class MainWindow : Window
         Activated += (_, _) => RenderGate.Update();
         Deactivated += (_, _) => RenderGate.Update();
         StateChanged += (_, _) => RenderGate.Update();
+        // A list whose items were just swapped (another hub's tabs) loses its selection; it is
+        // put back on the current page once the swap is done.
+        shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(ShellViewModel.CurrentHub) or nameof(ShellViewModel.Selected))
+                Dispatcher.BeginInvoke(() =>
+                {
+                    Tabs.SelectedItem = _shell.Selected;
+                    FooterMenu.SelectedItem = _shell.SettingsOpen ? _shell.Selected : null;
+                });
+        };
         IsVisibleChanged += (_, e) =>
         {
             if (e.NewValue is true) _shell.ResumeLive();
