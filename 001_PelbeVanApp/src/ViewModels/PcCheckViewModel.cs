@@ -199,7 +199,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         catch (Exception ex)
         {
             App.LogError(ex);
-            return Loc.F("Pc.Fix.TooFew", date, "");
+            return Loc.F("Pc.Fix.TooFewData", date, "");
         }
     }
 
