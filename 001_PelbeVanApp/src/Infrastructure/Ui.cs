@@ -7,13 +7,14 @@ namespace PelbeVan.App.Infrastructure;
 public static class Ui
 {
     /// <summary>
-    /// Queues the action on the application's dispatcher; with no application (tests, shutdown) it runs
-    /// inline. Never blocks the caller.
+    /// Queues the action on the application's dispatcher; with no application (tests, a console run) it
+    /// runs inline, and once the dispatcher is shutting down it is dropped. Never blocks the caller.
     /// </summary>
     public static void Post(Action action)
     {
         var d = Application.Current?.Dispatcher;
-        if (d is null || d.HasShutdownStarted) { action(); return; }
+        if (d is null) { action(); return; }
+        if (d.HasShutdownStarted) return;
         d.BeginInvoke(DispatcherPriority.Normal, action);
     }
 }
