@@ -48,7 +48,7 @@ public sealed class PhoneFirewall
             if (!r.Ok)
             {
                 if (!existed) _journal.Remove(JournalId);
-                throw new LocalizedException(Text.Of("Phone.FirewallFailed", r.ErrorSummary));
+                throw new LocalizedException(Text.Of("Adv.SetFailed", r.ErrorSummary));
             }
         }
         finally { _journal.OperationLock.Release(); }
@@ -75,6 +75,6 @@ public sealed class PhoneFirewall
         var del = await shell.RunAsync("netsh", DeleteArguments, ct).ConfigureAwait(false);
         if (del.Ok) return;
         var show = await shell.RunAsync("netsh", ShowArguments, ct).ConfigureAwait(false);
-        if (show.Ok) throw new LocalizedException(Text.Of("Phone.FirewallFailed", del.ErrorSummary));
+        if (show.Ok) throw new LocalizedException(Text.Of("Adv.RestoreFailed", del.ErrorSummary));
     }
 }
