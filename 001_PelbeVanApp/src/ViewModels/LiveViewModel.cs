@@ -199,6 +199,8 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
         set
         {
             if (value is null || !Set(ref _range, value)) return;
+            // Back to the live view: its default window, not the point count of the history range.
+            if (value.Value == 0) ChartWindow = 600;
             LoadChart();
             LoadEvents();
             LoadWifi();
