@@ -150,13 +150,13 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     public void OnHidden() => _visible = false;
 
     /// <summary>
-    /// Locked checks the Planner feature while CanModify checks Games; the two are independent of
+    /// Locked checks the AppTraffic feature while CanModify checks AppLimiter; the two are independent of
     /// each other.
     /// </summary>
-    public bool Locked => !_s.Features.Allows(Feature.Planner);
+    public bool Locked => !_s.Features.Allows(Feature.AppTraffic);
     public string LockText => Loc.F("Live.Locked", _s.License.Status.Message);
 
-    private bool CanModify => _s.Facts.IsAdministrator && _s.Features.Allows(Feature.Games);
+    private bool CanModify => _s.Facts.IsAdministrator && _s.Features.Allows(Feature.AppLimiter);
 
     /// <summary>
     /// Checks run in priority order: lock first, then a refused trace, then an engine that is not
@@ -347,7 +347,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     /// picked.
     /// </summary>
     private IEnumerable<AppChoice> DetectedApps() => _rows.Values.Select(r => r.App)
-        .Where(a => a.ExeName is not null && a.Kind == AppKind.Standard).Select(a => new AppChoice(a.ExeName!, a.DisplayName, a.ImagePath));
+        .Where(a => a.ExeName is not null && a.Kind == AppKind.Program).Select(a => new AppChoice(a.ExeName!, a.DisplayName, a.ImagePath));
 
     private bool _busy;
     /// <summary>
@@ -377,7 +377,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
         [new RecapSection(Loc.T("Limit.ConfirmHeader"),
             [Loc.F("Limit.Line1", exe, LimitRate.Of(bps)), Loc.T("Limit.Line2"),
              Loc.T("Limit.Line3"), Loc.T("Limit.Line4")])],
-        Loc.T("Limit.ConfirmNote"), Apply: Loc.T("Limit.Apply")));
+        Loc.T("Limit.ConfirmNote"), ConfirmText: Loc.T("Limit.Apply")));
 
     /// <summary>
     /// Switching a row off removes its cap with no confirmation and no CanModify check. Switching
@@ -542,7 +542,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
                     Loc.F("WuLimit.ConfirmTitle", LimitRate.Of(bps)), Loc.T("WuLimit.ConfirmIntro"),
                     [new RecapSection(Loc.T("Limit.ConfirmHeader"),
                         [Loc.F("WuLimit.Line1", kb, LimitRate.Of(bps)), Loc.T("WuLimit.Line2"), Loc.T("WuLimit.Line3")])],
-                    Loc.T("WuLimit.ConfirmNote"), Apply: Loc.T("Limit.Apply"))))
+                    Loc.T("WuLimit.ConfirmNote"), ConfirmText: Loc.T("Limit.Apply"))))
             {
                 _shell.Status(Text.Of("Limit.Cancelled")); return;
             }
@@ -558,7 +558,7 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     public string DataPeriodText { get => _dataPeriod; private set => Set(ref _dataPeriod, value); }
     public string DataPeriodLabel { get => _dataPeriodLabel; private set => Set(ref _dataPeriodLabel, value); }
     public string MeteredText { get => _meteredText; private set => Set(ref _meteredText, value); }
-    public bool DataLocked => !_s.Features.Allows(Feature.Alerts);
+    public bool DataLocked => !_s.Features.Allows(Feature.DataUsage);
     private string _quotaText = "", _resetDayText = "1", _quotaError = "";
     public string QuotaText { get => _quotaText; set => Set(ref _quotaText, value); }
     public string ResetDayText { get => _resetDayText; set => Set(ref _resetDayText, value); }

@@ -7,7 +7,6 @@ using PelbeVan.Core.Localization;
 using PelbeVan.Core.Abstractions;
 using PelbeVan.Core.Models;
 using PelbeVan.Core.Services;
-using PelbeVan.Core.Services.System;
 using PelbeVan.Core.Traffic;
 
 namespace PelbeVan.App.ViewModels;
@@ -255,7 +254,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
             try
             {
                 var statuses = await Task.Run(() => _s.Tweaks.GetStatusAsync(ct: default,
-                    select: i => i.Category == TweakCategory.Network && !i.Advanced));
+                    filter: i => i.Category == TweakCategory.Network && !i.Advanced));
                 // Journal ids of the form "off.x" are reduced to "x", giving the set of tweaks the
                 // user switched off.
                 var disabled = _s.Journal.Entries
