@@ -390,7 +390,8 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     {
         get => Retentions.FirstOrDefault(r => r.Value == _s.MonitorSettings.RetentionDays)
                ?? Retentions.First(r => r.Value == 30);
-        set { if (value is not null) Save(m => m.RetentionDays = value.Value); }
+        // A shorter retention takes effect at the next flush, not at the next hourly maintenance.
+        set { if (value is not null) { Save(m => m.RetentionDays = value.Value); _s.History.RequestMaintenance(); } }
     }
 
     public string AlertsTodayText => Loc.F("Live.AlertsToday", _s.Alerts.ShownToday, _s.MonitorSettings.DailyAlertCap, _s.Alerts.Pending);

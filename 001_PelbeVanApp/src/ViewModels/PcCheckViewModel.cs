@@ -107,7 +107,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
             LeverPlan = plan,
             Facts = facts,
             LastGameThrottle = _s.LastThrottle,
-            GameConfig = GameConfigAdvice.Builtin().Evaluate(games.UserGames, _s.GameConfigReader, profile.DedicatedGpu?.Vendor ?? ""),
+            GameConfig = GameConfigAdvice.Builtin().Evaluate(null, _s.GameConfigReader, profile.DedicatedGpu?.Vendor ?? ""),
         });
 
         IReadOnlyList<CheckupItem> net = [];
