@@ -1,6 +1,7 @@
 // Stand-in for a public DNS resolver, for tests only: a UDP responder on 127.0.0.1 that answers
-// each A query with its own id and question, an A record of 127.0.0.1, after a set delay and with
-// a set response code (0 = NOERROR; 2 = SERVFAIL makes a failing resolver).
+// each query with its own id and question, after a set delay and with a set response code
+// (0 = NOERROR; 2 = SERVFAIL makes a failing resolver); an A query answered NOERROR gets an A
+// record of 127.0.0.1, any other type no record.
 using System.Net;
 using System.Net.Sockets;
 
@@ -50,7 +51,8 @@ public sealed class LocalDnsResponder : IDisposable
         while (end < q.Length && q[end] != 0) end += q[end] + 1;
         end += 5;
         if (end > q.Length) return null;
-        var ok = _rcode == 0;
+        // QTYPE A (1) and QCLASS IN (1) are the question's last four bytes.
+        var ok = _rcode == 0 && q[end - 4] == 0 && q[end - 3] == 1;
         var a = new List<byte>
         {
             q[0], q[1], (byte)(0x80 | (q[2] & 0x01)), (byte)(0x80 | _rcode),
