@@ -15,16 +15,16 @@ public class CheckupFixTests
     public void A_todo_that_turns_ok_is_recorded_as_a_fix_and_survives_a_reload()
     {
         using var dir = new TempDir();
-        var h = new CheckupHistory(dir.Path);
-        Assert.Empty(h.Update([Item("pc.hags", CheckupState.ToDo), Item("pc.unknown", CheckupState.ToDo)], T0));
+        Assert.Empty(new CheckupHistory(dir.Path).Update(
+            [Item("pc.hags", CheckupState.ToDo), Item("pc.unknown", CheckupState.ToDo), Item("net.mtu", CheckupState.ToDo)], T0));
 
-        // Only ids the checkup knows as fixable count; the unknown one is ignored.
-        var fixes = h.Update([Item("pc.hags", CheckupState.Ok), Item("pc.unknown", CheckupState.Ok)], T0.AddDays(1));
+        // Only ids the checkup knows as fixable count, and AutoInGame is not closed.
+        var fixes = new CheckupHistory(dir.Path).Update(
+            [Item("pc.hags", CheckupState.Ok), Item("pc.unknown", CheckupState.Ok), Item("net.mtu", CheckupState.AutoInGame)], T0.AddDays(1));
 
-        var fix = Assert.Single(fixes);
-        Assert.Equal(("pc.hags", T0.AddDays(1), (DateTime?)T0), (fix.Id, fix.FixedUtc, fix.LastToDoUtc));
+        Assert.Equal([new CheckupFix("pc.hags", T0.AddDays(1), T0)], fixes);
+        Assert.Equal(fixes, new CheckupHistory(dir.Path).Fixes);
         Assert.Equal(T0.AddDays(1), new CheckupHistory(dir.Path).LastFix("PC.HAGS")?.FixedUtc);
-        Assert.Null(new CheckupHistory(dir.Path).LastFix("pc.unknown"));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ public class DnsBenchmarkTests
     public async Task Resolvers_rank_by_median_and_a_failing_one_is_not_usable()
     {
         using var fast = new LocalDnsResponder();
-        using var slow = new LocalDnsResponder(TimeSpan.FromMilliseconds(60));
+        using var slow = new LocalDnsResponder(TimeSpan.FromMilliseconds(150));
         using var failing = new LocalDnsResponder(rcode: 2);
         string[] names = ["example.com", "example.org"];
 
@@ -20,7 +20,7 @@ public class DnsBenchmarkTests
             results.Add(await new DnsBenchmark(r.Port).MeasureAsync(name, IPAddress.Loopback, names, rounds: 2, timeoutMs: 1000));
 
         Assert.Equal(["fast", "slow"], results.Where(r => r.Usable).OrderBy(r => r.MedianMs).Select(r => r.Name));
-        Assert.True(results[0].MedianMs >= 60);
+        Assert.True(results[0].MedianMs >= 140);
         var bad = results[1];
         Assert.False(bad.Usable);
         Assert.Equal(4, bad.Failures);

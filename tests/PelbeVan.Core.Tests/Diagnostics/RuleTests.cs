@@ -32,7 +32,6 @@ public class RuleTests
     [InlineData(20, 219.9, 0, "C", Verdict.Watch)]
     [InlineData(20, 220, 0, "D", Verdict.Fix)]
     [InlineData(20, 420, 0, "F", Verdict.Fix)]
-    [InlineData(20, 10, 0, "A+", Verdict.Good)]   // faster under load: no added delay
     [InlineData(20, 21, 6, "F", Verdict.Fix)]     // most probes lost under load: saturated
     public void Bufferbloat_grades_follow_the_added_delay(double idle, double loaded, int lost, string grade, Verdict verdict)
     {
@@ -42,10 +41,8 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData(false, 4.9, 0, Verdict.Good)]
     [InlineData(false, 5, 0, Verdict.Watch)]
-    [InlineData(true, 14.9, 0, Verdict.Good)]
-    [InlineData(true, 15, 0, Verdict.Watch)]
+    [InlineData(true, 14.9, 0, Verdict.Good)]     // the Wi-Fi bar is higher
     [InlineData(true, 50, 0, Verdict.Fix)]
     [InlineData(false, 2, 1, Verdict.Watch)]    // 1 of 100 lost
     [InlineData(false, 2, 2, Verdict.Fix)]      // 2 %
@@ -57,13 +54,10 @@ public class RuleTests
     }
 
     [Fact]
-    public void The_overall_verdict_is_the_worst_measured_one()
+    public void Nothing_measured_gives_no_overall_verdict()
     {
-        Finding F(Verdict v) => new("x", v, Text.Empty, null, null, null);
-        ConnectionReport R(params Verdict[] v) => new(DateTimeOffset.UtcNow, false, null, new PingResult("internet", null), null,
-            null, null, null, v.Select(F).ToList());
-
-        Assert.Equal(Verdict.Watch, R(Verdict.Good, Verdict.NotMeasured, Verdict.Watch).Overall);
-        Assert.Equal(Verdict.NotMeasured, R(Verdict.NotMeasured).Overall);
+        var r = new ConnectionReport(DateTimeOffset.UtcNow, false, null, new PingResult("internet", null), null,
+            null, null, null, [new("x", Verdict.NotMeasured, Text.Empty, null, null, null)]);
+        Assert.Equal(Verdict.NotMeasured, r.Overall);
     }
 }

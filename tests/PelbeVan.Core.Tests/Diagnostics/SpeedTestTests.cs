@@ -26,7 +26,8 @@ public class SpeedTestTests
         using var speed = SpeedTestProviders.Create(Settings(
             $$"""{"speedTestProvider":"{{provider}}","speedTestLocateUrl":"{{server.LocateUrl}}","speedTestServerUrl":"{{server.Root}}"}"""),
             "PelbeVan-test/1.0");
-        var usage = new SpeedTestUsage(dir.File("speedtest-usage.json"));
+        var today = DateTime.Now;
+        var usage = new SpeedTestUsage(dir.File("speedtest-usage.json"), () => today);
         var history = new SpeedTestHistory(dir.File("speedtest-history.json"));
 
         Assert.Equal(SpeedTestStart.Allowed, SpeedTestPolicy.TryStart(speed, usage, false, newlyConsented: true));
@@ -38,7 +39,7 @@ public class SpeedTestTests
         Assert.True(down.Mbps > 0 && up.Mbps > 0);
         Assert.Contains(live.Seen, s => s.Mbps > 0);
         Assert.Equal(down.Mbps, new SpeedTestHistory(dir.File("speedtest-history.json")).Items.Single().DownMbps);
-        Assert.Equal(counted, new SpeedTestUsage(dir.File("speedtest-usage.json")).UsedToday);
+        Assert.Equal(counted, new SpeedTestUsage(dir.File("speedtest-usage.json"), () => today).UsedToday);
         if (provider == "mlab") Assert.Equal("M-Lab loc01", down.Server);
     }
 

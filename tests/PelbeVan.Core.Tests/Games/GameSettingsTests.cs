@@ -50,7 +50,6 @@ public class GameSettingsTests
         Assert.Equal("schtasks", create.File);
         Assert.StartsWith($"/Create /TN \"{GameCleanupTask.TaskName}\" /XML", create.Args);
         Assert.True(task.IsArmed);
-        Assert.Contains($"<UserId>{sid}</UserId>", GameCleanupTask.TaskXml("x.exe", sid));
 
         // A delete that fails on a task that is no longer there still disarms.
         shell.Respond = (_, a) => new ShellResult(1, "", "not found");

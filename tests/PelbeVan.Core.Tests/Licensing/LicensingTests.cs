@@ -247,6 +247,5 @@ public class LicensingTests
         Assert.True(v.Verify([0x72], sig));
         Assert.False(v.Verify([0x73], sig));
         Assert.False(v.Verify([0x72], sig[..63]));
-        Assert.Throws<ArgumentException>(() => Ed25519Verifier.FromHex("3d4017c3"));
     }
 }

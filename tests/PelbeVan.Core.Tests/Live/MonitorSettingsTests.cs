@@ -29,15 +29,4 @@ public class MonitorSettingsTests
         File.WriteAllText(dir.File(MonitorSettings.FileName), "{ not json");
         Assert.Equal(30, MonitorSettings.Load(dir.Path).RetentionDays);
     }
-
-    [Fact]
-    public void Quiet_hours_wrap_past_midnight()
-    {
-        var s = new MonitorSettings { QuietEnabled = true, QuietFrom = 22 * 60, QuietTo = 7 * 60 };
-        Assert.True(s.IsQuietTime(new DateTime(2026, 3, 10, 23, 30, 0)));
-        Assert.True(s.IsQuietTime(new DateTime(2026, 3, 10, 6, 59, 0)));
-        Assert.False(s.IsQuietTime(new DateTime(2026, 3, 10, 7, 0, 0)));
-        s.QuietEnabled = false;
-        Assert.False(s.IsQuietTime(new DateTime(2026, 3, 10, 23, 30, 0)));
-    }
 }

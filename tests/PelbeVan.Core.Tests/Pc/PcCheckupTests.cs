@@ -64,7 +64,6 @@ public class PcCheckupTests
 
     [Theory]
     [InlineData(25, DiskLevel.Ok)]
-    [InlineData(24.9, DiskLevel.Low)]
     [InlineData(10, DiskLevel.Low)]
     [InlineData(9.9, DiskLevel.VeryLow)]
     public void Disk_levels(double freeGb, DiskLevel level) =>

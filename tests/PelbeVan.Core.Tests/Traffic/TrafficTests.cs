@@ -90,9 +90,9 @@ public class TrafficTests
     {
         using var dir = new TempDir();
         var settings = new MonitorSettings { DataResetDay = 15, DataQuotaGb = 7 };
-        using var history = new HistoryStore(HistoryStore.DefaultPath(dir.Path));
-        var counters = new FakeCounters();
         var now = new DateTime(2026, 2, 14, 10, 0, 0);
+        using var history = new HistoryStore(HistoryStore.DefaultPath(dir.Path), () => now);
+        var counters = new FakeCounters();
         var meter = new DataUsageMeter(counters, history, () => now);
 
         meter.Sample();                                             // primes the baseline only
