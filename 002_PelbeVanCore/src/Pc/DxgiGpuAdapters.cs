@@ -43,7 +43,13 @@ public sealed class DxgiGpuAdapters : IGpuAdapters
     private const int NotFound = unchecked((int)0x887A0002);
 
     /// <summary>Every adapter in the machine; null when DXGI itself cannot be reached.</summary>
-    public IReadOnlyList<GpuAdapter>? List()
+    public IReadOnlyList<GpuAdapter>? List() => List(null);
+
+    /// <summary>
+    /// The same list; <paramref name="eachAdapter"/> also reads each adapter's COM object before it is
+    /// released, and a false from it drops the whole list.
+    /// </summary>
+    internal static IReadOnlyList<GpuAdapter>? List(Func<IntPtr, bool>? eachAdapter)
     {
         if (!OperatingSystem.IsWindows())
             return null;
@@ -77,7 +83,7 @@ public sealed class DxgiGpuAdapters : IGpuAdapters
                     // Slot 10 is GetDesc1 on IDXGIAdapter1, the interface EnumAdapters1 hands
                     // back.
                     var getDesc1 = Method<GetDesc1Fn>(raw, 10);
-                    if (getDesc1(raw, out var d) != 0)
+                    if (getDesc1(raw, out var d) != 0 || eachAdapter?.Invoke(raw) == false)
                         return null;
 
                     // LuidLow is unsigned, so adding it below the shifted high part never borrows:
