@@ -1,5 +1,3 @@
-using System.Security;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using PelbeVan.Core.Abstractions;
@@ -49,17 +47,11 @@ public sealed class GameCleanupTask
                 return;
             // The record comes first: a crash before the task exists still leads the next disarm to it.
             DurableFile.WriteAllText(_recordPath, JsonSerializer.Serialize(new Armed(exePath, userSid, DateTime.UtcNow)));
-            Directory.CreateDirectory(_tmpDir);
-            var xml = Path.Combine(_tmpDir, "game-cleanup-task.xml");
-            // schtasks reads the task definition as UTF-16.
-            File.WriteAllText(xml, TaskXml(exePath, userSid), Encoding.Unicode);
-            try
-            {
-                var r = await _shell.RunAsync("schtasks", $"/Create /TN \"{TaskName}\" /XML \"{xml}\" /F", ct).ConfigureAwait(false);
-                // Not created: the record goes, so nothing claims a net that is not there.
-                if (!r.Ok) Delete();
-            }
-            finally { try { File.Delete(xml); } catch { } }
+            // A logon trigger for this account only, running the program with its highest rights.
+            var r = await StartupTask.CreateAsync(_shell, TaskName, exePath, userSid, _tmpDir, "game-cleanup-task.xml", ct)
+                .ConfigureAwait(false);
+            // Not created: the record goes, so nothing claims a net that is not there.
+            if (!r.Ok) Delete();
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch { }
@@ -73,9 +65,8 @@ public sealed class GameCleanupTask
         try
         {
             if (!IsArmed) return;
-            var del = await _shell.RunAsync("schtasks", $"/Delete /TN \"{TaskName}\" /F", ct).ConfigureAwait(false);
             // A failed delete of a task that is not there has reached the wanted state.
-            if (del.Ok || !(await _shell.RunAsync("schtasks", $"/Query /TN \"{TaskName}\"", ct).ConfigureAwait(false)).Ok)
+            if ((await StartupTask.DeleteAsync(_shell, TaskName, ct).ConfigureAwait(false)).Gone)
                 Delete();
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
@@ -93,36 +84,4 @@ public sealed class GameCleanupTask
     {
         try { File.Delete(_recordPath); } catch { }
     }
-
-    /// <summary>A logon trigger for this account only, running the program with its highest rights.</summary>
-    public static string TaskXml(string exePath, string userSid) =>
-        $"""
-        <?xml version="1.0" encoding="UTF-16"?>
-        <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
-          <Triggers>
-            <LogonTrigger>
-              <Enabled>true</Enabled>
-              <UserId>{SecurityElement.Escape(userSid)}</UserId>
-            </LogonTrigger>
-          </Triggers>
-          <Principals>
-            <Principal id="Author">
-              <UserId>{SecurityElement.Escape(userSid)}</UserId>
-              <LogonType>InteractiveToken</LogonType>
-              <RunLevel>HighestAvailable</RunLevel>
-            </Principal>
-          </Principals>
-          <Settings>
-            <MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy>
-            <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>
-            <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>
-            <ExecutionTimeLimit>PT0S</ExecutionTimeLimit>
-          </Settings>
-          <Actions Context="Author">
-            <Exec>
-              <Command>{SecurityElement.Escape(exePath)}</Command>
-            </Exec>
-          </Actions>
-        </Task>
-        """;
 }

@@ -28,12 +28,12 @@ public sealed class StartupTask
     public async Task<bool> IsEnabledAsync(CancellationToken ct = default) =>
         (await _shell.RunAsync("schtasks", $"/Query /TN \"{TaskName}\"", ct).ConfigureAwait(false)).Ok;
 
-    /// <summary>Task Scheduler XML: at this user's logon, with the highest rights the user has, no time limit.</summary>
+    /// <summary>Task Scheduler XML: at this user's logon, as this user with the highest rights the user has, no time limit.</summary>
     public static string TaskXml(string exePath, string userId) => $"""
         <?xml version="1.0" encoding="UTF-16"?>
         <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
           <Triggers><LogonTrigger><Enabled>true</Enabled><UserId>{SecurityElement.Escape(userId)}</UserId></LogonTrigger></Triggers>
-          <Principals><Principal id="Author"><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>
+          <Principals><Principal id="Author"><UserId>{SecurityElement.Escape(userId)}</UserId><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>
           <Settings>
             <MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy>
             <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>
@@ -44,31 +44,47 @@ public sealed class StartupTask
         </Task>
         """;
 
+    /// <summary>Registers (or replaces) a logon task from <see cref="TaskXml"/>: schtasks reads it as UTF-16 from
+    /// <paramref name="xmlName"/> in <paramref name="tmpDir"/>, deleted afterwards.</summary>
+    internal static async Task<ShellResult> CreateAsync(IShell shell, string taskName, string exePath, string userId,
+        string tmpDir, string xmlName, CancellationToken ct)
+    {
+        var xml = Path.Combine(tmpDir, xmlName);
+        try
+        {
+            Directory.CreateDirectory(tmpDir);
+            File.WriteAllText(xml, TaskXml(exePath, userId), Encoding.Unicode);
+            return await shell.RunAsync("schtasks", $"/Create /TN \"{taskName}\" /XML \"{xml}\" /F", ct).ConfigureAwait(false);
+        }
+        finally { try { File.Delete(xml); } catch { } }
+    }
+
+    /// <summary>Deletes a task; it is gone when deleted or when a failed delete finds it not there.</summary>
+    internal static async Task<(bool Gone, ShellResult Delete)> DeleteAsync(IShell shell, string taskName, CancellationToken ct)
+    {
+        var del = await shell.RunAsync("schtasks", $"/Delete /TN \"{taskName}\" /F", ct).ConfigureAwait(false);
+        return (del.Ok || !(await shell.RunAsync("schtasks", $"/Query /TN \"{taskName}\"", ct).ConfigureAwait(false)).Ok, del);
+    }
+
     /// <summary>Creates (or replaces) the task. Throws a LocalizedException when schtasks fails.</summary>
     public async Task EnableAsync(string exePath, CancellationToken ct = default)
     {
         await _journal.OperationLock.WaitAsync(ct).ConfigureAwait(false);
-        var xml = Path.Combine(_tmpDir, "pelbevan-live-task.xml");
         try
         {
             var existed = _journal.Contains(JournalId);
             // Journal first: a task that gets created is always recorded.
             _journal.Replace(JournalId, "Start with Windows",
                 new UndoRecord { Kind = "schtask", Target = TaskName, Existed = false }, TaskName);
-            Directory.CreateDirectory(_tmpDir);
-            File.WriteAllText(xml, TaskXml(exePath, Environment.UserDomainName + "\\" + Environment.UserName), Encoding.Unicode);
-            var r = await _shell.RunAsync("schtasks", $"/Create /TN \"{TaskName}\" /XML \"{xml}\" /F", ct).ConfigureAwait(false);
+            var r = await CreateAsync(_shell, TaskName, exePath, Environment.UserDomainName + "\\" + Environment.UserName,
+                _tmpDir, "pelbevan-live-task.xml", ct).ConfigureAwait(false);
             if (!r.Ok)
             {
                 if (!existed) _journal.Remove(JournalId);
                 throw new LocalizedException(Text.Of("Startup.CreateFailed", r.ErrorSummary));
             }
         }
-        finally
-        {
-            try { File.Delete(xml); } catch { }
-            _journal.OperationLock.Release();
-        }
+        finally { _journal.OperationLock.Release(); }
     }
 
     /// <summary>Deletes the task; a task already gone counts as deleted. Then forgets the journal entry.</summary>
@@ -77,8 +93,8 @@ public sealed class StartupTask
         await _journal.OperationLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var del = await _shell.RunAsync("schtasks", $"/Delete /TN \"{TaskName}\" /F", ct).ConfigureAwait(false);
-            if (!del.Ok && (await _shell.RunAsync("schtasks", $"/Query /TN \"{TaskName}\"", ct).ConfigureAwait(false)).Ok)
+            var (gone, del) = await DeleteAsync(_shell, TaskName, ct).ConfigureAwait(false);
+            if (!gone)
                 throw new LocalizedException(Text.Of("Startup.RemoveFailed", del.ErrorSummary));
             _journal.Remove(JournalId);
         }
