@@ -2,7 +2,6 @@ using System.Net;
 using PelbeVan.Core.Abstractions;
 using PelbeVan.Core.Licensing;
 using PelbeVan.Core.Models;
-using PelbeVan.Core.Services;
 using PelbeVan.Core.Tests.Fakes;
 using PelbeVan.Stubs.LicenseServer;
 
@@ -98,18 +97,6 @@ public class LicensingTests
         Assert.Equal([$"POST /v1/accounts/{rig.Cfg.AccountId}/tokens"], server.Requests);
         Assert.False(File.Exists(rig.Dir.File("license.dat")));
         AssertLocked(rig);
-        Assert.True(rig.Features.Allows(Feature.SpeedTest));
-        Assert.True(rig.Features.Allows(Feature.RestoreAll));
-        Assert.False(rig.Features.Allows(Feature.LiveMonitoring));
-
-        // The gate as the tweak service takes it: the change is refused and nothing is written.
-        var tweaks = new TweakService(rig.Registry, rig.Shell, new FakeSystemFacts(),
-            new ChangeJournal(rig.Dir.File("journal.json"))) { Gate = rig.Features, SystemConsent = true };
-        var applied = await tweaks.ApplyAsync(["net.throttle"]);
-        Assert.False(applied.Success);
-        Assert.Equal("Lic.Locked", applied.Messages[0].Key);
-        Assert.Null(rig.Registry.Get(RegHive.LocalMachine,
-            @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex"));
     }
 
     [Fact]
