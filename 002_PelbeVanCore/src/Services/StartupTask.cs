@@ -8,7 +8,7 @@ using PelbeVan.Core.Models;
 namespace PelbeVan.Core.Services;
 
 /// <summary>
-/// "Start with Windows": a scheduled task that starts the app in the tray at logon. Created
+/// "Start with Windows": a scheduled task that starts the app at logon. Created
 /// through schtasks and journaled (kind <c>schtask</c>), so Backups can undo it; the task name
 /// is the one UndoEngine and UndoPolicy accept.
 /// </summary>
