@@ -84,9 +84,9 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     /// <summary>Headline state.</summary>
     public string StateText => Loc.T(St.State switch
     {
-        LicenseState.Valid => "LicState.Valid",
+        LicenseState.ValidOnline => "LicState.Valid",
         LicenseState.ValidOffline => "LicState.ValidOffline",
-        LicenseState.GraceExpired => "LicState.GraceExpired",
+        LicenseState.OfflineGraceExpired => "LicState.GraceExpired",
         LicenseState.Expired => "LicState.Expired",
         LicenseState.OtherMachine => "LicState.OtherMachine",
         LicenseState.Suspended => "LicState.Suspended",
@@ -96,14 +96,14 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     });
 
     /// <summary>
-    /// Idle gets its own key, while every state not listed, including GraceExpired and Expired,
+    /// NotSignedIn gets the Idle key, while every state not listed, including GraceExpired and Expired,
     /// falls to "Bad".
     /// </summary>
     public string StateKey => St.State switch
     {
-        LicenseState.Valid => "Good",
+        LicenseState.ValidOnline => "Good",
         LicenseState.ValidOffline => "Warn",
-        LicenseState.Idle => "Idle",
+        LicenseState.NotSignedIn => "Idle",
         _ => "Bad",
     };
 
@@ -228,7 +228,7 @@ public sealed class LicenseViewModel : ObservableObject, IPage
             await _shell.RunBusyAsync(Text.Of("Lic.SigningIn"), async () =>
             {
                 // The code is only sent once the server has asked for it.
-                var r = await Task.Run(() => _s.License.SignInAsync(Email, password, OtpVisible ? Otp : null));
+                var r = await Task.Run(() => _s.License.SignInAsync(Email, password, OtpVisible ? Otp : null, ""));
                 password = "";
 
                 // The password box is left filled so the user can resubmit with the code.

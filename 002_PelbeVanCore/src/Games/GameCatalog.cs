@@ -10,7 +10,7 @@ public sealed record ProviderInfo(string Id, string Name, string Method, int Por
 
 /// <summary>Un jeu connu : son nom, ses exécutables, et le service qui le relie à ses serveurs.</summary>
 public sealed record GameInfo(string Id, string Name, IReadOnlyList<string> Processes,
-                              string? Provider, string Source);
+                              string? Provider, string? Source);
 
 /// <summary>
 /// Le catalogue des jeux et de leurs services — le « qui relie quoi » tenu à jour côté site.

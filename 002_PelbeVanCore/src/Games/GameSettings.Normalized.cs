@@ -1,4 +1,3 @@
-using PelbeVan.Core.Boost.Pc;
 using PelbeVan.Core.Traffic;
 
 namespace PelbeVan.Core.Games;
@@ -8,7 +7,7 @@ public sealed partial class GameSettings
     public const int MaxListItems = 50;
 
     /// <summary>Lever ids a user switch may name.</summary>
-    private static IEnumerable<string> KnownLeverIds => PcLevers.All.Concat(NetLeverIds).Concat(["net.dscp", "net.wifi"]);
+    private static IEnumerable<string> KnownLeverIds => Boost.Pc.PcLevers.All.Concat(NetLeverIds).Concat(["net.dscp", "net.wifi"]);
 
     /// <summary>
     /// A cleaned copy: legacy Mbit/s caps moved into <see cref="GameLimit.Bps"/>, invalid executables,

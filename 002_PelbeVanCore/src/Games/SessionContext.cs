@@ -23,7 +23,7 @@ public sealed record SessionContext(
     string GameId,
     string GameExe,
     IReadOnlyList<int> GamePids,
-    string GameExePath,
+    string? GameExePath,
     bool? OnBattery,
     bool IsAdministrator,
     int WindowsBuild);

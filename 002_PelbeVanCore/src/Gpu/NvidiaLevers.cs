@@ -63,10 +63,11 @@ public sealed class NvidiaLevers : IArmedLever
         Settings.Any(s => s.Id == id) || LegacyIds.Contains(id);
 
     /// <summary>
-    /// Accepts 1 to 100 letters, digits, '-', '.' or '_'. Null and empty are rejected.
+    /// Accepts 1 to 110 letters, digits, '-', '.', '_', ':' or the other characters an exe name may hold
+    /// (a user-added game is "user:" plus its exe). Null and empty are rejected.
     /// </summary>
     private static bool ValidGameId(string? id) =>
-        id is { Length: > 0 and <= 100 } && id.All(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_');
+        id is { Length: > 0 and <= 110 } && id.All(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_' or ':' or ' ' or '(' or ')' or '+');
 
     private readonly INvidiaDrs _drs;
     private readonly string _statePath;
@@ -215,7 +216,7 @@ public sealed class NvidiaLevers : IArmedLever
     /// <summary>
     /// A null gameId disarms everything. Entries without a GameId only match that null case.
     /// </summary>
-    public Task<LeverResult> DisarmAsync(string? gameId, CancellationToken ct = default)
+    public Task<LeverResult> DisarmAsync(string? gameId = null, CancellationToken ct = default)
     {
         lock (_gate)
         {
@@ -284,13 +285,12 @@ public sealed class NvidiaLevers : IArmedLever
 
     public Outcome Apply(string exe)
     {
-        // The exe doubles as the game id. Names with characters ValidGameId rejects, such as
-        // spaces, therefore come back as Failed. ArmAsync finishes synchronously, so GetResult
+        // The exe doubles as the game id. ArmAsync finishes synchronously, so GetResult
         // does not wait.
         var r = ArmAsync(new ArmedGame(exe, exe, null)).GetAwaiter().GetResult();
         return r.Status switch
         {
-            LeverStatus.Applied or LeverStatus.Already => Outcome.Applied,
+            LeverStatus.Applied or LeverStatus.AlreadyInPlace => Outcome.Applied,
             LeverStatus.NotApplicable when r.Reason?.Key == "Lever.Reason.NoNvidiaProfile" => Outcome.NoProfile,
             LeverStatus.NotApplicable => Outcome.NoDriver,
             _ => Outcome.Failed

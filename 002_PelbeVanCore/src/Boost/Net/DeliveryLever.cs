@@ -21,12 +21,12 @@ public sealed class DeliveryLever : ISessionLever
     public const int MinBuild = 19041;
     /// <summary>Ten percent of the measured downlink for background delivery, during the session only.</summary>
     public const double DownShare = 0.10;
-    /// <summary>Floor: 2 Mbit/s. A slower link still gets this much.</summary>
+    /// <summary>Floor: 256 kbit/s. A slower link still gets this much.</summary>
     public const ulong MinBps = 256_000;
-    /// <summary>Ceiling: 400 Mbit/s.</summary>
+    /// <summary>Ceiling: 50 Mbit/s.</summary>
     public const ulong MaxBps = 50_000_000;
 
-    /// <summary>What to grant when nothing has been measured yet: 16 Mbit/s.</summary>
+    /// <summary>What to grant when nothing has been measured yet: 2 Mbit/s.</summary>
     public const ulong FallbackBps = 2_000_000;
 
     public static readonly IReadOnlyList<string> BandwidthPolicies =
@@ -68,9 +68,9 @@ public sealed class DeliveryLever : ISessionLever
     /// </summary>
     public static uint KilobytesFor(double? downlinkBps)
     {
-        // Units are bytes per second. 100 Mbit/s is 12,500,000 B/s, and its 10% is 1,250,000,
-        // inside the range. 5 Mbit/s gives 62,500, raised to the 256,000 floor. Null, zero,
-        // negative, NaN or infinite input uses the 2,000,000 fallback.
+        // Units are bits per second. 100 Mbit/s gives 10,000,000, inside the range. 1 Mbit/s
+        // gives 100,000, raised to the 256,000 floor. Null, zero, negative, NaN or infinite input
+        // uses the 2,000,000 fallback.
         var bps = (ulong)(downlinkBps is { } v && double.IsFinite(v) && v > 0
             ? Math.Clamp(v * DownShare, MinBps, MaxBps)
             : FallbackBps);

@@ -9,7 +9,7 @@ public sealed record UploadRules(
     double HeavyBps, double? LoadBps, double? BudgetBps, ulong FixedCapBps, bool Fallback)
 {
     public const double LoadShare = 0.6, HeavyShare = 0.15, BudgetShare = 0.5;
-    public const double MinHeavyBps = 1e6;      // 8 Мбит/с в байтах
+    public const double MinHeavyBps = 1e6;      // 1 Мбит/с
     public const double FallbackHeavyBps = 3e6; // теста нет: порог завышен
     public const ulong FallbackCapBps = 2_000_000;
     public const int MaxLimited = 5;
