@@ -79,6 +79,8 @@ public class StringsTests
         foreach (Match m in Regex.Matches(Src("Checkup/PcCheckup.cs"), @"\[""(\w+)""\] = \[([^\]]*)\]"))
             foreach (Match part in Regex.Matches(m.Groups[2].Value, @"""(\w+)"""))
                 Fam($"Checkup.Pc.{m.Groups[1].Value}.{part.Groups[1].Value}");
+        foreach (Match m in Regex.Matches(Src("Checkup/PcCheckup.cs"), @"Key = \$""\{KeyRoot\}(\w+)"""))
+            Fam("Checkup.Pc." + m.Groups[1].Value);
         foreach (var k in new[] { "Lic.OtherPc", "Lic.HardwareChanged" }) { Fam(k + "ResetOn", 1); Fam(k + "ResetNow"); }
 
         // Data files: a game-config check's texts, a PC rule's title and detail.
