@@ -20,7 +20,7 @@ public static class NicReader
         "$res = @(foreach ($a in @(Get-NetAdapter -Physical -ErrorAction SilentlyContinue)) { " +
         "$p = @(Get-NetAdapterAdvancedProperty -Name $a.Name -AllProperties -RegistryKeyword $kw -ErrorAction SilentlyContinue | " +
         "ForEach-Object { @{ k = \"$($_.RegistryKeyword)\"; v = \"$($_.RegistryValue)\"; " +
-        "vv = @($_.ValidRegistryValues | ForEach-Object { \"$_\" }); m = \"$($_.NumericParameterMaxValue)\" } }); " +
+        "vv = @(foreach ($v in $_.ValidRegistryValues) { \"$v\" }); m = \"$($_.NumericParameterMaxValue)\" } }); " +
         "@{ g = \"$($a.InterfaceGuid)\"; n = \"$($a.Name)\"; d = \"$($a.InterfaceDescription)\"; " +
         "u = (\"$($a.PnPDeviceID)\" -like 'USB\\*'); p = $p } }); " +
         "ConvertTo-Json -InputObject $res -Compress -Depth 5";
