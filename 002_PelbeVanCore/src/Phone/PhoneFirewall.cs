@@ -30,8 +30,6 @@ public sealed class PhoneFirewall
     public const string DeleteArguments = "advfirewall firewall delete rule name=\"" + RuleName + "\"";
     public const string ShowArguments = "advfirewall firewall show rule name=\"" + RuleName + "\"";
 
-    public bool IsOpen => _journal.Contains(JournalId);
-
     /// <summary>Opens the port (replacing an earlier rule of ours). Throws a LocalizedException when netsh fails.</summary>
     public async Task AllowAsync(int port, CancellationToken ct = default)
     {
