@@ -62,6 +62,7 @@ public sealed class StartupTask
     /// <summary>Deletes a task; it is gone when deleted or when a failed delete finds it not there.</summary>
     internal static async Task<(bool Gone, ShellResult Delete)> DeleteAsync(IShell shell, string taskName, CancellationToken ct)
     {
+        // /F deletes without the confirmation prompt schtasks otherwise shows.
         var del = await shell.RunAsync("schtasks", $"/Delete /TN \"{taskName}\" /F", ct).ConfigureAwait(false);
         return (del.Ok || !(await shell.RunAsync("schtasks", $"/Query /TN \"{taskName}\"", ct).ConfigureAwait(false)).Ok, del);
     }

@@ -230,17 +230,10 @@ public sealed class UndoEngine
     private async Task UndoScheduledTaskAsync(UndoRecord rec, CancellationToken ct)
     {
         // The task name is fixed, and nothing in the record selects which task is removed.
-        const string name = "\\PelbeVan\\PelbeVan Live";
-
-        // /F deletes without the confirmation prompt schtasks otherwise shows.
-        var del = await _shell.RunAsync("schtasks", $"/Delete /TN \"{name}\" /F", ct).ConfigureAwait(false);
-        if (del.Ok)
-            return;
-
         // A failed delete of a task that is not there has reached the state this function is asked
         // to reach, so it is success.
-        var query = await _shell.RunAsync("schtasks", $"/Query /TN \"{name}\"", ct).ConfigureAwait(false);
-        if (query.Ok) // the task still exists and the delete really failed
+        var (gone, del) = await StartupTask.DeleteAsync(_shell, StartupTask.TaskName, ct).ConfigureAwait(false);
+        if (!gone) // the task still exists and the delete really failed
             throw new LocalizedException(Text.Of("Startup.RemoveFailed", del.ErrorSummary));
     }
 
