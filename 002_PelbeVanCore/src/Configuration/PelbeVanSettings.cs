@@ -75,19 +75,16 @@ public sealed class PelbeVanSettings
 
     /// <summary>
     /// Writes one top-level key into the data folder's settings file, keeping the other keys. The
-    /// file is read under its new or legacy name and always written under the new one, through a
-    /// temporary file. An unreadable file is replaced: it was not read at start either.
+    /// file is read under its new or legacy name and always written under the new one, through
+    /// <see cref="Services.DurableFile"/>. An unreadable file is replaced: it was not read at start either.
     /// </summary>
     public static void SaveSetting(string dataDir, string key, JsonNode? value)
     {
-        Directory.CreateDirectory(dataDir);
         var existing = DataMigration.FindSettingsFile(dataDir);
         var json = (existing is null ? null : Parse(File.ReadAllText(existing)))?._json ?? new JsonObject(NodeOptions);
         json[key] = value?.DeepClone();
-        var path = Path.Combine(dataDir, DataMigration.SettingsFileName);
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(tmp, path, overwrite: true);
+        Services.DurableFile.WriteAllText(Path.Combine(dataDir, DataMigration.SettingsFileName),
+            json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     public static void SaveLanguage(string dataDir, string lang) =>
