@@ -1,6 +1,6 @@
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using PelbeVan.Core.Abstractions;
+using PelbeVan.Core.Boost.Net;
 using PelbeVan.Core.Services;
 
 namespace PelbeVan.Core.Games;
@@ -43,15 +43,15 @@ public sealed class GameCleanupTask
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            if (Load() is { } a && a.Sid == userSid && string.Equals(a.Exe, exePath, StringComparison.OrdinalIgnoreCase))
+            if (LeverStateFile.Load<Armed>(_recordPath, out _) is { } a && a.Sid == userSid && string.Equals(a.Exe, exePath, StringComparison.OrdinalIgnoreCase))
                 return;
             // The record comes first: a crash before the task exists still leads the next disarm to it.
-            DurableFile.WriteAllText(_recordPath, JsonSerializer.Serialize(new Armed(exePath, userSid, DateTime.UtcNow)));
+            LeverStateFile.Save(_recordPath, new Armed(exePath, userSid, DateTime.UtcNow));
             // A logon trigger for this account only, running the program with its highest rights.
             var r = await StartupTask.CreateAsync(_shell, TaskName, exePath, userSid, _tmpDir, "game-cleanup-task.xml", ct)
                 .ConfigureAwait(false);
             // Not created: the record goes, so nothing claims a net that is not there.
-            if (!r.Ok) Delete();
+            if (!r.Ok) LeverStateFile.Delete(_recordPath);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch { }
@@ -67,21 +67,10 @@ public sealed class GameCleanupTask
             if (!IsArmed) return;
             // A failed delete of a task that is not there has reached the wanted state.
             if ((await StartupTask.DeleteAsync(_shell, TaskName, ct).ConfigureAwait(false)).Gone)
-                Delete();
+                LeverStateFile.Delete(_recordPath);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch { }
         finally { _lock.Release(); }
-    }
-
-    private Armed? Load()
-    {
-        try { return File.Exists(_recordPath) ? JsonSerializer.Deserialize<Armed>(File.ReadAllText(_recordPath)) : null; }
-        catch { return null; }
-    }
-
-    private void Delete()
-    {
-        try { File.Delete(_recordPath); } catch { }
     }
 }

@@ -1,7 +1,6 @@
-using System.Text.Json;
+using PelbeVan.Core.Boost.Net;
 using PelbeVan.Core.Games;
 using PelbeVan.Core.Localization;
-using PelbeVan.Core.Services;
 
 namespace PelbeVan.Core.Pc;
 
@@ -74,7 +73,7 @@ public sealed class DisplayRefresh
 
                 // Durable before the switch: a crash in between still restores.
                 var state = new State(device, current.Width, current.Height, current.Hz, max);
-                DurableFile.WriteAllText(_statePath, JsonSerializer.Serialize(state));
+                LeverStateFile.Save(_statePath, state);
                 var set = false;
                 try { set = modes.SetFrequency(max) && modes.Current() == current with { Hz = max }; } catch { }
                 if (set) return LeverResult.Ok(Id);
@@ -103,7 +102,7 @@ public sealed class DisplayRefresh
         if (state is null)
         {
             // An unreadable record is dropped: nothing it names can be trusted.
-            if (Pending) Delete();
+            LeverStateFile.Delete(_statePath);
             return LeverResult.Already(Id);
         }
         var modes = ModesOf(state.Device);
@@ -117,28 +116,15 @@ public sealed class DisplayRefresh
             try { back = modes.SetFrequency(state.OriginalHz) && modes.Current().Hz == state.OriginalHz; } catch { }
             if (!back) return LeverResult.Fail(Id, Text.Of("Lever.Reason.RestorePending"));
         }
-        Delete();
+        LeverStateFile.Delete(_statePath);
         return LeverResult.Gone(Id);
     }
 
     private IDisplayModes ModesOf(string? device) =>
         device is not null && _forDevice is not null ? _forDevice(device) : _modes;
 
-    private State? Load()
-    {
-        try
-        {
-            if (!File.Exists(_statePath)) return null;
-            var s = JsonSerializer.Deserialize<State>(File.ReadAllText(_statePath));
-            return s is { Width: > 0, Height: > 0, OriginalHz: > 0 and < 1000, SetHz: > 0 and < 1000 }
-                   && (s.Device is null || s.Device.StartsWith(@"\\.\DISPLAY", StringComparison.OrdinalIgnoreCase))
-                ? s : null;
-        }
-        catch { return null; }
-    }
-
-    private void Delete()
-    {
-        try { File.Delete(_statePath); } catch { }
-    }
+    private State? Load() =>
+        LeverStateFile.Load<State>(_statePath, out _) is { Width: > 0, Height: > 0, OriginalHz: > 0 and < 1000, SetHz: > 0 and < 1000 } s
+        && (s.Device is null || s.Device.StartsWith(@"\\.\DISPLAY", StringComparison.OrdinalIgnoreCase))
+            ? s : null;
 }
