@@ -354,16 +354,7 @@ public sealed class SpeedTestService : ISpeedTestProvider, IDisposable
         var cause = errors.Last;
         if (cause is HttpRequestException { StatusCode: { } code })
         {
-            if (code == HttpStatusCode.TooManyRequests)
-            {
-                return new LocalizedException(Text.Of("Speed.RateLimited", server.Name), cause);
-            }
-            if (code >= HttpStatusCode.InternalServerError)
-            {
-                return new LocalizedException(Text.Of("Speed.ServerError", server.Name, (int)code), cause);
-            }
-            // This covers every other non-success code, including 4xx codes other than 429.
-            return new LocalizedException(Text.Of("Speed.Refused", server.Name, (int)code), cause);
+            return StatusFailure(server.Name, code, cause);
         }
 
         // No recorded error and no response covers streams that were stopped before any headers
@@ -388,6 +379,22 @@ public sealed class SpeedTestService : ISpeedTestProvider, IDisposable
         return new LocalizedException(responded
             ? Text.Of("Speed.Interrupted", server.Name)
             : Text.Of("Speed.Unreachable", server.Name), cause);
+    }
+
+    /// <summary>The failure for a server that answered with a non-success status; the ndt7 test maps its
+    /// statuses the same way.</summary>
+    internal static LocalizedException StatusFailure(string server, HttpStatusCode code, Exception? cause)
+    {
+        if (code == HttpStatusCode.TooManyRequests)
+        {
+            return new LocalizedException(Text.Of("Speed.RateLimited", server), cause);
+        }
+        if (code >= HttpStatusCode.InternalServerError)
+        {
+            return new LocalizedException(Text.Of("Speed.ServerError", server, (int)code), cause);
+        }
+        // This covers every other non-success code, including 4xx codes other than 429.
+        return new LocalizedException(Text.Of("Speed.Refused", server, (int)code), cause);
     }
 
     /// <summary>
