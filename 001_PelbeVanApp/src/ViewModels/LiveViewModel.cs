@@ -53,7 +53,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
 
         TogglePauseCommand = new RelayCommand(TogglePause, () => !Locked && _s.MonitorSettings.Enabled);
         ClearHistoryCommand = new RelayCommand(ClearHistory);
-        ZoomCommand = new RelayCommand(p => { if (p is ZoomRequest z) Zoom(z); });
         ZoomInCommand = new RelayCommand(() => Zoom(new ZoomRequest(2, 0)), () => _range.Value == 0);
         ZoomOutCommand = new RelayCommand(() => Zoom(new ZoomRequest(0.5, 0)), () => _range.Value == 0);
     }
@@ -84,8 +83,7 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
 
     // ---- Status and pause ----
 
-    public bool IsPaused => _s.Monitor.Pause != PauseReason.None;
-    public bool UserPaused => _s.Monitor.Pause.HasFlag(PauseReason.User);
+    private bool UserPaused => _s.Monitor.Pause.HasFlag(PauseReason.User);
     public string PauseButtonText => Loc.T(UserPaused ? "Tray.Resume" : "Tray.Pause");
 
     public string StatusText
@@ -125,8 +123,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     {
         OnPropertyChanged(nameof(StatusText));
         OnPropertyChanged(nameof(StatusKey));
-        OnPropertyChanged(nameof(IsPaused));
-        OnPropertyChanged(nameof(UserPaused));
         OnPropertyChanged(nameof(PauseButtonText));
         CommandManager.InvalidateRequerySuggested();
     }
@@ -211,9 +207,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     public DateTime? SeriesEnd { get => _seriesEnd; private set => Set(ref _seriesEnd, value); }
     public double StepSeconds { get => _step; private set => Set(ref _step, value); }
     public int ChartWindow { get => _window; private set => Set(ref _window, value); }
-    public bool HasSeries => _series.Any(v => v is not null);
-
-    public RelayCommand ZoomCommand { get; }
     public RelayCommand ZoomInCommand { get; }
     public RelayCommand ZoomOutCommand { get; }
 
@@ -223,7 +216,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     /// </summary>
     private void Zoom(ZoomRequest z)
     {
-        if (z.Factor <= 0) return;
         ChartWindow = (int)Math.Clamp(Math.Round(ChartWindow / z.Factor), 30, 3600);
         if (_range.Value == 0) LoadChart();
     }
@@ -251,7 +243,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
             }
         }
         catch (Exception ex) { App.LogError(ex); Series = []; }
-        OnPropertyChanged(nameof(HasSeries));
     }
 
     // ---- Events ----
