@@ -22,7 +22,8 @@ public static class GameBanners
         return g?.Id;
     }
 
-    public static bool HasImage(string? id) => id is not null && Image(id) is not null;
+    /// <summary>Read from the cached cover, so the resource is looked up once per id.</summary>
+    public static bool HasImage(string? id) => For(id) is ImageBrush;
 
     public static Brush? For(string? id)
     {
