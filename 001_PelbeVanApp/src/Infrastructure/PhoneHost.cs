@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -220,23 +218,12 @@ tick();setInterval(tick,2000);
 """;
     }
 
-    /// <summary>The first IPv4 address of an operational, non-loopback adapter with a gateway.</summary>
+    /// <summary>The IPv4 address of the first adapter (up, not loopback) that has an IPv4 gateway.</summary>
     private string? Address()
     {
         if (_loopbackOnly) return "127.0.0.1";
-        try
-        {
-            foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
-            {
-                if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                var props = nic.GetIPProperties();
-                if (props.GatewayAddresses.Count == 0) continue;
-                var ip = props.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork)?.Address;
-                if (ip is not null) return ip.ToString();
-            }
-        }
-        catch { }
-        return null;
+        try { return _s.Facts.GetAdapters().FirstOrDefault(a => a.IsDefaultRoute && a.IPv4.Length > 0)?.IPv4; }
+        catch { return null; }
     }
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
