@@ -27,6 +27,7 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     private DateTime _statsReadUtc;
     private bool _startWithWindows;
     private IReadOnlyList<TargetStats> _stats = [];
+    private int _eventsLoad;
 
     /// <summary>Hours of history per range; 0 is the live view of the last minutes.</summary>
     private static readonly Choice[] AllRanges =
@@ -250,18 +251,28 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     public ObservableCollection<EventRow> Events { get; } = [];
     public bool HasEvents => Events.Count > 0;
 
-    /// <summary>Events of the chosen range (the last hour for the live view), newest first.</summary>
-    private void LoadEvents()
+    /// <summary>
+    /// Events of the chosen range (the last hour for the live view), newest first. The history is
+    /// read off the UI thread (each row asks it for its apps); only the latest load is shown.
+    /// </summary>
+    private async void LoadEvents()
     {
-        Events.Clear();
+        var load = ++_eventsLoad;
+        var hours = Math.Max(1, _range.Value);
+        List<EventRow> rows = [];
         try
         {
-            var now = DateTime.UtcNow;
-            var hours = Math.Max(1, _range.Value);
-            foreach (var e in _s.History.GetEvents(now - TimeSpan.FromHours(hours), now).OrderByDescending(e => e.StartUtc).Take(100))
-                Events.Add(Row(e, now));
+            rows = await Task.Run(() =>
+            {
+                var now = DateTime.UtcNow;
+                return _s.History.GetEvents(now - TimeSpan.FromHours(hours), now).OrderByDescending(e => e.StartUtc).Take(100)
+                    .Select(e => Row(e, now)).ToList();
+            });
         }
         catch (Exception ex) { App.LogError(ex); }
+        if (load != _eventsLoad) return;
+        Events.Clear();
+        foreach (var r in rows) Events.Add(r);
         OnPropertyChanged(nameof(HasEvents));
     }
 
