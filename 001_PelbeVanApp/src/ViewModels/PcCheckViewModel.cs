@@ -62,13 +62,13 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         CommandManager.InvalidateRequerySuggested();
         try
         {
-            var (profile, items, programs) = await Task.Run(Read);
+            var (profile, items, rows) = await Task.Run(Read);
             _items = items;
             Info = InfoRows(profile);
             var (high, medium, low) = CheckupList.ToDoCounts(items);
             CountsText = Loc.F("Pc.Counts", high, medium, low);
             Findings.Clear();
-            foreach (var item in items) Findings.Add(Row(item, programs));
+            foreach (var row in rows) Findings.Add(row);
         }
         catch (Exception ex)
         {
@@ -83,8 +83,11 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         }
     }
 
-    /// <summary>Off the UI thread: probes, both checkups merged, the fix history updated.</summary>
-    private (PcProfile Profile, IReadOnlyList<CheckupItem> Items, IReadOnlyList<StartupRow> Programs) Read()
+    /// <summary>
+    /// Off the UI thread: probes, both checkups merged, the fix history updated, and the rows with
+    /// what changed since each fix (the played games read once for all of them).
+    /// </summary>
+    private (PcProfile Profile, IReadOnlyList<CheckupItem> Items, List<PcFindingRow> Rows) Read()
     {
         var now = DateTime.UtcNow;
         var profile = _s.PcProbe.ReadQuick();
@@ -130,7 +133,8 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
                 .ToList();
         }
         catch (Exception ex) { App.LogError(ex); }
-        return (profile, items, programs);
+        var sessions = new Lazy<IReadOnlyList<GameSummary>>(() => _s.History.GetGameSessions(50));
+        return (profile, items, items.Select(i => Row(i, programs, sessions)).ToList());
     }
 
     private static string FriendlyName(StartupEntry e)
@@ -155,7 +159,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         return rows;
     }
 
-    private PcFindingRow Row(CheckupItem item, IReadOnlyList<StartupRow> programs)
+    private PcFindingRow Row(CheckupItem item, IReadOnlyList<StartupRow> programs, Lazy<IReadOnlyList<GameSummary>> sessions)
     {
         var stateKey = item.State switch
         {
@@ -174,18 +178,18 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         var tag = Loc.T("Pc.Impact." + item.Impact) + " · " + Loc.T("Pc.Area." + item.Area);
         return new PcFindingRow(item.Id, item.Title.ToString(), item.Detail.ToString(), tag,
             item.State == CheckupState.AutoInGame, item.Link, sourceText, sourceUrl, steps, stateKey,
-            FixText(item), leverStep && item.State == CheckupState.ToDo ? Loc.T("Pc.UseLevers") : null,
+            FixText(item, sessions), leverStep && item.State == CheckupState.ToDo ? Loc.T("Pc.UseLevers") : null,
             item.Id == PcCheckup.StartupId ? programs : null);
     }
 
     /// <summary>What changed in the games played since this finding was last fixed; null when never fixed.</summary>
-    private string? FixText(CheckupItem item)
+    private string? FixText(CheckupItem item, Lazy<IReadOnlyList<GameSummary>> played)
     {
         if (_s.CheckupHistory.LastFix(item.Id) is not { } fix) return null;
         var date = fix.FixedUtc.ToLocalTime().ToString("d", Loc.Culture);
         try
         {
-            var sessions = _s.History.GetGameSessions(50);
+            var sessions = played.Value;
             var network = item.Area == CheckupArea.Network;
             var values = network
                 ? sessions.Where(g => g.MedianMs is not null).Select(g => new SessionValue(g.StartUtc, g.MedianMs!.Value))
