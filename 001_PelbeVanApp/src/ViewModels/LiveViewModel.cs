@@ -27,6 +27,7 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     private DateTime _statsReadUtc;
     private bool _startWithWindows;
     private IReadOnlyList<TargetStats> _stats = [];
+    private int _eventsLoad;
 
     /// <summary>Hours of history per range; 0 is the live view of the last minutes.</summary>
     private static readonly Choice[] AllRanges =
@@ -53,7 +54,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
 
         TogglePauseCommand = new RelayCommand(TogglePause, () => !Locked && _s.MonitorSettings.Enabled);
         ClearHistoryCommand = new RelayCommand(ClearHistory);
-        ZoomCommand = new RelayCommand(p => { if (p is ZoomRequest z) Zoom(z); });
         ZoomInCommand = new RelayCommand(() => Zoom(new ZoomRequest(2, 0)), () => _range.Value == 0);
         ZoomOutCommand = new RelayCommand(() => Zoom(new ZoomRequest(0.5, 0)), () => _range.Value == 0);
     }
@@ -84,8 +84,7 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
 
     // ---- Status and pause ----
 
-    public bool IsPaused => _s.Monitor.Pause != PauseReason.None;
-    public bool UserPaused => _s.Monitor.Pause.HasFlag(PauseReason.User);
+    private bool UserPaused => _s.Monitor.Pause.HasFlag(PauseReason.User);
     public string PauseButtonText => Loc.T(UserPaused ? "Tray.Resume" : "Tray.Pause");
 
     public string StatusText
@@ -125,8 +124,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     {
         OnPropertyChanged(nameof(StatusText));
         OnPropertyChanged(nameof(StatusKey));
-        OnPropertyChanged(nameof(IsPaused));
-        OnPropertyChanged(nameof(UserPaused));
         OnPropertyChanged(nameof(PauseButtonText));
         CommandManager.InvalidateRequerySuggested();
     }
@@ -211,9 +208,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     public DateTime? SeriesEnd { get => _seriesEnd; private set => Set(ref _seriesEnd, value); }
     public double StepSeconds { get => _step; private set => Set(ref _step, value); }
     public int ChartWindow { get => _window; private set => Set(ref _window, value); }
-    public bool HasSeries => _series.Any(v => v is not null);
-
-    public RelayCommand ZoomCommand { get; }
     public RelayCommand ZoomInCommand { get; }
     public RelayCommand ZoomOutCommand { get; }
 
@@ -223,7 +217,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     /// </summary>
     private void Zoom(ZoomRequest z)
     {
-        if (z.Factor <= 0) return;
         ChartWindow = (int)Math.Clamp(Math.Round(ChartWindow / z.Factor), 30, 3600);
         if (_range.Value == 0) LoadChart();
     }
@@ -251,7 +244,6 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
             }
         }
         catch (Exception ex) { App.LogError(ex); Series = []; }
-        OnPropertyChanged(nameof(HasSeries));
     }
 
     // ---- Events ----
@@ -259,18 +251,28 @@ public sealed class LiveViewModel : ObservableObject, IPage, IPageVisibility
     public ObservableCollection<EventRow> Events { get; } = [];
     public bool HasEvents => Events.Count > 0;
 
-    /// <summary>Events of the chosen range (the last hour for the live view), newest first.</summary>
-    private void LoadEvents()
+    /// <summary>
+    /// Events of the chosen range (the last hour for the live view), newest first. The history is
+    /// read off the UI thread (each row asks it for its apps); only the latest load is shown.
+    /// </summary>
+    private async void LoadEvents()
     {
-        Events.Clear();
+        var load = ++_eventsLoad;
+        var hours = Math.Max(1, _range.Value);
+        List<EventRow> rows = [];
         try
         {
-            var now = DateTime.UtcNow;
-            var hours = Math.Max(1, _range.Value);
-            foreach (var e in _s.History.GetEvents(now - TimeSpan.FromHours(hours), now).OrderByDescending(e => e.StartUtc).Take(100))
-                Events.Add(Row(e, now));
+            rows = await Task.Run(() =>
+            {
+                var now = DateTime.UtcNow;
+                return _s.History.GetEvents(now - TimeSpan.FromHours(hours), now).OrderByDescending(e => e.StartUtc).Take(100)
+                    .Select(e => Row(e, now)).ToList();
+            });
         }
         catch (Exception ex) { App.LogError(ex); }
+        if (load != _eventsLoad) return;
+        Events.Clear();
+        foreach (var r in rows) Events.Add(r);
         OnPropertyChanged(nameof(HasEvents));
     }
 
