@@ -123,8 +123,8 @@ public sealed class TrafficMeter : IDisposable
             var apps = new List<AppTraffic>(_apps.Count);
             foreach (var s in _apps.Values)
             {
-                // Entries exactly SmoothingSeconds old are kept; only older ones are dropped.
-                while (s.Recent.Count > 0 && now - s.Recent.Peek().At > TimeSpan.FromSeconds(SmoothingSeconds))
+                // Entries SmoothingSeconds old or more are dropped, so the window holds that many seconds.
+                while (s.Recent.Count > 0 && now - s.Recent.Peek().At >= TimeSpan.FromSeconds(SmoothingSeconds))
                     s.Recent.Dequeue();
                 // Divide by the whole window every time, never by the span we happen to hold.
                 const double window = SmoothingSeconds;

@@ -63,6 +63,22 @@ public class TrafficTests
     }
 
     [Fact]
+    public void A_steady_rate_reads_the_same_once_the_window_is_full()
+    {
+        var clock = new TestClock(new DateTime(2026, 3, 10, 12, 0, 10, DateTimeKind.Utc));
+        var source = new FakeSource();
+        using var meter = new TrafficMeter(source, new ProcessCatalog(new FakeDirectory(), clock.Read), clock.Read);
+        TrafficSnapshot snap = null!;
+        for (var i = 0; i < 5; i++)
+        {
+            clock.Now = clock.Now.AddSeconds(1);
+            source.Batches.Enqueue([new(100, 0, 200_000)]);
+            snap = meter.Tick();
+        }
+        Assert.Equal(1_600_000, Assert.Single(snap.Apps).RecvBps);   // 200,000 B/s, not four seconds over three
+    }
+
+    [Fact]
     public void A_program_gone_for_over_30_seconds_reads_as_exited_and_leaves_the_totals()
     {
         var clock = new TestClock(new DateTime(2026, 3, 10, 12, 0, 10, DateTimeKind.Utc));
