@@ -747,7 +747,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
                     up.Mbps,
                     down.IdleMs > 0 ? down.IdleMs : null,
                     down.Server == up.Server ? down.Server : down.Server + " / " + up.Server,
-                    string.CompareOrdinal(down.Grade, up.Grade) >= 0 ? down.Grade : up.Grade,
+                    GradeRank(down.Grade) >= GradeRank(up.Grade) ? down.Grade : up.Grade,
                     down.Grade,
                     up.Grade));
                 RebuildHistory();
@@ -774,6 +774,9 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     }
 
     private CancellationTokenSource? _checkCts;
+
+    /// <summary>Bufferbloat grades from best to worst: A+ is better than A, then B, C, D, F.</summary>
+    private static int GradeRank(string grade) => Array.IndexOf(new[] { "A+", "A", "B", "C", "D", "F" }, grade);
 
     private void CopyCheck()
     {
