@@ -494,10 +494,9 @@ public sealed class TweakService
         {
             return OperationResult.Ok(Text.Of("RestorePoint.Created"));
         }
-        // A skip still returns a failed result. Only the message tells it apart from a real
-        // failure.
-        return OperationResult.Fail(Text.Of(result.ExitCode == RestorePointSkippedExitCode
-            ? "RestorePoint.Skipped"
-            : "RestorePoint.Failed"));
+        // A skip is not a failure: the change may go on, and the message tells it apart.
+        return result.ExitCode == RestorePointSkippedExitCode
+            ? OperationResult.Ok(Text.Of("RestorePoint.Skipped"))
+            : OperationResult.Fail(Text.Of("RestorePoint.Failed"));
     }
 }

@@ -93,6 +93,19 @@ public class TweakServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task A_restore_point_windows_skipped_lets_the_change_go_on_but_a_failure_stops_it()
+    {
+        var tweaks = Service();
+        _shell.Respond = (_, _) => new ShellResult(TweakService.RestorePointSkippedExitCode, "", "");
+        var skipped = await tweaks.CreateRestorePointAsync();
+        Assert.True(skipped.Success);
+        Assert.Equal("RestorePoint.Skipped", Assert.Single(skipped.Messages).Key);
+
+        _shell.Respond = (_, _) => new ShellResult(1, "", "System Restore is disabled");
+        Assert.False((await tweaks.CreateRestorePointAsync()).Success);
+    }
+
+    [Fact]
     public async Task An_adapter_setting_is_set_and_restored_through_the_driver_with_one_restart()
     {
         var nic = FakeSystemFacts.Ethernet();
