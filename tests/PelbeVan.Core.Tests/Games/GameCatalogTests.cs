@@ -50,6 +50,7 @@ public class GameCatalogTests
         Assert.Equal("builtin", catalog.Origin);
         var provider = catalog.Provider(catalog.Games.Single(g => g.Id == "fortnite").Provider);
         Assert.NotNull(provider);
+        Assert.True(catalog.Games.Count(g => g.Provider is not null) >= 2);   // the Games page shows its regions card
         Assert.All(catalog.Games, g => Assert.NotEmpty(g.Processes));
 
         const string good = """{"schemaVersion":1,"version":"2027.1.1.1","providers":[{"id":"p","name":"P","method":"tcp","port":443,"source":"https://p.example","regions":[{"id":"eu","host":"EU.P.EXAMPLE","name":{"en":"Europe"}}]}],"games":[{"id":"g","name":"G","processes":["g.exe"],"provider":"p","source":"https://p.example"}]}""";
