@@ -43,6 +43,24 @@ public class SpeedTestTests
         if (provider == "mlab") Assert.Equal("M-Lab loc01", down.Server);
     }
 
+    // Cancelled from the live rate, as the dashboard's Cancel does in mid-transfer.
+    [Fact]
+    public async Task Cancelling_an_mlab_test_in_mid_transfer_ends_as_cancelled_not_as_an_error()
+    {
+        using var server = new LocalSpeedTestServer(TimeSpan.FromSeconds(30));
+        using var speed = SpeedTestProviders.Create(Settings(
+            $$"""{"speedTestLocateUrl":"{{server.LocateUrl}}"}"""), "PelbeVan-test/1.0");
+        for (var i = 0; i < 10; i++)
+            foreach (var upload in new[] { false, true })
+            {
+                using var cts = new CancellationTokenSource();
+                var live = new Progress<SpeedSample>(s => { if (s.Mbps > 0) cts.Cancel(); });
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => upload
+                    ? speed.MeasureUploadAsync(1, 1, live, cts.Token)
+                    : speed.MeasureDownloadAsync(1, 1, live, cts.Token));
+            }
+    }
+
     [Theory]
     [InlineData("mlab")]
     [InlineData("librespeed")]
