@@ -545,14 +545,15 @@ public sealed class AppServices : IDisposable
         DataMigration.Migrate(LegacyDataDirectory, DataDirectory);
 
         // Returns the existing folder when it is already there. Hardening then runs on every
-        // launch.
+        // elevated launch; a standard run keeps what the folder's parent grants.
         Directory.CreateDirectory(DataDirectory);
+        var facts = new WindowsSystemFacts();
         // Failing to restrict the folder is logged, not fatal.
-        if (!DataFolderSecurity.Harden(DataDirectory))
+        if (facts.IsAdministrator && !DataFolderSecurity.Harden(DataDirectory))
             App.LogError(new InvalidOperationException(
                 "Unable to restrict write access to " + DataDirectory));
         // The journal lives in the machine-wide folder, beside the other records it tracks.
-        return new AppServices(new WindowsSystemFacts(), new WindowsRegistry(), new WindowsShell(),
+        return new AppServices(facts, new WindowsRegistry(), new WindowsShell(),
                                new ChangeJournal(Path.Combine(DataDirectory, "journal.json")));
     }
 

@@ -5,7 +5,10 @@ namespace PelbeVan.Core.Configuration;
 
 /// <summary>
 /// The machine-wide data folder holds the journal an elevated restore writes back from, so only
-/// SYSTEM and Administrators may change it; other users may read. Inherited entries are dropped.
+/// SYSTEM and Administrators may change what an elevated run made; other users may read, and may
+/// create files and folders inside it (as its parent grants), which their creator then owns, so a
+/// standard run can open the stores. Administrators own the folder. Inherited entries are dropped.
+/// An elevated run calls it; a standard run leaves the folder as it is.
 /// </summary>
 public static class DataFolderSecurity
 {
@@ -18,14 +21,19 @@ public static class DataFolderSecurity
             const InheritanceFlags all = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
             var sec = new DirectorySecurity();
             sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-            foreach (var (sid, rights) in new[]
+            sec.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+            foreach (var (sid, rights, inherit, propagation) in new[]
                      {
-                         (WellKnownSidType.LocalSystemSid, FileSystemRights.FullControl),
-                         (WellKnownSidType.BuiltinAdministratorsSid, FileSystemRights.FullControl),
-                         (WellKnownSidType.BuiltinUsersSid, FileSystemRights.ReadAndExecute),
+                         (WellKnownSidType.LocalSystemSid, FileSystemRights.FullControl, all, PropagationFlags.None),
+                         (WellKnownSidType.BuiltinAdministratorsSid, FileSystemRights.FullControl, all, PropagationFlags.None),
+                         (WellKnownSidType.BuiltinUsersSid, FileSystemRights.ReadAndExecute, all, PropagationFlags.None),
+                         // Folders only: on a file these bits would be write and append.
+                         (WellKnownSidType.BuiltinUsersSid, FileSystemRights.CreateFiles | FileSystemRights.CreateDirectories,
+                             InheritanceFlags.ContainerInherit, PropagationFlags.None),
+                         (WellKnownSidType.CreatorOwnerSid, FileSystemRights.FullControl, all, PropagationFlags.InheritOnly),
                      })
                 sec.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), rights,
-                    all, PropagationFlags.None, AccessControlType.Allow));
+                    inherit, propagation, AccessControlType.Allow));
             new DirectoryInfo(dir).SetAccessControl(sec);
             return true;
         }
