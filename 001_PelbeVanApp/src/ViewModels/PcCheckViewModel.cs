@@ -5,6 +5,7 @@ using PelbeVan.App.Infrastructure;
 using PelbeVan.Core.Boost.Pc;
 using PelbeVan.Core.Checkup;
 using PelbeVan.Core.Games;
+using PelbeVan.Core.Licensing;
 using PelbeVan.Core.Localization;
 using PelbeVan.Core.Pc;
 
@@ -102,11 +103,13 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
             ExePathKnown = true,
         });
         var games = _s.GameSettings;
+        // The levers act only where the licence allows the game profile (GameHost.Enabled).
+        var licensed = _s.Features.Allows(Feature.GameProfile);
         var pc = PcCheckup.Build(new PcCheckupInputs
         {
             Profile = profile,
             NowUtc = now,
-            PcLeversConsent = games.PcLevers,
+            PcLeversConsent = licensed && games.PcLevers,
             LeverPlan = plan,
             Facts = facts,
             LastGameThrottle = _s.LastThrottle,
@@ -117,7 +120,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         try
         {
             net = NetCheckup.Build(new NetCheckupInput(now, _s.LastConnectionReport, _s.SpeedHistory.Items,
-                _s.WifiLever.OnWifi(), _s.Wifi.Read(), games.NetLevers, games.NetDscp, _s.WuLimit.Status));
+                _s.WifiLever.OnWifi(), _s.Wifi.Read(), licensed && games.NetLevers, games.NetDscp, _s.WuLimit.Status));
         }
         catch (Exception ex) { App.LogError(ex); }
 
@@ -173,8 +176,10 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
                         && u.Scheme is "https" or "http" ? src : null;
         var sourceText = measured ? Loc.T("Pc.SourceMeasured") : sourceUrl is not null ? Loc.T("Pc.SourceLink") : "";
         var steps = item.Steps.Select(s => s.ToString()).ToList();
-        // The step that hands the fix to the game-mode levers becomes a button.
-        var leverStep = item.Steps.LastOrDefault()?.Key is PcCheckup.UseGameModeKey or "Checkup.Net.Step.EnableNetLevers";
+        // The step that hands the fix to the game-mode levers, wherever it stands, becomes a button
+        // where the licence allows the game profile.
+        var leverStep = _s.Features.Allows(Feature.GameProfile)
+            && item.Steps.Any(s => s.Key is PcCheckup.UseGameModeKey or "Checkup.Net.Step.EnableNetLevers");
         var tag = Loc.T("Pc.Impact." + item.Impact) + " · " + Loc.T("Pc.Area." + item.Area);
         return new PcFindingRow(item.Id, item.Title.ToString(), item.Detail.ToString(), tag,
             item.State == CheckupState.AutoInGame, item.Link, sourceText, sourceUrl, steps, stateKey,
