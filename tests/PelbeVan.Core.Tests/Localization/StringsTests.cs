@@ -34,6 +34,7 @@ public class StringsTests
         void Use(string key, int args = 0) => used[key] = Math.Max(args, used.GetValueOrDefault(key));
         var built = new HashSet<string>();
         var family = new HashSet<string>();
+        var xaml = new HashSet<string>();
         void Fam(string key, int args = 0) { family.Add(key); Use(key, args); }
 
         var root = Root();
@@ -45,7 +46,7 @@ public class StringsTests
         {
             if (file.EndsWith(".xaml"))
                 foreach (Match m in Regex.Matches(File.ReadAllText(file), @"Key=([A-Za-z0-9_.]+)"))
-                    if (KeyShape.IsMatch(m.Groups[1].Value)) Use(m.Groups[1].Value);
+                    if (KeyShape.IsMatch(m.Groups[1].Value)) { Use(m.Groups[1].Value); xaml.Add(m.Groups[1].Value); }
             if (!file.EndsWith(".cs")) continue;
             var code = StripComments(File.ReadAllText(file));
             foreach (Match m in Call.Matches(code))
@@ -81,6 +82,7 @@ public class StringsTests
                 Fam($"Checkup.Pc.{m.Groups[1].Value}.{part.Groups[1].Value}");
         foreach (Match m in Regex.Matches(Src("Checkup/PcCheckup.cs"), @"Key = \$""\{KeyRoot\}(\w+)"""))
             Fam("Checkup.Pc." + m.Groups[1].Value);
+        Fam($"Tweak.{PelbeVan.Core.Services.StartupTask.JournalId}.Title");
         foreach (var k in new[] { "Lic.OtherPc", "Lic.HardwareChanged" }) { Fam(k + "ResetOn", 1); Fam(k + "ResetNow"); }
 
         // Data files: a game-config check's texts, a PC rule's title and detail.
@@ -107,10 +109,13 @@ public class StringsTests
                 && Placeholder.Matches(v).Select(p => p.Groups[1].Value).Distinct().Count() < u.Value)
             .Select(u => $"{u.Key} ({u.Value} values)").Order().ToList();
         var unbuilt = built.Where(p => !family.Any(k => k.StartsWith(p, StringComparison.Ordinal))).Order().ToList();
+        // A XAML label is shown as it stands: no value fills a placeholder in it, so "{0}" would show.
+        var xamlValues = xaml.Where(k => bundle.TryGetValue(k, out var v) && Placeholder.IsMatch(v)).Order().ToList();
         Assert.True(used.Count > 1000, $"only {used.Count} keys found: the source walk is broken");
         Assert.True(missing.Count == 0, "missing from Strings.resx: " + string.Join(", ", missing));
         Assert.True(unbuilt.Count == 0, "keys built at run time from a prefix this test does not enumerate: " + string.Join(", ", unbuilt));
         Assert.True(short_.Count == 0, "fewer placeholders than values passed: " + string.Join(", ", short_));
+        Assert.True(xamlValues.Count == 0, "XAML labels with a placeholder: " + string.Join(", ", xamlValues));
     }
 
     [Fact]
