@@ -137,7 +137,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         }
         catch (Exception ex) { App.LogError(ex); }
         var sessions = new Lazy<IReadOnlyList<GameSummary>>(() => _s.History.GetGameSessions(50));
-        return (profile, items, items.Select(i => Row(i, programs, sessions)).ToList());
+        return (profile, items, items.Select(i => Row(i, licensed, programs, sessions)).ToList());
     }
 
     private static string FriendlyName(StartupEntry e)
@@ -162,7 +162,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         return rows;
     }
 
-    private PcFindingRow Row(CheckupItem item, IReadOnlyList<StartupRow> programs, Lazy<IReadOnlyList<GameSummary>> sessions)
+    private PcFindingRow Row(CheckupItem item, bool licensed, IReadOnlyList<StartupRow> programs, Lazy<IReadOnlyList<GameSummary>> sessions)
     {
         var stateKey = item.State switch
         {
@@ -178,8 +178,7 @@ public sealed class PcCheckViewModel : ObservableObject, IPage
         var steps = item.Steps.Select(s => s.ToString()).ToList();
         // The step that hands the fix to the game-mode levers, wherever it stands, becomes a button
         // where the licence allows the game profile.
-        var leverStep = _s.Features.Allows(Feature.GameProfile)
-            && item.Steps.Any(s => s.Key is PcCheckup.UseGameModeKey or "Checkup.Net.Step.EnableNetLevers");
+        var leverStep = licensed && item.Steps.Any(s => s.Key is PcCheckup.UseGameModeKey or "Checkup.Net.Step.EnableNetLevers");
         var tag = Loc.T("Pc.Impact." + item.Impact) + " · " + Loc.T("Pc.Area." + item.Area);
         return new PcFindingRow(item.Id, item.Title.ToString(), item.Detail.ToString(), tag,
             item.State == CheckupState.AutoInGame, item.Link, sourceText, sourceUrl, steps, stateKey,
