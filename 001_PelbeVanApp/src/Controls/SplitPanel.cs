@@ -81,15 +81,15 @@ public sealed class SplitPanel : Panel
             return SideWidth;
         }
 
-        if (!double.IsNaN(SideFraction))
+        if (!double.IsNaN(SideFraction) && !double.IsInfinity(width))
         {
             // The fraction applies to the width left after the gap. For example, width 1000, Gap
             // 16 and 0.3 give a side of 295.2 and a main of 688.8.
             return Math.Max(0, (width - Gap) * SideFraction);
         }
 
-        // Neither given: the side child's own desired width, measured unbounded so a
-        // wrapping list inside does not compress its desire.
+        // Neither given, or a fraction of an unbounded width: the side child's own desired width,
+        // measured unbounded so a wrapping list inside does not compress its desire.
         side.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         return side.DesiredSize.Width;
     }
