@@ -143,7 +143,8 @@ public sealed class BackupsViewModel : ObservableObject, IPage
             // The game is suspended before anything is reverted.
             if (host is not null) await host.SuspendForThisGameAsync();
 
-            var r = await Task.Run(() => _s.Tweaks.RevertAllAsync(new Progress<Text>(_shell.Status)));
+            var progress = new Progress<Text>(_shell.Status);
+            var r = await Task.Run(() => _s.Tweaks.RevertAllAsync(progress));
             // The session is restored even when the revert was only partial.
             await Task.Run(() => _s.RestoreGameSessionAsync(true));
             // Success text first, then the first failure message, then a generic partial notice.
