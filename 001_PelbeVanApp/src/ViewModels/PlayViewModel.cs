@@ -547,6 +547,11 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
                 LastAvgFill = Ratio(report.Session.AvgFps, report.RefAvgFps!.Value);
             }
         }
+        else
+        {
+            LastLow1 = "";
+            LastAvg = "";
+        }
     }
 
     private RecentGameRow Recent(GameSummary g, int index)
