@@ -144,7 +144,15 @@ public sealed class UploadGuardLever : ISessionLever
             {
                 // The file is re-read on every pass under the journal lock, so the save writes
                 // back every name already tracked plus the new ones.
-                var file = LoadState(out _) ?? new StateModel();
+                var file = LoadState(out var unreadable) ?? new StateModel();
+                // An unreadable file is left as it is, so Restore still removes by prefix; nothing
+                // is created this pass.
+                if (unreadable)
+                {
+                    var all = actions.Select(a => a.Exe).ToList();
+                    _state = _state.Confirm([], all);
+                    return new UploadTickResult([], all);
+                }
                 // Persist BEFORE creating: a crash mid-batch then leaves a tracked name, which the next
                 // boot's removal pass clears — never an untracked orphan.
                 foreach (var s in specs)
