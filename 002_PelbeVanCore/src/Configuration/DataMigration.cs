@@ -55,9 +55,20 @@ public static class DataMigration
                           Path.Combine(newDir, SettingsFileName));
 
             // Data files come after the tree and the settings merge because their presence in the
-            // new folder alone counts as already migrated on the next run.
+            // new folder alone counts as already migrated on the next run. All of them are copied
+            // to .migrating siblings first and only then moved in, so a failed copy leaves none present.
+            var staged = new List<(string Tmp, string To)>();
             foreach (var f in DataFiles)
-                CopyIfAbsent(Path.Combine(legacyDir, f), Path.Combine(newDir, f));
+            {
+                var from = Path.Combine(legacyDir, f);
+                var to = Path.Combine(newDir, f);
+                if (!File.Exists(from) || File.Exists(to)) continue;
+                var tmp = to + ".migrating";
+                File.Copy(from, tmp, overwrite: true);
+                staged.Add((tmp, to));
+            }
+            foreach (var (tmp, to) in staged)
+                File.Move(tmp, to, overwrite: false);
 
             // The marker is written only after every copy and merge has succeeded, so a failed run
             // leaves no marker and the next start retries. CopyIfAbsent then skips files that
