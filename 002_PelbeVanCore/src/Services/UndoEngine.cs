@@ -217,7 +217,7 @@ public sealed class UndoEngine
         // In the absent-adapter branch, exit 0 ends the script as a success, so nothing below runs
         // and an absent adapter is not reported as a failure.
         if (v4.Length > 0)
-            script += $"Set-DnsClientServerAddress -InterfaceIndex $a.ifIndex -ServerAddresses {List(v4)}";
+            script += $"Set-DnsClientServerAddress -InterfaceIndex $a.ifIndex -ServerAddresses {List(v4.Concat(v6))}";
         else
         {
             // The IPv6 list is set after the reset, since the reset would otherwise clear it.
