@@ -55,9 +55,11 @@ public sealed class DscpLever : ISessionLever
             try
             {
                 // The policy name is saved before the script runs. If the process dies after the
-                // policy is created, RestoreAsync can still find and remove it. A missing or
-                // unreadable file starts an empty list.
-                var state = LeverStateFile.Load<StateModel>(_statePath, out _) ?? new StateModel();
+                // policy is created, RestoreAsync can still find and remove it. A missing file
+                // starts an empty list; an unreadable one is left as it is, so RestoreAsync still
+                // removes by prefix, and nothing is created.
+                var state = LeverStateFile.Load<StateModel>(_statePath, out var corrupt) ?? new StateModel();
+                if (corrupt) return LeverResult.Fail(Id, Text.Of("Lever.net.dscp.Failed", "state file"));
                 // Applying the same game twice keeps one entry, not a duplicate.
                 if (!state.Policies.Contains(name))
                     state.Policies.Add(name);
