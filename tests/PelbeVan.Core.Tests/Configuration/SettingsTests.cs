@@ -52,6 +52,22 @@ public class SettingsTests
     }
 
     [Fact]
+    public void A_failed_migration_is_retried_until_every_data_file_is_across()
+    {
+        using var legacy = new TempDir();
+        using var dir = new TempDir();
+        File.WriteAllText(legacy.File("journal.json"), "{}");
+        File.WriteAllText(legacy.File("license.dat"), "licence");
+        // The licence copy fails: its staging name is taken.
+        Directory.CreateDirectory(dir.File("license.dat.migrating"));
+
+        Assert.Equal(DataMigration.Outcome.Failed, DataMigration.Migrate(legacy.Path, dir.Path));
+        Directory.Delete(dir.File("license.dat.migrating"));
+        Assert.Equal(DataMigration.Outcome.Copied, DataMigration.Migrate(legacy.Path, dir.Path));
+        Assert.Equal("licence", File.ReadAllText(dir.File("license.dat")));
+    }
+
+    [Fact]
     public void Bad_json_and_wrong_types_fall_back_to_defaults()
     {
         Assert.Null(PelbeVanSettings.Parse("{ not json"));

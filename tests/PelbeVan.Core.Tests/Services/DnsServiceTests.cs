@@ -18,6 +18,8 @@ public class DnsServiceTests
         facts.Adapters.Add(nic);
         reg.Set(RegHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + nic.Id,
             "NameServer", RegValue.Str("192.168.1.1 9.9.9.9"));
+        reg.Set(RegHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\Tcpip6\Parameters\Interfaces\" + nic.Id,
+            "NameServer", RegValue.Str("fd00::1"));
         var dns = new DnsService(reg, shell, facts, new ChangeJournal(dir.File("journal.json")));
 
         var applied = await dns.ApplyAsync(DnsProviders.All[0]);
@@ -32,7 +34,7 @@ public class DnsServiceTests
 
         Assert.True(reverted.Success);
         Assert.False(dns.IsApplied);
-        Assert.Contains(shell.Scripts, s => s.Contains($"-eq '{nic.Id}'") && s.Contains("-ServerAddresses ('192.168.1.1','9.9.9.9')"));
+        Assert.Contains(shell.Scripts, s => s.Contains($"-eq '{nic.Id}'") && s.Contains("-ServerAddresses ('192.168.1.1','9.9.9.9','fd00::1')"));
         Assert.Contains(("ipconfig", "/flushdns"), shell.Calls);
     }
 
