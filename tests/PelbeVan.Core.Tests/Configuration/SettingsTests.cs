@@ -10,7 +10,7 @@ public class SettingsTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "PelbeVan.sln"))) dir = dir.Parent!;
-        return File.ReadAllText(Path.Combine(dir.FullName, "001_PelbeVanApp", "settings.json"));
+        return File.ReadAllText(Path.Combine(dir.FullName, "PelbeVan.App", "settings.json"));
     }
 
     /// <summary>AppServices.LoadSettings: embedded defaults, the data folder's file merged over them.</summary>

@@ -38,8 +38,8 @@ public class StringsTests
         void Fam(string key, int args = 0) { family.Add(key); Use(key, args); }
 
         var root = Root();
-        string Src(string path) => File.ReadAllText(Path.Combine(root, "002_PelbeVanCore/src", path));
-        foreach (var file in new[] { "001_PelbeVanApp", "002_PelbeVanCore" }
+        string Src(string path) => File.ReadAllText(Path.Combine(root, "PelbeVan.Core/src", path));
+        foreach (var file in new[] { "PelbeVan.App", "PelbeVan.Core" }
                      .SelectMany(d => Directory.EnumerateFiles(Path.Combine(root, d), "*.*", SearchOption.AllDirectories))
                      .Where(f => !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")
                                  && !f.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}")))
@@ -72,7 +72,7 @@ public class StringsTests
             Fam("Check.Area." + m.Groups[1].Value);
         foreach (Match m in Regex.Matches(Src("Tweaks/TweakCatalog.cs"), @"(?:Adv|TweakInfo)\(""([a-z]+\.[a-z0-9]+)"""))
         { Fam("Tweak." + m.Groups[1].Value + ".Title"); Fam("Tweak." + m.Groups[1].Value + ".Desc"); }
-        var netLevers = Directory.EnumerateFiles(Path.Combine(root, "002_PelbeVanCore/src/Boost/Net"), "*.cs")
+        var netLevers = Directory.EnumerateFiles(Path.Combine(root, "PelbeVan.Core/src/Boost/Net"), "*.cs")
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"LeverId = ""(net\.\w+)""").Select(m => m.Groups[1].Value));
         foreach (var id in PcLevers.All.Concat(netLevers))
         { Fam($"Lever.{id}.Title"); Fam($"Lever.{id}.Desc"); }
@@ -86,7 +86,7 @@ public class StringsTests
         foreach (var k in new[] { "Lic.OtherPc", "Lic.HardwareChanged" }) { Fam(k + "ResetOn", 1); Fam(k + "ResetNow"); }
 
         // Data files: a game-config check's texts, a PC rule's title and detail.
-        var advice = Path.Combine(root, "002_PelbeVanCore/src/Games/game-config-advice.json");
+        var advice = Path.Combine(root, "PelbeVan.Core/src/Games/game-config-advice.json");
         if (File.Exists(advice))
             foreach (var check in JsonNode.Parse(File.ReadAllText(advice))!["files"]!.AsArray()
                          .SelectMany(f => f!["checks"]!.AsArray()))
@@ -96,7 +96,7 @@ public class StringsTests
                              .Concat(Enumerable.Range(1, (int)check["steps"]!).Select(n => "Step" + n)))
                     Fam(key + "." + part);
             }
-        var rules = Path.Combine(root, "002_PelbeVanCore/src/Pc/pc-rules.json");
+        var rules = Path.Combine(root, "PelbeVan.Core/src/Pc/pc-rules.json");
         if (File.Exists(rules))
             foreach (var rule in JsonNode.Parse(File.ReadAllText(rules))!["rules"]!.AsArray())
             {
