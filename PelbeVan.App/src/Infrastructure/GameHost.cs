@@ -898,10 +898,10 @@ public sealed class GameHost : IDisposable
             LastSummary = summary;
             // Any outage, 1% loss or more, or three or more spikes counts as a troubled
             // connection.
-            bool outages = summary.Outages > 0 || summary.LossPct >= 1 || summary.Spikes >= 3;
+            bool networkTrouble = summary.Outages > 0 || summary.LossPct >= 1 || summary.Spikes >= 3;
             // No verdict from a mixed session: toggled levers leave no paired statement.
             LastVerdict = mixed ? null
-                : _s.FrameStats.Record(game.Id, m.StartUtc, stats, levers, gpuLoad, outages);
+                : _s.FrameStats.Record(game.Id, m.StartUtc, stats, levers, gpuLoad, networkTrouble);
             // Read after Record, so this session's result already counts towards the vote.
             if (!_s.FrameStats.LeversAllowed(game.Id)) await DisarmForGameAsync(game.Id);
             else if (!wasSuspended) await ArmForNextLaunchAsync(game);

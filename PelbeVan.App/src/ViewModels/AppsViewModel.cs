@@ -63,8 +63,8 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
         // The picker starts on the current cap only when this app set it; a cap set elsewhere
         // shows in WuStateText but is not preselected. The first value of Current() is preferred
         // over the second.
-        var (c, d) = _s.WuLimit.Current();
-        var bps = _s.WuLimit.IsSetByPelbeVan ? (c ?? d) : null;
+        var (background, foreground) = _s.WuLimit.Current();
+        var bps = _s.WuLimit.IsSetByPelbeVan ? (background ?? foreground) : null;
         // A missing or zero value leaves the picker without a selection, so SetWuAsync will report
         // that a value is needed.
         WuPicker = new RatePicker(LimitRate.WuPresets,
@@ -485,8 +485,8 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
     {
         get
         {
-            var (throttle, net) = _s.WuLimit.Current();
-            if ((throttle ?? net) is not { } kb || kb <= 0) return null;
+            var (background, foreground) = _s.WuLimit.Current();
+            if ((background ?? foreground) is not { } kb || kb <= 0) return null;
             return LimitRate.FromKilobytesPerSecond(kb);
         }
     }

@@ -119,8 +119,8 @@ public sealed class GameReportViewModel : ObservableObject
         Crumb = $"{g.Game}, {(PlayViewModel.When(g.StartUtc) is { Length: > 0 } w ? char.ToLower(w[0], Loc.Culture) + w[1..] : "")}";
         // The session counts as having net trouble on any outage, loss of 1 % or more, or at least
         // 3 spikes.
-        var hadInet = g.Outages > 0 || g.LossPct >= 1 || g.Spikes >= 3;
-        var rep = _s.FrameStats.ReportAt(g.StartUtc, hadInet);
+        var networkTrouble = g.Outages > 0 || g.LossPct >= 1 || g.Spikes >= 3;
+        var rep = _s.FrameStats.ReportAt(g.StartUtc, networkTrouble);
         Meta = Loc.F("Report.Meta", Durations.Of(g.Duration))
             + (rep?.LeversSessionNumber > 0
                 ? " · " + (rep.LeversSessionNumber == 1 ? Loc.T("Report.MetaLevers1") : Loc.F("Report.MetaLevers", rep.LeversSessionNumber))

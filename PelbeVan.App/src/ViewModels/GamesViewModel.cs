@@ -273,8 +273,8 @@ public sealed class GamesViewModel : ObservableObject, IPage
                 var profile = _s.PcProbe.ReadQuick();
                 // When the account check throws, the fact is passed on as unknown (null) rather
                 // than as yes or no.
-                bool? otherAccount; try { otherAccount = _s.SessionAccount.SameAsSessionUser(); } catch { otherAccount = null; }
-                return AdviceInputs(profile, otherAccount);
+                bool? sameAccount; try { sameAccount = _s.SessionAccount.SameAsSessionUser(); } catch { sameAccount = null; }
+                return AdviceInputs(profile, sameAccount);
             });
             // Setting the inputs is what lets RecommendedLeversCommand run.
             _pcAdviceInputs = inputs;
