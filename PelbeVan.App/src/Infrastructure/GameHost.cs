@@ -1015,7 +1015,7 @@ public sealed class GameHost : IDisposable
     {
         _poll.Stop();
         _gpuCts?.Cancel();
-        try { ((IDisposable?)_frames)?.Dispose(); } catch { }
+        try { _frames?.Dispose(); } catch { }
         _frames = null;
         try { SystemEvents.PowerModeChanged -= OnPowerModeChanged; } catch { }
         CancelNet();

@@ -84,7 +84,7 @@ public sealed class BackupsViewModel : ObservableObject, IPage
         {
             var n = e.Undo.Count;
             var title = JournalTitles.Of(e);
-            Rows.Add(new BackupRow(e.TweakId, title, ((Text)title).ToString(),
+            Rows.Add(new BackupRow(e.TweakId, title, title.ToString(),
                 Loc.F("Backups.Row", e.AppliedUtc.ToLocalTime().ToString("f", Loc.Culture), n <= 1 ? Text.Of("Backups.OneValue") : Text.Of("Backups.ManyValues", n))));
         }
         OnPropertyChanged(nameof(IsEmpty));
