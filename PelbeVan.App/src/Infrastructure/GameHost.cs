@@ -971,7 +971,7 @@ public sealed class GameHost : IDisposable
             Verdict.NotMeasured => Loc.T("Frames.NotMeasured"),
             Verdict.TooShort => Loc.T("Frames.TooShort"),
             Verdict.Baseline => Loc.F("Frames.Baseline", N(a.AvgFps), N(a.Low1Fps),
-                v.BaselineCount, 3),
+                v.BaselineCount, GameStatsStore.BaselineNeeded),
             Verdict.Gain => Loc.F("Frames.Gain", N(a.AvgFps), N(a.Low1Fps),
                 P(v.DeltaLow1Pct.GetValueOrDefault()), v.MarginPct.ToString("0.#", Loc.Culture)),
             Verdict.Worse => Loc.F("Frames.Worse", N(a.AvgFps), N(a.Low1Fps),

@@ -62,7 +62,7 @@ public static class GameModeConsent
         // Unlike ConsentUtc, the lever timestamps are overwritten on every new consent.
         d.LeversConsentUtc = now;
         // Same version as EnablePcLevers writes; both paths must stay in step.
-        d.LeversConsentVersion = 2;
+        d.LeversConsentVersion = GameSettings.CurrentLeversConsent;
         d.NetLevers = true;
         d.NetLeversConsentUtc = now;
         s.SaveGameSettings(d);
@@ -82,7 +82,7 @@ public static class GameModeConsent
         var d = s.GameSettings.Clone();
         d.PcLevers = true;
         d.LeversConsentUtc = System.DateTime.UtcNow; // horodatage du consentement — preuve d'origine art. 11
-        d.LeversConsentVersion = 2;
+        d.LeversConsentVersion = GameSettings.CurrentLeversConsent;
         s.SaveGameSettings(d);
         return true;
     }

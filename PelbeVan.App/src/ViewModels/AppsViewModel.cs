@@ -58,8 +58,8 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
         _sort = SortOptions[0];
         // The editor saves through AddToListAsync, so picking a rate edits the list and asks for
         // confirmation only when it would change an active lasting cap.
-        Editor = new LimitEditor(LimitRate.AppPresets, 256_000,
-            1_000_000_000, AddToListAsync);
+        Editor = new LimitEditor(LimitRate.AppPresets, LimitRate.AppMin,
+            LimitRate.AppMax, AddToListAsync);
         // The picker starts on the current cap only when this app set it; a cap set elsewhere
         // shows in WuStateText but is not preselected. The first value of Current() is preferred
         // over the second.
@@ -68,8 +68,8 @@ public sealed class AppsViewModel : ObservableObject, IPage, IPageVisibility
         // A missing or zero value leaves the picker without a selection, so SetWuAsync will report
         // that a value is needed.
         WuPicker = new RatePicker(LimitRate.WuPresets,
-            256_000,
-            1_000_000_000,
+            LimitRate.WuMin,
+            LimitRate.WuMax,
             bps is > 0 ? LimitRate.FromKilobytesPerSecond(bps.Value) : null);
         // Each picker change reruns RefreshWu, so the apply-new button and the toggle label follow
         // the selection.

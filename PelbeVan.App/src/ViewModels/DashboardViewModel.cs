@@ -83,7 +83,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     public bool ShowPublicationNote => _s.Speed.PublishesResults;
     public string PublicationNote => Loc.F("Dash.SpeedMlabNote", _s.Speed.Name);
     public string TestsLeftText
-        => Loc.F("Dash.TestsLeft", _s.SpeedUsage.RemainingToday, 40);
+        => Loc.F("Dash.TestsLeft", _s.SpeedUsage.RemainingToday, SpeedTestUsage.DailyLimit);
 
     private bool _isTesting;
     public bool IsTesting
@@ -554,8 +554,8 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         // can run. TryStart may still refuse afterwards.
         if (_s.Speed.PublishesResults && _s.SpeedUsage.RemainingToday == 0)
         {
-            SetSpeedError(Text.Of("MLab.DailyLimit", 40));
-            _shell.Status(Text.Of("MLab.DailyLimit", 40));
+            SetSpeedError(Text.Of("MLab.DailyLimit", SpeedTestUsage.DailyLimit));
+            _shell.Status(Text.Of("MLab.DailyLimit", SpeedTestUsage.DailyLimit));
             return false;
         }
 
@@ -580,7 +580,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         if (start == SpeedTestStart.Allowed) return true;
 
         var message = start == SpeedTestStart.DailyLimitReached
-            ? Text.Of("MLab.DailyLimit", 40)
+            ? Text.Of("MLab.DailyLimit", SpeedTestUsage.DailyLimit)
             : Text.Of("Dash.TestCancelled");
         SetSpeedError(message);
         _shell.Status(message);
@@ -674,7 +674,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
             return (_s.Speed, null);
 
         if (_s.SpeedUsage.RemainingToday == 0)
-            return (null, Text.Of("Check.LoadQuota", 40));
+            return (null, Text.Of("Check.LoadQuota", SpeedTestUsage.DailyLimit));
 
         var newlyConsented = false;
         if (!_s.SpeedConsentRemembered)
@@ -689,7 +689,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         OnPropertyChanged(nameof(TestsLeftText));
         return start == SpeedTestStart.Allowed
             ? (_s.Speed, null)
-            : (null, Text.Of("Check.LoadQuota", 40));
+            : (null, Text.Of("Check.LoadQuota", SpeedTestUsage.DailyLimit));
     }
 
     /// <summary>

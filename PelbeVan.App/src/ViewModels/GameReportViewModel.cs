@@ -227,7 +227,7 @@ public sealed class GameReportViewModel : ObservableObject
             Verdict.NoChange when v.DeltaLow1Pct is { } d => (true, Pct(d), Loc.T("Report.NoChange"),
                 Loc.F("Report.NoChangeSub", v.MarginPct.ToString("0.#", Loc.Culture)), "Text"),
             Verdict.Baseline => (true,
-                $"{Math.Min(v.BaselineCount, 3)}/3",
+                $"{Math.Min(v.BaselineCount, GameStatsStore.BaselineNeeded)}/{GameStatsStore.BaselineNeeded}",
                 Loc.T("Report.Baseline"), Loc.T("Report.BaselineSub"), "Accent"),
             _ => (true, N(rep.Session.AvgFps), Loc.T("Report.Measured"), Loc.T("Report.MeasuredSub"), "Text"),
         };

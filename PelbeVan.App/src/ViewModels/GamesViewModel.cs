@@ -39,9 +39,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
         _s = services;
         _shell = shell;
 
-        // 256 * 1_000 is 256,000 and 1_000_000_000 is one thousand million, in the same
-        // bits-per-second unit as the bps that AddLimitAsync receives back from the editor.
-        Editor = new LimitEditor(LimitRate.GamePresets, 256 * 1_000UL, 1_000_000_000UL, AddLimitAsync);
+        Editor = new LimitEditor(LimitRate.GamePresets, LimitRate.AppMin, LimitRate.AppMax, AddLimitAsync);
         ToggleProfileCommand = new RelayCommand(ToggleProfile, () => !Locked);
         MeasureRegionsCommand = new AsyncRelayCommand(MeasureAsync,
             () => !_measuring && _s.Features.Allows(Feature.Regions));
@@ -121,7 +119,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
         s.LeversConsentUtc = DateTime.UtcNow;
         // Same consent version as in the PcLevers setter; the two places must carry the same
         // number.
-        s.LeversConsentVersion = 2;
+        s.LeversConsentVersion = GameSettings.CurrentLeversConsent;
         s.NetLevers = true;
         s.NetLeversConsentUtc = DateTime.UtcNow;
         _s.SaveGameSettings(s);
@@ -170,7 +168,7 @@ public sealed class GamesViewModel : ObservableObject, IPage
                     [new RecapSection(Loc.T("Limit.ConfirmHeader"), [Loc.T("Games.RecapLevers")])],
                     Loc.T("Games.ConfirmNote"), Loc.T("Common.Apply"))))
                 { _shell.Status(Text.Of("Limit.Cancelled")); OnPropertyChanged(nameof(PcLevers)); return; }
-                Save(s => { s.PcLevers = true; s.LeversConsentUtc = DateTime.UtcNow; s.LeversConsentVersion = 2; });
+                Save(s => { s.PcLevers = true; s.LeversConsentUtc = DateTime.UtcNow; s.LeversConsentVersion = GameSettings.CurrentLeversConsent; });
                 _shell.Status(Text.Of("Games.LeversOn"));
             }
             else

@@ -464,7 +464,7 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
                         Loc.T(rec.LeversOffReason == "worse" ? "Play.LeversRemovedWorse" : "Play.LeversRemovedNoGain"), false));
                 else if (!_s.FrameStats.LeversAllowed(match.Id))
                     rows.Add(new LeverRow("", Loc.T("Play.LeversBaselineTitle"),
-                        Loc.F("Play.LeversBaseline", Math.Min(rec.Sessions.Count(s => !s.Levers) + 1, 3), 3), false));
+                        Loc.F("Play.LeversBaseline", Math.Min(rec.Sessions.Count(s => !s.Levers) + 1, GameStatsStore.BaselineNeeded), GameStatsStore.BaselineNeeded), false));
             }
             foreach (var r in host?.LeverResults ?? [])
             {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using PelbeVan.App.Infrastructure;
 using PelbeVan.Core.Configuration;
+using PelbeVan.Core.Diagnostics;
 using PelbeVan.Core.Localization;
 
 namespace PelbeVan.App.Views;
@@ -18,7 +19,7 @@ public partial class MlabConsentWindow : Window
     }
 
     public string PrivacyUrlText => PrivacyUrl;
-    public string LimitText => Loc.F("MLab.ConsentLimit", 40);
+    public string LimitText => Loc.F("MLab.ConsentLimit", SpeedTestUsage.DailyLimit);
     /// <summary>
     /// An indeterminate checkbox (null) counts as not remembered.
     /// </summary>

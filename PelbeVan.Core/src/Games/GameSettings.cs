@@ -99,7 +99,7 @@ public sealed partial class GameSettings
     /// asked again.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public bool NeedsNewLeversConsent =>
-        LeversConsentUtc is not null && LeversConsentVersion < 2;
+        LeversConsentUtc is not null && LeversConsentVersion < CurrentLeversConsent;
     /// <summary>Hosted-egress levers. Ids in <see cref="NetLeverIds"/>. Never land in the
     /// Pending() reconciler (that set is validated against the tweak catalog).</summary>
     public bool NetLevers { get; set; }

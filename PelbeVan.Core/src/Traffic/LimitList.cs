@@ -38,7 +38,7 @@ public sealed class LimitList
     public LimitList Normalized() => new()
     {
         Items = (Items ?? [])
-            .Where(i => i is not null && AppLimiter.IsValidExe(i.Exe) && i.Bps is >= 256_000 and <= 1_000_000_000)
+            .Where(i => i is not null && AppLimiter.IsValidExe(i.Exe) && i.Bps is >= LimitRate.AppMin and <= LimitRate.AppMax)
             .GroupBy(i => i.Exe, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.Last()) // later entry wins
             .Select(i => new ConfiguredLimit
