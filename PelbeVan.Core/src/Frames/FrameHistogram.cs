@@ -69,14 +69,14 @@ public sealed class FrameHistogram
         var floor = Math.Floor(Quantile(0.005) * 10) / 10;                                   // en hızlı binde beş → alt sınır
         // The range is at least 0.8 ms wide. For example, a floor of 6.9 and a 0.998 quantile of
         // 20.1 give 13.2 / 16 = 0.825, rounded up to 0.83.
-        var step = Math.Ceiling((Math.Max(floor + 0.8, Quantile(0.998)) - floor) / 16 * 100) / 100; // en yavaş ~binde ikiyi örten aralık, 16 adıma bölünüp 0.01 ms'e yuvarlanmış
-        var counts = new long[16];
+        var step = Math.Ceiling((Math.Max(floor + 0.8, Quantile(0.998)) - floor) / FrameSpread.Bins * 100) / 100; // en yavaş ~binde ikiyi örten aralık, 16 adıma bölünüp 0.01 ms'e yuvarlanmış
+        var counts = new long[FrameSpread.Bins];
         for (var b = 0; b < _buckets.Length; b++)
         {
             if (_buckets[b] == 0) continue;
             var at = (b + 0.5) * BucketMs;
             // Frames below the floor go to bar 0, and frames past the last bar go to bar 15.
-            var bin = at < floor ? 0 : (int)Math.Min(15, (at - floor) / step);
+            var bin = at < floor ? 0 : (int)Math.Min(FrameSpread.Bins - 1, (at - floor) / step);
             counts[bin] += _buckets[b];
         }
         // Rounding each bar separately means the bars may not add up to exactly 1000.
@@ -92,7 +92,7 @@ public sealed class FrameHistogram
             c += _buckets[b];
             if (c >= skip) { pctMs = (b + .5) * BucketMs; break; }
         }
-        var bad = (int)Math.Clamp(Math.Floor((pctMs - floor) / step), 0, 15);
+        var bad = (int)Math.Clamp(Math.Floor((pctMs - floor) / step), 0, FrameSpread.Bins - 1);
 
         return new(floor, step, hist, bad);
     }

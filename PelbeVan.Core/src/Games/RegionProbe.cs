@@ -48,7 +48,7 @@ public sealed class RegionProbe
         // Regions are measured in parallel, six at a time: one at a time a full provider list
         // takes needlessly long, and six regions times five quick connects is a couple of dozen
         // small TCP handshakes, not a scan.
-        using var gate = new SemaphoreSlim(6);
+        using var gate = new SemaphoreSlim(Parallel);
         // This counter is shared by concurrent regions. Interlocked keeps each reported value
         // unique, though reports may arrive out of order.
         int done = 0;

@@ -189,8 +189,8 @@ public sealed class WindowsProcessEco : IProcessEco
             var info = new PowerThrottlingState
             {
                 Version = 1,
-                ControlMask = origin.ThrottleControl | 1,   // la bandera al menos está bajo su mando
-                StateMask = origin.ThrottleState | 1,
+                ControlMask = origin.ThrottleControl | ExecutionSpeed,   // la bandera al menos está bajo su mando
+                StateMask = origin.ThrottleState | ExecutionSpeed,
             };
             // 32, 128 and 32768 are Normal, High and AboveNormal. Any other class is left as it
             // is, and that branch still counts as success.

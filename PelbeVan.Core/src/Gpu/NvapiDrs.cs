@@ -20,7 +20,7 @@ public sealed class NvapiDrs : INvidiaDrs
     /// also carries its struct size.
     /// </summary>
     private const uint SettingVer = 0x13020, AppVer = 0x4500C;                 // NVDRS struct versions (size | version << 16)
-    private const int OffSettingId = 4096 + 4, OffSettingType = 4096 + 8, OffLocation = 4096 + 12, OffCurrent = 8220;
+    private const int OffSettingId = StrBytes + 4, OffSettingType = StrBytes + 8, OffLocation = StrBytes + 12, OffCurrent = 8220;
     /// <summary>
     /// Read treats this status as Absent, and Delete treats it as success.
     /// </summary>

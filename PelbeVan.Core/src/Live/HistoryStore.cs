@@ -862,7 +862,7 @@ public sealed class HistoryStore : IDisposable
             if (oldest == long.MaxValue) break;
             // Each step drops one day counted from the oldest timestamp. Example: oldest at 08:15
             // on day D removes everything before 08:15 on day D+1.
-            long cut = oldest + 24L * 3600_000;
+            long cut = oldest + 24 * HourMs;
             using var t2 = c.BeginTransaction();
             Exec(c, $"DELETE FROM samples WHERE t < {cut}; DELETE FROM minutes WHERE t < {cut}; DELETE FROM hours WHERE t < {cut}; DELETE FROM events WHERE start < {cut}; DELETE FROM app_minutes WHERE t < {cut}; DELETE FROM wifi_minutes WHERE t < {cut};", t2);
             t2.Commit();

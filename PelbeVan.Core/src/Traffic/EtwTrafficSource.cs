@@ -49,7 +49,7 @@ public sealed class EtwTrafficSource : ITrafficSource, IDisposable
             int err = StartTraceW(out _session, SessionName, props);
             // Properties.Reset rebuilds the header before the retry, so the second call gets a
             // freshly filled buffer and not whatever the first call left in it.
-            if (err == 183)                                    // ERROR_ALREADY_EXISTS — reuse it
+            if (err == ErrorAlreadyExists)                     // reuse it
             {
                 StopSession(SessionName);
                 Properties.Reset(props);

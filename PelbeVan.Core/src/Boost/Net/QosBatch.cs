@@ -34,7 +34,7 @@ public static class QosBatch
   private static bool IsValid(QosPolicySpec s) =>
     IsValidName(s.Name) && Traffic.AppLimiter.IsValidExe(s.Exe) &&
     (s.ThrottleBps is { } bps
-      ? bps >= 256_000UL && bps <= 10_000_000_000UL && s.Dscp is null
+      ? bps >= Traffic.AppLimiter.MinBitsPerSecond && bps <= Traffic.AppLimiter.MaxBitsPerSecond && s.Dscp is null
       : s.Dscp is <= 63);
 
   /// <summary>

@@ -100,7 +100,7 @@ public sealed class UploadGuardLever : ISessionLever
 
             // Fallback rules report fixed default rates instead of the measured uplink.
             var msg = _rules.Fallback
-                ? Text.Of("Lever.net.upload.WatchingDefault", LimitRate.Of(3_000_000UL), LimitRate.Of(2_000_000UL))
+                ? Text.Of("Lever.net.upload.WatchingDefault", LimitRate.Of((ulong)UploadRules.FallbackHeavyBps), LimitRate.Of(UploadRules.FallbackCapBps))
                 : Text.Of("Lever.net.upload.Watching", LimitRate.Of((ulong)Math.Round(UplinkBps.Value)));
             return new LeverResult(Id, LeverStatus.Applied, msg);
         }
