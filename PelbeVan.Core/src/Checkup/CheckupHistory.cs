@@ -18,17 +18,17 @@ public sealed class CheckupHistory
 
     readonly string _path;
     /// <summary>
-    /// This guards _m. Update holds it through the file write, so two updates never interleave.
+    /// This guards _model. Update holds it through the file write, so two updates never interleave.
     /// </summary>
     readonly object _gate = new();
 
-    Model _m;
+    Model _model;
 
     public CheckupHistory(string dataDir)
     {
         _path = Path.Combine(dataDir, FileName);
 
-        _m = Load(_path);
+        _model = Load(_path);
     }
 
     private static Model Load(string path)
@@ -66,14 +66,14 @@ public sealed class CheckupHistory
     public IReadOnlyList<CheckupFix> Fixes
     {
         // A copy is returned so callers never enumerate the list while Update changes it.
-        get { lock (_gate) return _m.Fixes.ToList(); }
+        get { lock (_gate) return _model.Fixes.ToList(); }
     }
 
     /// <summary>The newest fix for <paramref name="id"/> in the list (last one wins).</summary>
     public CheckupFix? LastFix(string id)
     {
         lock (_gate)
-            return _m.Fixes.LastOrDefault(f => string.Equals(f.Id, id, StringComparison.OrdinalIgnoreCase));
+            return _model.Fixes.LastOrDefault(f => string.Equals(f.Id, id, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
@@ -95,38 +95,38 @@ public sealed class CheckupHistory
             foreach (var (id, state) in now)
             {
                 if (!CheckupFixable.Is(id)) continue;
-                if (!_m.Last.TryGetValue(id, out var before) || before != CheckupState.ToDo) continue;
+                if (!_model.Last.TryGetValue(id, out var before) || before != CheckupState.ToDo) continue;
                 if (state is CheckupState.Ok)
-                    fixes.Add(new(id, nowUtc, _m.LastToDo.TryGetValue(id, out var t) ? t : null));
+                    fixes.Add(new(id, nowUtc, _model.LastToDo.TryGetValue(id, out var t) ? t : null));
             }
 
             // Entries that vanished from the set forget their state: coming back later
             // has to count as new.
-            foreach (var gone in _m.Last.Keys.Where(k => !now.ContainsKey(k)).ToList())
+            foreach (var gone in _model.Last.Keys.Where(k => !now.ContainsKey(k)).ToList())
             {
                 // An id that turned Info also lands here, since Info rows are left out of now.
-                _m.Last.Remove(gone);
-                _m.LastToDo.Remove(gone);
+                _model.Last.Remove(gone);
+                _model.LastToDo.Remove(gone);
             }
 
             foreach (var (id, state) in now)
             {
-                _m.Last[id] = state;
-                if (state == CheckupState.ToDo) _m.LastToDo[id] = nowUtc;
+                _model.Last[id] = state;
+                if (state == CheckupState.ToDo) _model.LastToDo[id] = nowUtc;
             }
 
             if (fixes.Count > 0)
             {
-                _m.Fixes.AddRange(fixes);
+                _model.Fixes.AddRange(fixes);
                 // The oldest entries are dropped from the front. For example, 48 stored plus 5 new
                 // makes 53, so 3 are removed.
-                if (_m.Fixes.Count > MaxFixes)
-                    _m.Fixes.RemoveRange(0, _m.Fixes.Count - MaxFixes);
+                if (_model.Fixes.Count > MaxFixes)
+                    _model.Fixes.RemoveRange(0, _model.Fixes.Count - MaxFixes);
             }
 
             // The file is saved every run because Last changes even without fixes. A failed write
             // still returns this run's fixes.
-            try { DurableFile.WriteAllText(_path, JsonSerializer.Serialize(_m)); } catch { }
+            try { DurableFile.WriteAllText(_path, JsonSerializer.Serialize(_model)); } catch { }
             return fixes;
         }
     }

@@ -75,9 +75,9 @@ public static class PcCheckup
 
         if (Rule("display-refresh") is { } r && p.Display is { } d)
         {
-            var id = Args(d.CurrentHz, d.MaxHzSameResolution);
-            if (Decided(r.Id)) { if (Acts("pc.display")) Add(DisplayRefreshId, CheckupArea.Display, CheckupImpact.High, CheckupState.AutoInGame, "DisplayRefresh", "Auto", id, link: SettingsDisplay, source: r.Source); else Add(DisplayRefreshId, CheckupArea.Display, CheckupImpact.High, CheckupState.ToDo, "DisplayRefresh", "Detail", id, Detailed(Steps("DisplayRefresh", 3, id), "pc.display"), SettingsDisplay, r.Source); }
-            else if (cappedMonitorHz is null) Add(DisplayRefreshId, CheckupArea.Display, CheckupImpact.High, CheckupState.Ok, "DisplayRefresh", "Ok", id, source: r.Source);
+            var hzArgs = Args(d.CurrentHz, d.MaxHzSameResolution);
+            if (Decided(r.Id)) { if (Acts("pc.display")) Add(DisplayRefreshId, CheckupArea.Display, CheckupImpact.High, CheckupState.AutoInGame, "DisplayRefresh", "Auto", hzArgs, link: SettingsDisplay, source: r.Source); else Add(DisplayRefreshId, CheckupArea.Display, CheckupImpact.High, CheckupState.ToDo, "DisplayRefresh", "Detail", hzArgs, Detailed(Steps("DisplayRefresh", 3, hzArgs), "pc.display"), SettingsDisplay, r.Source); }
+            else if (cappedMonitorHz is null) Add(DisplayRefreshId, CheckupArea.Display, CheckupImpact.High, CheckupState.Ok, "DisplayRefresh", "Ok", hzArgs, source: r.Source);
         }
 
         if (Rule("on-battery") is { } b)
@@ -132,9 +132,9 @@ public static class PcCheckup
         }
 
         // Reflex and Anti-Lag items end with the shared VSync-off step.
-        if (Rule("nvidia-reflex") is { } ref_ && Decided(ref_.Id))
+        if (Rule("nvidia-reflex") is { } reflex && Decided(reflex.Id))
             Add(ReflexId, CheckupArea.Game, CheckupImpact.Medium, CheckupState.Info, "NvidiaReflex", "Detail",
-                Args(), [.. Steps("NvidiaReflex", 2), Text.Of(VSyncOffKey)], ref_.Link, ref_.Source);
+                Args(), [.. Steps("NvidiaReflex", 2), Text.Of(VSyncOffKey)], reflex.Link, reflex.Source);
 
         if (Rule("amd-antilag") is { } anti && Decided(anti.Id))
             Add(AntiLagId, CheckupArea.Game, CheckupImpact.Medium, CheckupState.Info, "AmdAntiLag", "Detail",
@@ -209,13 +209,13 @@ public static class PcCheckup
 
         if (i.Facts.SystemDisk is { } disk)
         {
-            var disk_level = SystemDisk.Evaluate(disk);
+            var diskLevel = SystemDisk.Evaluate(disk);
             // Values are floored, so 12.9 GB free shows as 12.
             var diskArgs = Args((int)Math.Floor(disk.FreeGb), (int)Math.Floor(disk.FreePercent));
-            if (disk_level == DiskLevel.Ok)
+            if (diskLevel == DiskLevel.Ok)
                 Add(DiskId, CheckupArea.Pc, CheckupImpact.Low, CheckupState.Ok, "DiskSpace", "Ok", diskArgs, source: Measured);
             else
-                Add(DiskId, CheckupArea.Pc, disk_level == DiskLevel.VeryLow ? CheckupImpact.High : CheckupImpact.Medium,
+                Add(DiskId, CheckupArea.Pc, diskLevel == DiskLevel.VeryLow ? CheckupImpact.High : CheckupImpact.Medium,
                     CheckupState.ToDo, "DiskSpace", "Detail", diskArgs, Steps("DiskSpace", 3), "ms-settings:storagesense", Measured);
         }
 

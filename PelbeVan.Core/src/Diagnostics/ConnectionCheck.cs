@@ -61,7 +61,7 @@ public sealed class ConnectionCheck
         }
 
         progress?.Report(new Step(4, 6, Text.Of("Check.StepLoad")));
-        LoadCheck? load2 = null;
+        LoadCheck? loadDown = null;
         LoadCheck? loadUp = null;
         Text? loadUpSkipped = null;
         var idleMs = internet.Stats.AvgMs;
@@ -72,7 +72,7 @@ public sealed class ConnectionCheck
             bool downFailed = false;
             try
             {
-                load2 = await LoadedLatencyAsync(t => load.MeasureDownloadAsync(10, 4, null, t), idleMs, ct).ConfigureAwait(false);
+                loadDown = await LoadedLatencyAsync(t => load.MeasureDownloadAsync(10, 4, null, t), idleMs, ct).ConfigureAwait(false);
             }
             catch (LocalizedException ex) { loadSkipped = ex.Text; downFailed = true; }
             progress?.Report(new Step(5, 6, Text.Of("Check.StepLoadUp")));
@@ -104,8 +104,8 @@ public sealed class ConnectionCheck
             mtu = new MtuCheck(pathMtu, localMtu);
         }
 
-        var findings = ConnectionAnalysis.Analyze(wifi, router, internet, dns, load2, loadSkipped, mtu, loadUp, loadUpSkipped);
-        return new ConnectionReport(DateTimeOffset.UtcNow, wifi, router, internet, dns, load2, mtu, loadSkipped, findings, loadUp, loadUpSkipped);
+        var findings = ConnectionAnalysis.Analyze(wifi, router, internet, dns, loadDown, loadSkipped, mtu, loadUp, loadUpSkipped);
+        return new ConnectionReport(DateTimeOffset.UtcNow, wifi, router, internet, dns, loadDown, mtu, loadSkipped, findings, loadUp, loadUpSkipped);
     }
 
     private async Task<PingStats> PingSeriesAsync(string host, CancellationToken ct)

@@ -14,18 +14,18 @@ public sealed class SpeedTestUsage
     private readonly string _path;
     private readonly Func<DateTime> _localNow;
     private readonly object _gate = new();
-    private Model _m;
+    private Model _usage;
 
     public SpeedTestUsage(string path, Func<DateTime>? localNow = null)
     {
         _path = path;
         _localNow = localNow ?? (() => DateTime.Now);
-        _m = Load(path);
+        _usage = Load(path);
     }
 
     public int UsedToday
     {
-        get { lock (_gate) return _m.Day == Today ? _m.Count : 0; }
+        get { lock (_gate) return _usage.Day == Today ? _usage.Count : 0; }
     }
 
     public int RemainingToday => Math.Max(0, DailyLimit - UsedToday);
@@ -35,10 +35,10 @@ public sealed class SpeedTestUsage
     {
         lock (_gate)
         {
-            var used = _m.Day == Today ? _m.Count : 0;
+            var used = _usage.Day == Today ? _usage.Count : 0;
             if (used >= DailyLimit) return false;
-            _m = new Model { Day = Today, Count = used + 1 };
-            try { DurableFile.WriteAllText(_path, JsonSerializer.Serialize(_m)); } catch { }
+            _usage = new Model { Day = Today, Count = used + 1 };
+            try { DurableFile.WriteAllText(_path, JsonSerializer.Serialize(_usage)); } catch { }
             return true;
         }
     }

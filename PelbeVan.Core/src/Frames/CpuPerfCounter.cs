@@ -66,12 +66,12 @@ public sealed class PdhCpuPerf : ICpuPerf, IDisposable
             if (PdhGetFormattedCounterArrayW(counter, PdhFmtDouble | PdhFmtNoCap100, ref size, ref items, buf) != 0) return rows;
             // Item layout is name pointer, status, then the double aligned to 8. On 64-bit: status
             // at 8, value at 16, stride 24. On 32-bit: status at 4, value at 8, stride 16.
-            int stride = IntPtr.Size == 8 ? 24 : 16, valOff = IntPtr.Size, dblOff = IntPtr.Size == 8 ? 16 : 8;
+            int stride = IntPtr.Size == 8 ? 24 : 16, statusOffset = IntPtr.Size, valueOffset = IntPtr.Size == 8 ? 16 : 8;
             for (int i = 0; i < (int)items; i++)
             {
                 var it = buf + i * stride;
-                if (Marshal.ReadInt32(it, valOff) is 1 or 0) // 0 = valid data, 1 = new data
-                    rows.Add((Marshal.PtrToStringUni(Marshal.ReadIntPtr(it)) ?? "", BitConverter.Int64BitsToDouble(Marshal.ReadInt64(it, dblOff))));
+                if (Marshal.ReadInt32(it, statusOffset) is 1 or 0) // 0 = valid data, 1 = new data
+                    rows.Add((Marshal.PtrToStringUni(Marshal.ReadIntPtr(it)) ?? "", BitConverter.Int64BitsToDouble(Marshal.ReadInt64(it, valueOffset))));
             }
         }
         finally { Marshal.FreeHGlobal(buf); }

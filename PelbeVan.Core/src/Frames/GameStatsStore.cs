@@ -141,10 +141,10 @@ public sealed class GameStatsStore
 
         // Asymmetric: Worse needs a drop beyond max(10%, 2×margin), which is 12.9% in the example
         // above. A single Worse session switches levers off immediately.
-        var cls = deltaLow > margin ? Verdict.Gain : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
+        var verdict = deltaLow > margin ? Verdict.Gain : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
         var autoOff = false;
 
-        if (cls == Verdict.Worse) { r.LeversOff = true; r.LeversOffReason = "worse"; autoOff = true; }
+        if (verdict == Verdict.Worse) { r.LeversOff = true; r.LeversOffReason = "worse"; autoOff = true; }
         else
         {
             // Includes the current session, so the check repeats on every lever session once three
@@ -160,7 +160,7 @@ public sealed class GameStatsStore
             }
         }
         Save();
-        return new GameVerdict(cls, session, baseline.Count, Math.Round(deltaAvg, 1), Math.Round(deltaLow, 1), Math.Round(margin, 1), limit, autoOff);
+        return new GameVerdict(verdict, session, baseline.Count, Math.Round(deltaAvg, 1), Math.Round(deltaLow, 1), Math.Round(margin, 1), limit, autoOff);
         }
     }
 
@@ -208,10 +208,10 @@ public sealed class GameStatsStore
             var scatter = baseline.Count > 1 ? Math.Sqrt(baseline.Sum(b => Math.Pow(b.Low1Fps - bLow, 2)) / (baseline.Count - 1)) : 0;
             var margin = Math.Max(MinMarginPct, 2 * scatter / bLow * 100);
             var deltaLow = (s.Low1Fps - bLow) / bLow * 100;
-            var cls = deltaLow > margin ? Verdict.Gain : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
+            var verdict = deltaLow > margin ? Verdict.Gain : deltaLow < -Math.Max(10, 2 * margin) ? Verdict.Worse : Verdict.NoChange;
             // A report never switches levers off, so LeversJustTurnedOff is always false here.
             return new FrameReport(s, bAvg, bLow, baseline.Average(b => b.AvgFrameMs), n,
-                new GameVerdict(cls, s, baseline.Count, Math.Round((s.AvgFps - bAvg) / bAvg * 100, 1), Math.Round(deltaLow, 1), Math.Round(margin, 1), limit, false));
+                new GameVerdict(verdict, s, baseline.Count, Math.Round((s.AvgFps - bAvg) / bAvg * 100, 1), Math.Round(deltaLow, 1), Math.Round(margin, 1), limit, false));
         }
         return null;
     }

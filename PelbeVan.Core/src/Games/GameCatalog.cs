@@ -166,8 +166,8 @@ public sealed class GameCatalog
     {
         // Components compare numerically, so 2024.10.1.1 is newer than 2024.9.30.5. A non-numeric
         // or missing part counts as 0, which makes 2024.1.2 equal to 2024.1.2.0.
-        int[] P(string v) => v.Split('.').Select(x => int.TryParse(x, out var n) ? n : 0).ToArray();
-        var a = P(candidate); var b = P(current);
+        int[] Parts(string v) => v.Split('.').Select(x => int.TryParse(x, out var n) ? n : 0).ToArray();
+        var a = Parts(candidate); var b = Parts(current);
         for (var i = 0; i < Math.Max(a.Length, b.Length); i++)
         {
             var x = i < a.Length ? a[i] : 0;

@@ -62,9 +62,9 @@ public sealed class SystemNetworkState : INetworkState, IDisposable
                 firstAny ??= gw.ToString();
                 // Case-insensitive substring match on description and name, so any name containing
                 // one of these words is treated as virtual.
-                var virt = (n.Description + " " + n.Name).ToLowerInvariant();
+                var label = (n.Description + " " + n.Name).ToLowerInvariant();
                 if (new[] { "virtual", "vpn", "tap", "wintun", "wireguard", "hyper-v", "vethernet",
-                            "tailscale", "zerotier" }.Any(virt.Contains)) continue;
+                            "tailscale", "zerotier" }.Any(label.Contains)) continue;
                 firstReal ??= gw.ToString();
             }
             // "First" follows the order GetAllNetworkInterfaces returns.

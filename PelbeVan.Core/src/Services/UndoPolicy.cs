@@ -203,8 +203,8 @@ public static class UndoPolicy
                 // one of the built-in plans.
                 if (!string.IsNullOrEmpty(r.Extra))
                 {
-                    var purged = PowerPlanTweak.ExactGuid(r.Extra);
-                    return purged is not null && !PowerPlanTweak.BuiltInPlans.Contains(purged);
+                    var guid = PowerPlanTweak.ExactGuid(r.Extra);
+                    return guid is not null && !PowerPlanTweak.BuiltInPlans.Contains(guid);
                 }
                 // With no recorded GUID there is no plan to delete, so the record passes.
                 return true;

@@ -15,7 +15,7 @@ public sealed class NicTweak : Tweak
 {
     public const string UndoKind = "nicprop";
 
-    private static readonly Regex Value = new(@"^[A-Za-z0-9_.\-]{1,32}$", RegexOptions.Compiled);
+    private static readonly Regex ValuePattern = new(@"^[A-Za-z0-9_.\-]{1,32}$", RegexOptions.Compiled);
 
     private static readonly Lazy<HashSet<string>> Known = new(() =>
         TweakCatalog.NicSettings.Concat(TweakCatalog.AdvancedNicSettings)
@@ -50,7 +50,7 @@ public sealed class NicTweak : Tweak
     public static bool IsKnownKeyword(string? keyword) => keyword is not null && Known.Value.Contains(keyword);
 
     /// <summary>A plain registry value: it is pasted into a script, quoted.</summary>
-    public static bool IsValidValue(string? value) => value is not null && Value.IsMatch(value);
+    public static bool IsValidValue(string? value) => value is not null && ValuePattern.IsMatch(value);
 
     /// <summary>Writes one property without restarting the adapter (the caller restarts it once).</summary>
     public static string RestoreScript(string? adapterGuid, string? keyword, string? value) =>

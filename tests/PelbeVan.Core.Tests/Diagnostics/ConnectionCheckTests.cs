@@ -12,10 +12,10 @@ public class ConnectionCheckTests
     private sealed class FakeProbes(Dictionary<string, Func<int, double?>> pings, Dictionary<string, double?> dns, int mtu)
         : IConnectionProbes
     {
-        private readonly Dictionary<string, int> _n = new();
+        private readonly Dictionary<string, int> _attempts = new();
         public Task<double?> PingAsync(string host, CancellationToken ct)
         {
-            lock (_n) { _n[host] = _n.GetValueOrDefault(host) + 1; return Task.FromResult(pings[host](_n[host])); }
+            lock (_attempts) { _attempts[host] = _attempts.GetValueOrDefault(host) + 1; return Task.FromResult(pings[host](_attempts[host])); }
         }
         public Task<DnsBenchResult> DnsAsync(string name, IPAddress server, CancellationToken ct) =>
             Task.FromResult(dns[name] is { } ms ? new DnsBenchResult(name, server, ms, 1, 0) : new DnsBenchResult(name, server, 0, 1, 1));

@@ -7,7 +7,7 @@ public class RegionProbeTests
     /// <summary>Connect times per host, one per attempt; null is a lost connect.</summary>
     private sealed class FakeTimer(Dictionary<string, double?[]> times) : ITcpTimer
     {
-        private readonly Dictionary<string, int> _n = new();
+        private readonly Dictionary<string, int> _attempts = new();
         public List<(string Host, int Port)> Calls { get; } = new();
 
         public Task<double?> ConnectAsync(string host, int port, TimeSpan timeout, CancellationToken ct)
@@ -15,7 +15,7 @@ public class RegionProbeTests
             lock (Calls)
             {
                 Calls.Add((host, port));
-                var i = _n[host] = _n.GetValueOrDefault(host) + 1;
+                var i = _attempts[host] = _attempts.GetValueOrDefault(host) + 1;
                 return Task.FromResult(times.TryGetValue(host, out var t) ? t[(i - 1) % t.Length] : null);
             }
         }

@@ -36,10 +36,10 @@ public static class LineLoadReport
             .Where(a => !game.Contains(a.Key) && !game.Contains(a.Name))
             .Select(a => {
                 // A tie counts as mostly sending.
-                var st = a.Sent >= a.Received;
-                var m = st ? a.Sent : a.Received;
+                var mostlySending = a.Sent >= a.Received;
+                var dominant = mostlySending ? a.Sent : a.Received;
                 // The rate uses only the dominant direction, not sent plus received.
-                return new LineLoadItem(a.Key, a.Name, a.Sent, a.Received, st, m * 8.0 / seconds);
+                return new LineLoadItem(a.Key, a.Name, a.Sent, a.Received, mostlySending, dominant * 8.0 / seconds);
             })
             .Where(i => i.AverageBps >= MinAverageBps && Math.Max(i.SentBytes, i.ReceivedBytes) >= MinBytes)
             .OrderByDescending(i => i.SentBytes + i.ReceivedBytes)
