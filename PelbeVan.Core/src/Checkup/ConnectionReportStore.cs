@@ -4,8 +4,8 @@ using PelbeVan.Core.Services;
 
 namespace PelbeVan.Core.Checkup;
 
-/// Последняя проверка сети (доказательство «стало лучше» — docs/CHECKUP.md §6).
-/// Отчёт на файлах: атомарная запись, живёт в %LocalAppData% (границы C-07).
+/// Последняя проверка сети (доказательство «стало лучше»).
+/// Отчёт на файлах: атомарная запись, живёт в %LocalAppData%.
 public sealed class ConnectionReportStore
 {
     public const string FileName = "connection.last.json";

@@ -156,7 +156,7 @@ public static class PcCheckup
                     Args(p.Ram.Min(r => r.ConfiguredSpeed) + " MT/s"), source: ar.Source);
         }
 
-        // What the game runs on — measured while it played, not guessed (specs §2.1,§4).
+        // What the game runs on — measured while it played, not guessed.
         switch (ThrottleWatch.Verdict(i.LastGameThrottle))
         {
             case ThrottleVerdict.Sustained:
@@ -250,7 +250,7 @@ public static class PcCheckup
         bool Acts(string lever) => i.PcLeversConsent && Applies(lever);
 
         /// <summary>A lever still off by the user has no button next to it — its step names it,
-        /// so the user switches it on here instead (spec §4,§6.1).</summary>
+        /// so the user switches it on here instead.</summary>
         IReadOnlyList<Text> Detailed(IReadOnlyList<Text> steps, string lever)
         {
             // The extra game-mode step is added only when consent is off and the lever would

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace PelbeVan.Core.Pc;
 
-// Sprint 70 — motor de reglas del panel .pc. Las reglas son DATOS versionados en pc-rules.json,
+// Motor de reglas del panel .pc. Las reglas son DATOS versionados en pc-rules.json,
 // validados al cargar e INMUTABLES en runtime: no hay código de ejecución ni red. `when` es lógica
 // declarativa evaluada sobre nombres de hecho cerrados (Facts); `args` se cierran también
 // (referencia → valor formateado).

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace PelbeVan.Core.Pc;
 
 /// <summary>
-/// Sprint 71 — capacidad de standby del sistema vía powrprof!GetPwrCapabilities
+/// Capacidad de standby del sistema vía powrprof!GetPwrCapabilities
 /// (SYSTEM_POWER_CAPABILITIES).
 /// </summary>
 public static class PowerCapabilities
