@@ -173,7 +173,7 @@ public sealed class LineChart : FrameworkElement
 
         // The newest sample is pinned to the right edge, with a fixed step of plotW / (window -
         // 1). A series shorter than the window therefore hugs the right and leaves the left empty.
-        double X(int ct) => right - (data.Count - 1 - ct) * (plotW / (window - 1));
+        double X(int index) => right - (data.Count - 1 - index) * (plotW / (window - 1));
         double Y(double v) => baseY - (Math.Min(v, top) / top) * plotH;
 
         // four hairlines and their labels; the top one carries the unit.

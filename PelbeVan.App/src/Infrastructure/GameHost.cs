@@ -965,27 +965,27 @@ public sealed class GameHost : IDisposable
         static string N(double x) => Math.Round(x).ToString("0", Loc.Culture);
         // 4 gives "+4", -2.5 gives "−2.5" with a typographic minus, and 0 gives "0".
         static string P(double x) => (x > 0 ? "+" : x < 0 ? "−" : "") + Math.Abs(x).ToString("0.#", Loc.Culture);
-        FrameSession a = v.Session;
+        FrameSession session = v.Session;
         string verdict = v.Outcome switch
         {
             Verdict.NotMeasured => Loc.T("Frames.NotMeasured"),
             Verdict.TooShort => Loc.T("Frames.TooShort"),
-            Verdict.Baseline => Loc.F("Frames.Baseline", N(a.AvgFps), N(a.Low1Fps),
+            Verdict.Baseline => Loc.F("Frames.Baseline", N(session.AvgFps), N(session.Low1Fps),
                 v.BaselineCount, GameStatsStore.BaselineNeeded),
-            Verdict.Gain => Loc.F("Frames.Gain", N(a.AvgFps), N(a.Low1Fps),
+            Verdict.Gain => Loc.F("Frames.Gain", N(session.AvgFps), N(session.Low1Fps),
                 P(v.DeltaLow1Pct.GetValueOrDefault()), v.MarginPct.ToString("0.#", Loc.Culture)),
-            Verdict.Worse => Loc.F("Frames.Worse", N(a.AvgFps), N(a.Low1Fps),
+            Verdict.Worse => Loc.F("Frames.Worse", N(session.AvgFps), N(session.Low1Fps),
                 P(v.DeltaLow1Pct.GetValueOrDefault())),
             _ => v.DeltaLow1Pct is null
-                ? Loc.F("Frames.Measured", N(a.AvgFps), N(a.Low1Fps))
-                : Loc.F("Frames.NoChange", N(a.AvgFps), N(a.Low1Fps), v.MarginPct.ToString("0.#", Loc.Culture)),
+                ? Loc.F("Frames.Measured", N(session.AvgFps), N(session.Low1Fps))
+                : Loc.F("Frames.NoChange", N(session.AvgFps), N(session.Low1Fps), v.MarginPct.ToString("0.#", Loc.Culture)),
         };
         // Load is context, never a second lever; on the baseline it is the load that figure
         // was taken under.
         if (v.Outcome is Verdict.Baseline or Verdict.NoChange or Verdict.NotMeasured)
         {
             // A dash stands in when the session has no GPU load.
-            string load = a?.GpuLoad is { } g ? g.ToString("0", Loc.Culture) : "—";
+            string load = session?.GpuLoad is { } g ? g.ToString("0", Loc.Culture) : "—";
             string bottleneck = v.Limit switch
             {
                 FrameLimit.Gpu => Loc.F("Frames.LimitGpu", load),

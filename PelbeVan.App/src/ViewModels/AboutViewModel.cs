@@ -24,7 +24,7 @@ public sealed class AboutViewModel : ObservableObject
 {
     private readonly AppServices _s;
     private readonly ShellViewModel? _shell;
-    private readonly ISystemFacts _f;
+    private readonly ISystemFacts _facts;
     private bool _checking, _downloading, _showNotices;
     private double _downloadProgress;
     private UpdateInfo? _available;
@@ -41,7 +41,7 @@ public sealed class AboutViewModel : ObservableObject
     {
         _s = s;
         _shell = shell;
-        _f = s.Facts;
+        _facts = s.Facts;
         _checkAtStartup = s.Settings.CheckUpdatesAtStartup;
 
         // Checking is blocked while a check or a download runs. The flag setters call Requery so
@@ -64,12 +64,12 @@ public sealed class AboutViewModel : ObservableObject
     /// <summary>System facts shown in "About".</summary>
     public IReadOnlyList<InfoRow> Rows =>
     [
-        new(Loc.T("About.System"), Loc.F("About.SystemValue", _f.WindowsName, _f.WindowsBuild)),
+        new(Loc.T("About.System"), Loc.F("About.SystemValue", _facts.WindowsName, _facts.WindowsBuild)),
         new(Loc.T("About.Cpu"), Loc.F("About.CpuValue",
-            string.IsNullOrWhiteSpace(_f.CpuName) ? "—" : _f.CpuName, _f.LogicalCores)),
-        new(Loc.T("About.Memory"), Loc.F("About.MemoryValue", _f.TotalRamBytes / 1024.0 / 1024 / 1024)),
-        new(Loc.T("About.Gpu"), string.IsNullOrWhiteSpace(_f.GpuName) ? "—" : _f.GpuName),
-        new(Loc.T("About.Rights"), Loc.T(_f.IsAdministrator ? "About.Admin" : "About.Standard")),
+            string.IsNullOrWhiteSpace(_facts.CpuName) ? "—" : _facts.CpuName, _facts.LogicalCores)),
+        new(Loc.T("About.Memory"), Loc.F("About.MemoryValue", _facts.TotalRamBytes / 1024.0 / 1024 / 1024)),
+        new(Loc.T("About.Gpu"), string.IsNullOrWhiteSpace(_facts.GpuName) ? "—" : _facts.GpuName),
+        new(Loc.T("About.Rights"), Loc.T(_facts.IsAdministrator ? "About.Admin" : "About.Standard")),
     ];
 
     public IReadOnlyList<string> Principles =>
@@ -262,7 +262,7 @@ public sealed class AboutViewModel : ObservableObject
     {
         // Speeds of at least 1e9 bit/s show in Gbit/s: 2_500_000_000 gives "2.5 Gbit/s",
         // 100_000_000 gives "100 Mbit/s". Both use current-culture formatting.
-        List<string> adapters = _f.GetAdapters()
+        List<string> adapters = _facts.GetAdapters()
             .ActivePhysical()
             .Select(a => $"{a.Type}, " +
                          $"{(a.SpeedBitsPerSec >= 1_000_000_000 ? (a.SpeedBitsPerSec / 1e9) + " Gbit/s" : (a.SpeedBitsPerSec / 1e6) + " Mbit/s")}" +
@@ -281,12 +281,12 @@ public sealed class AboutViewModel : ObservableObject
             .Select(n => Path.Combine(_s.DataDir, n))
             .ToList();
 
-        string report = DiagnosticReport.Build(new DiagnosticInput(
+        return DiagnosticReport.Build(new DiagnosticInput(
             AppVersion: UpdateService.CurrentVersion.ToString(3),
-            WindowsName: _f.WindowsName,
-            WindowsBuild: _f.WindowsBuild,
+            WindowsName: _facts.WindowsName,
+            WindowsBuild: _facts.WindowsBuild,
             Language: Loc.Language,
-            Administrator: _f.IsAdministrator,
+            Administrator: _facts.IsAdministrator,
             License: _s.License.Status.State.ToString(),
             ConsentGranted: _s.SpeedConsentRemembered,
             ActiveProvider: _s.Speed.Name,
@@ -294,7 +294,6 @@ public sealed class AboutViewModel : ObservableObject
             Adapters: adapters,
             JournalTail: journal,
             ErrorLogTail: errorFiles), DateTimeOffset.Now);
-        return report;
     }
 
     private void ExportDiagnostic()

@@ -150,7 +150,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         OnPropertyChanged(nameof(HasHistory));
         // CanExecute for ClearHistoryCommand reads History.Count, so commands are requeried after
         // every rebuild.
-        CommandManager_Refresh();
+        Requery();
     }
 
     public AsyncRelayCommand RunSpeedTestCommand { get; }
@@ -365,13 +365,13 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         PingSeries = _s.Ping.Samples().Select(x => x.RttMs).ToList();
         // Replies received are sent minus lost. Ping needs at least one reply and jitter at least
         // two.
-        var ok = s.Sent - s.Lost;
+        var answered = s.Sent - s.Lost;
 
-        Ping.Value = ok > 0 ? N(s.AvgMs, "0") : "—";
-        Jitter.Value = ok > 1 ? N(s.JitterMs, "0.0") : "—";
+        Ping.Value = answered > 0 ? N(s.AvgMs, "0") : "—";
+        Jitter.Value = answered > 1 ? N(s.JitterMs, "0.0") : "—";
         Loss.Value = s.Sent > 0 ? N(s.LossPercent, "0.#") : "—";
 
-        Ping.Caption = ok > 0 ? Loc.F("Dash.PingCaption", s.MinMs, s.MaxMs) : "";
+        Ping.Caption = answered > 0 ? Loc.F("Dash.PingCaption", s.MinMs, s.MaxMs) : "";
         Jitter.Caption = Loc.T("Dash.JitterCaption");
         Loss.Caption = s.Sent > 0 ? Loc.F("Dash.LossCaption", s.Lost, s.Sent) : "";
 
@@ -384,14 +384,14 @@ public sealed class DashboardViewModel : ObservableObject, IPage
 
         // Ping is Good under 30 ms, Warn under 80 ms and Bad from 80 ms. Loss is Good only at
         // exactly 0 %.
-        Ping.StateKey = ok == 0 ? "Idle" : s.AvgMs < 30 ? "Good" : s.AvgMs < 80 ? "Warn" : "Bad";
-        Jitter.StateKey = ok < 2 ? "Idle" : s.JitterMs < 6 ? "Good" : s.JitterMs < 20 ? "Warn" : "Bad";
+        Ping.StateKey = answered == 0 ? "Idle" : s.AvgMs < 30 ? "Good" : s.AvgMs < 80 ? "Warn" : "Bad";
+        Jitter.StateKey = answered < 2 ? "Idle" : s.JitterMs < 6 ? "Good" : s.JitterMs < 20 ? "Warn" : "Bad";
         Loss.StateKey = s.Sent == 0 ? "Idle" : s.LossPercent == 0 ? "Good" : s.LossPercent < 2 ? "Warn" : "Bad";
 
         // Bars are fractions of fixed scales: 150 ms ping, 40 ms jitter and 5 % loss. For example,
         // 75 ms fills half.
-        Ping.Fill = ok > 0 ? s.AvgMs / 150 : 0;
-        Jitter.Fill = ok > 1 ? s.JitterMs / 40 : 0;
+        Ping.Fill = answered > 0 ? s.AvgMs / 150 : 0;
+        Jitter.Fill = answered > 1 ? s.JitterMs / 40 : 0;
         Loss.Fill = s.Sent > 0 ? s.LossPercent / 5 : 0;
     }
 
@@ -419,7 +419,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         IsTesting = true;
         // The command CanExecute lambdas read _isTesting directly, so WPF has to be told to
         // requery them.
-        CommandManager_Refresh();
+        Requery();
         Download.Value = Upload.Value = "…";
 
         _bufferbloat = null;
@@ -530,7 +530,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
             // Cancel does nothing between runs.
             _testCts?.Dispose();
             _testCts = null;
-            CommandManager_Refresh();
+            Requery();
         }
     }
 
@@ -597,7 +597,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         if (Upload.Value == "…") Upload.Value = "—";
     }
 
-    private static void CommandManager_Refresh()
+    private static void Requery()
         => System.Windows.Input.CommandManager.InvalidateRequerySuggested();
 
     private Text _checkStep = Text.Empty;
@@ -613,7 +613,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
             if (Set(ref _isChecking, value))
             {
                 OnPropertyChanged(nameof(IsNotChecking));
-                CommandManager_Refresh();
+                Requery();
             }
         }
     }

@@ -557,8 +557,7 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
     private RecentGameRow Recent(GameSummary g, int index)
     {
         var trouble = g.Outages > 0 || g.LossPct >= 1 || g.Spikes >= 3;
-        var parts = GameReportViewModel.VerdictParts(_s.FrameStats.ReportAt(g.StartUtc, trouble));
-        var (has, value, title, text, key) = parts;
+        var (has, value, title, text, key) = GameReportViewModel.VerdictParts(_s.FrameStats.ReportAt(g.StartUtc, trouble));
         var ping = g.MedianMs is { } m ? Math.Round(m).ToString("0", Loc.Culture) + " " + Loc.T("Unit.Ms") : "";
         return new RecentGameRow(index, g.Game, GameIcons.For(g.Game),
             When(g.StartUtc) + " · " + Durations.Of(g.Duration),
