@@ -256,8 +256,7 @@ public static class PcCheckup
             // The extra game-mode step is added only when consent is off and the lever would
             // apply. With consent on but the lever not applying, the plain steps stand.
             if (i.PcLeversConsent || !Applies(lever)) return steps;
-            IReadOnlyList<Text> detailed = [.. steps, Text.Of(UseGameModeKey)];
-            return detailed;
+            return [.. steps, Text.Of(UseGameModeKey)];
         }
 
         void Add(string id, CheckupArea area, CheckupImpact impact, CheckupState state,

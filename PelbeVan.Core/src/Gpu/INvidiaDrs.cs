@@ -20,7 +20,6 @@ public interface INvidiaDrs
     {
         // A null from Get becomes Absent. This default never returns Failed, so a failed read
         // looks like a missing setting.
-        var raw = Get(exe, settingId);
-        return raw is { } v ? NvValue.Of(v) : NvValue.Absent;
+        return Get(exe, settingId) is { } v ? NvValue.Of(v) : NvValue.Absent;
     }
 }

@@ -55,11 +55,10 @@ public sealed class Ipv6BindingTweak : Tweak
                         : [doc.RootElement];
                     foreach (var i in items.Where(i => i.ValueKind == System.Text.Json.JsonValueKind.Object))
                     {
-                        System.Text.Json.JsonElement e;
                         // Entries whose g is not a braced GUID, or whose e is not a JSON boolean,
                         // are skipped silently.
                         if (i.TryGetProperty("g", out var g) && g.GetString() is { } gs && UndoPolicyGuid(gs)
-                            && i.TryGetProperty("e", out e) && (e.ValueKind == System.Text.Json.JsonValueKind.True ||
+                            && i.TryGetProperty("e", out var e) && (e.ValueKind == System.Text.Json.JsonValueKind.True ||
                                 e.ValueKind == System.Text.Json.JsonValueKind.False))
                         {
                             map[gs] = e.ValueKind == System.Text.Json.JsonValueKind.True;

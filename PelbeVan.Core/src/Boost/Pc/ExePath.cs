@@ -11,12 +11,11 @@ public static class ExePath
     {
         // The shortest acceptable path is "C:\" plus a 5-char name such as "a.exe", i.e. 8 chars.
         if (path is null || path.Length is <= 7 or > 1024) return false;
-        string p = path;
         // Caminho absoluto com letra de drive, sem "..", sem caracteres inválidos, e o nome do arquivo igual ao exe.
         return exeName is not null && exeName.Length > 4
             && AppLimiter.IsValidExe(exeName)
-            && Path.IsPathFullyQualified(p) && char.IsAsciiLetter(p[0]) && p[1] == ':' && p[2] == '\\'
-            && !p.Contains("..", StringComparison.Ordinal) && p.IndexOfAny(Path.GetInvalidPathChars()) < 0
-            && string.Equals(Path.GetFileName(p), exeName, StringComparison.OrdinalIgnoreCase);
+            && Path.IsPathFullyQualified(path) && char.IsAsciiLetter(path[0]) && path[1] == ':' && path[2] == '\\'
+            && !path.Contains("..", StringComparison.Ordinal) && path.IndexOfAny(Path.GetInvalidPathChars()) < 0
+            && string.Equals(Path.GetFileName(path), exeName, StringComparison.OrdinalIgnoreCase);
     }
 }
