@@ -180,9 +180,9 @@ public sealed class PlayViewModel : ObservableObject, IPage, IPageVisibility
         var answered = st.Sent - st.Lost;
         // Ping needs at least one answer and jitter at least two. With nothing answered, the tile
         // shows Idle instead of a colour.
-        var pingKey = answered <= 0 ? "Idle" : st.AvgMs < 60 ? "Good" : st.AvgMs < 120 ? "Warn" : "Bad";
-        var jitterKey = answered <= 1 ? "Idle" : st.JitterMs < 15 ? "Good" : st.JitterMs < 30 ? "Warn" : "Bad";
-        var lossKey = st.Sent <= 0 ? "Idle" : st.LossPercent < 1 ? "Good" : st.LossPercent < 3 ? "Warn" : "Bad";
+        var pingKey = answered <= 0 ? "Idle" : st.AvgMs < ConnectionQuality.GoodPingMs ? "Good" : st.AvgMs < ConnectionQuality.FairPingMs ? "Warn" : "Bad";
+        var jitterKey = answered <= 1 ? "Idle" : st.JitterMs < ConnectionQuality.GoodJitterMs ? "Good" : st.JitterMs < 30 ? "Warn" : "Bad";
+        var lossKey = st.Sent <= 0 ? "Idle" : st.LossPercent < ConnectionQuality.GoodLossPct ? "Good" : st.LossPercent < ConnectionQuality.FairLossPct ? "Warn" : "Bad";
 
         // Fill scales: 150 ms of ping, 37.5 ms of jitter and 4.5 % loss each count as 1, so the
         // Bad thresholds land at 0.8, 0.8 and about 0.67. Fill is not clamped here.
