@@ -57,7 +57,7 @@ public sealed class Ipv6BindingTweak : Tweak
                     {
                         // Entries whose g is not a braced GUID, or whose e is not a JSON boolean,
                         // are skipped silently.
-                        if (i.TryGetProperty("g", out var g) && g.GetString() is { } gs && UndoPolicyGuid(gs)
+                        if (i.TryGetProperty("g", out var g) && g.GetString() is { } gs && IsBracedGuid(gs)
                             && i.TryGetProperty("e", out var e) && (e.ValueKind == System.Text.Json.JsonValueKind.True ||
                                 e.ValueKind == System.Text.Json.JsonValueKind.False))
                         {
@@ -78,7 +78,7 @@ public sealed class Ipv6BindingTweak : Tweak
         return map;
     }
 
-    private static bool UndoPolicyGuid(string s) => UndoPolicy.IsBracedGuid(s);
+    private static bool IsBracedGuid(string s) => UndoPolicy.IsBracedGuid(s);
 
     public static string SetScript(string guid, bool enabled) =>
         "$a = Get-NetAdapter | Where-Object { $_.InterfaceGuid -eq " + Ps.Q(guid) + " } | Select-Object -First 1; " +
